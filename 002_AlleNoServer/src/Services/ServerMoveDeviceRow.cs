@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Concurrent;
+using System.Text.Json;
+using AlleNo.Server.Config;
+using AlleNo.Server.Entities;
+using AlleNo.Server.Hubs;
+using AlleNo.Server.Infrastructure;
+using AlleNo.Shared.ApiContracts;
+using AlleNo.Shared.Enums;
+using AlleNo.Shared.Hubs;
+using AlleNo.Shared.Secrets;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Serilog.Context;
+
+namespace AlleNo.Server.Services;
+
+/// <summary>
+/// One device involved in a server move, whether it supports moving and whether it is
+/// already on the pending address.
+/// </summary>
+public sealed record ServerMoveDeviceRow(
+    Guid Id,
+    string Name,
+    bool IsOnline,
+    string AgentVersion,
+    string AdoptedUrl,
+    bool SupportsMove,
+    bool OnPendingAddress);
