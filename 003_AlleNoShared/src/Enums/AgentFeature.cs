@@ -13,4 +13,5 @@ public enum AgentFeature
     RemoteFiles = 2,
     WindowsUpdateScan = 3,
     ServerMigration = 4,
+    Remote = 5,
 }

@@ -10,5 +10,6 @@ public enum RemoteSessionKind
     /// </summary>
     Shadow,
     Logon,
-    FileManager
+    FileManager,
+    RemoteAssist = 3
 }
