@@ -1,2 +1,77 @@
-var app = WebApplication.CreateBuilder(args).Build();
+using AlleNo.Server.Auth;
+using AlleNo.Server.Components;
+using AlleNo.Server.Data;
+using AlleNo.Server.Infrastructure;
+using AlleNo.Server.Services;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.EntityFrameworkCore;
+using MudBlazor.Services;
+using Serilog;
+
+var builder = WebApplication.CreateBuilder(args);
+
+var paths = new ServerPaths(builder.Configuration);
+builder.Services.AddSingleton(paths);
+
+builder.Services.AddSerilog(log => log
+    .MinimumLevel.Information()
+    .MinimumLevel.Override("Microsoft.AspNetCore", Serilog.Events.LogEventLevel.Warning)
+    .MinimumLevel.Override("Microsoft.EntityFrameworkCore", Serilog.Events.LogEventLevel.Warning)
+    .WriteTo.Console()
+    .WriteTo.File(Path.Combine(paths.LogsDir, "alleno-.log"),
+        rollingInterval: RollingInterval.Day,
+        retainedFileCountLimit: 14,
+        shared: true,
+        outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"));
+
+var certificates = new CertificateManager(paths);
+builder.Services.AddSingleton(certificates);
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.ListenAnyIP(builder.Configuration.GetValue("ServerPort", 9443),
+        listen => listen.UseHttps(certificates.Certificate));
+});
+
+builder.Services.AddDataProtection()
+    .SetApplicationName("AlleNo")
+    .PersistKeysToFileSystem(new DirectoryInfo(paths.KeysDir));
+
+builder.Services.AddDbContext<AlleNoDbContext>(options => options.UseSqlite($"Data Source={paths.DatabasePath}"));
+
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(options =>
+    {
+        options.LoginPath = "/login";
+        options.Cookie.Name = "AlleNo.Auth";
+    });
+builder.Services.AddAuthorization();
+builder.Services.AddCascadingAuthenticationState();
+
+builder.Services.AddRazorComponents()
+    .AddInteractiveServerComponents()
+    .AddHubOptions(hub => hub.MaximumReceiveMessageSize = CircuitLimits.MaxReceiveMessageBytes);
+builder.Services.AddMudServices();
+
+builder.Services.AddSingleton<SecretProtector>();
+builder.Services.AddSingleton<UiEventService>();
+builder.Services.AddScoped<SettingsService>();
+builder.Services.AddScoped<EnrollmentService>();
+builder.Services.AddScoped<SetupService>();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<AlleNoDbContext>().Database.EnsureCreated();
+}
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapStaticAssets();
+app.MapRazorComponents<App>()
+    .AddInteractiveServerRenderMode();
+
 app.Run();

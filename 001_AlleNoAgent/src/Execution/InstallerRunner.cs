@@ -64,7 +64,7 @@ public sealed class InstallerRunner : IInstallerRunner
     private async Task<InstallerRunResult> RunOnceAsync(JobDto job, string installerFilePath, CancellationToken cancellationToken)
     {
         bool isUninstall = job.Action == JobAction.Uninstall;
-        bool isScript = job.Action == JobAction.Script;
+        bool isScript = job.Action == JobAction.RunScript;
         // Uninstall and script jobs are never treated as MSI installs, whatever their
         // InstallerType is.
         bool isMsi = !isUninstall && !isScript && job.InstallerType == InstallerType.Msi;
@@ -124,7 +124,7 @@ public sealed class InstallerRunner : IInstallerRunner
         else if (isScript)
         {
             // Skript als Programm: PowerShell liest die Datei per -File, CMD/Batch per /c.
-            if (job.ScriptKind == ScriptKind.CmdBatBat)
+            if (job.ScriptKind == ScriptKind.Cmd)
             {
                 psi.FileName = Path.Combine(Environment.SystemDirectory, "cmd.exe");
                 psi.ArgumentList.Add("/c");
@@ -147,7 +147,7 @@ public sealed class InstallerRunner : IInstallerRunner
             psi.StandardOutputEncoding = System.Text.Encoding.UTF8;
             psi.StandardErrorEncoding = System.Text.Encoding.UTF8;
         }
-        else if (job.InstallerType == InstallerType.CmdBatchCmd)
+        else if (job.InstallerType == InstallerType.Batch)
         {
             // Batch/CMD: die Datei wird über cmd.exe ausgeführt.
             psi.FileName = Path.Combine(Environment.SystemDirectory, "cmd.exe");

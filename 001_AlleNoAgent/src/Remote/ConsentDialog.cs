@@ -76,7 +76,7 @@ internal sealed class ConsentDialog : Form
             FlatStyle = FlatStyle.Flat,
         };
         allow.FlatAppearance.BorderSize = 0;
-        allow.Click += (_, _) => Answer(RemoteConsentOutcome.Allowed);
+        allow.Click += (_, _) => Answer(RemoteConsentOutcome.Granted);
 
         var decline = new Button
         {
@@ -86,7 +86,7 @@ internal sealed class ConsentDialog : Form
             Font = new Font("Segoe UI", 10f),
             FlatStyle = FlatStyle.Flat,
         };
-        decline.Click += (_, _) => Answer(RemoteConsentOutcome.Declined);
+        decline.Click += (_, _) => Answer(RemoteConsentOutcome.Denied);
 
         Controls.AddRange(new Control[] { header, body, _countdown, decline, allow });
         // Enter and Escape both map to decline, so a reflexive keystroke can never grant access.
@@ -121,7 +121,7 @@ internal sealed class ConsentDialog : Form
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         // Schließen ohne Antwort zählt als Ablehnung.
-        Outcome ??= RemoteConsentOutcome.Declined;
+        Outcome ??= RemoteConsentOutcome.Denied;
         base.OnFormClosing(e);
     }
 

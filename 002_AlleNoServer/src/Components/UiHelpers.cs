@@ -127,9 +127,9 @@ public static class UiHelpers
         JobStatus.Pending => "Wartet",
         JobStatus.Acknowledged => "Übernommen",
         JobStatus.Downloading => "Download läuft",
-        JobStatus.Executing => "Installation läuft",
+        JobStatus.Installing => "Installation läuft",
         JobStatus.Succeeded => "Erfolgreich",
-        JobStatus.NeedsReboot => "Erfolgreich – Neustart ausstehend",
+        JobStatus.SucceededRebootRequired => "Erfolgreich – Neustart ausstehend",
         JobStatus.Failed => "Fehlgeschlagen",
         JobStatus.Cancelled => "Abgebrochen",
         JobStatus.Expired => "Abgelaufen",
@@ -139,9 +139,9 @@ public static class UiHelpers
     public static Color JobStatusColor(JobStatus status) => status switch
     {
         JobStatus.Pending => Color.Default,
-        JobStatus.Acknowledged or JobStatus.Downloading or JobStatus.Executing => Color.Info,
+        JobStatus.Acknowledged or JobStatus.Downloading or JobStatus.Installing => Color.Info,
         JobStatus.Succeeded => Color.Success,
-        JobStatus.NeedsReboot => Color.Warning,
+        JobStatus.SucceededRebootRequired => Color.Warning,
         JobStatus.Failed => Color.Error,
         JobStatus.Cancelled => Color.Default,
         JobStatus.Expired => Color.Warning,
@@ -152,15 +152,15 @@ public static class UiHelpers
     {
         JobAction.Install => "Installation",
         JobAction.Uninstall => "Deinstallation",
-        JobAction.Script => "Skript",
-        JobAction.Message => "Nachricht",
-        JobAction.Reboot => "Neustart",
+        JobAction.RunScript => "Skript",
+        JobAction.ShowMessage => "Nachricht",
+        JobAction.Restart => "Neustart",
         _ => action.ToString(),
     };
 
     public static string DeviceKindLabel(DeviceKind kind) => kind switch
     {
-        DeviceKind.Workstation => "PC",
+        DeviceKind.Desktop => "PC",
         DeviceKind.Laptop => "Laptop",
         DeviceKind.Server => "Server",
         _ => "Nicht eingeordnet",
@@ -169,7 +169,7 @@ public static class UiHelpers
     // Inline-SVG (MudIcon rendert Path-Text), 24er Raster, Farbe über currentColor.
     public static string DeviceKindIcon(DeviceKind kind) => kind switch
     {
-        DeviceKind.Workstation => "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M20 3H4c-1.1 0-2 .9-2 2v10c0 1.1.9 2 2 2h6v2H8v2h8v-2h-2v-2h6c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2\"/></g>",
+        DeviceKind.Desktop => "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><path d=\"M20 3H4c-1.1 0-2 .9-2 2v10c0 1.1.9 2 2 2h6v2H8v2h8v-2h-2v-2h6c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2\"/></g>",
         DeviceKind.Laptop => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 18v-1c1.1 0 1.99-.9 1.99-2L22 5c0-1.1-.9-2-2-2H4c-1.1 0-2 .9-2 2v10c0 1.1.9 2 2 2v1H0v2h24v-2h-4zM4 5h16v10H4V5z\"/>",
         DeviceKind.Server => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 13H4c-.55 0-1 .45-1 1v6c0 .55.45 1 1 1h16c.55 0 1-.45 1-1v-6c0-.55-.45-1-1-1zM7 19c-1.1 0-2-.9-2-2s.9-2 2-2 2 .9 2 2-.9 2-2 2zM20 3H4c-.55 0-1 .45-1 1v6c0 .55.45 1 1 1h16c.55 0 1-.45 1-1V4c0-.55-.45-1-1-1zM7 9c-1.1 0-2-.9-2-2s.9-2 2-2 2 .9 2 2-.9 2-2 2z\"/>",
         _ => "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M17 1H7c-1.1 0-2 .9-2 2v18c0 1.1.9 2 2 2h10c1.1 0 2-.9 2-2V3c0-1.1-.9-2-2-2zm0 18H7V5h10v14zM12 6.72c-1.96 0-3.5 1.52-3.5 3.47h1.75c0-.93.82-1.75 1.75-1.75s1.75.82 1.75 1.75c0 1.750-2.63 1.57-2.63 4.45h1.76c0-1.96 2.62-2.19 2.62-4.45 0-1.96-1.54-3.47-3.5-3.47zm-.88 8.8h1.76v1.76h-1.76z\"/>",
@@ -177,18 +177,18 @@ public static class UiHelpers
 
     public static string DeviceStatusLabel(DeviceStatus status) => status switch
     {
-        DeviceStatus.Pending => "Wartet auf Freigabe",
+        DeviceStatus.PendingApproval => "Wartet auf Freigabe",
         DeviceStatus.Active => "Aktiv",
-        DeviceStatus.Blocked => "Gesperrt",
+        DeviceStatus.Disabled => "Gesperrt",
         DeviceStatus.Retired => "Stillgelegt",
         _ => status.ToString(),
     };
 
     public static Color DeviceStatusColor(DeviceStatus status) => status switch
     {
-        DeviceStatus.Pending => Color.Warning,
+        DeviceStatus.PendingApproval => Color.Warning,
         DeviceStatus.Active => Color.Success,
-        DeviceStatus.Blocked => Color.Error,
+        DeviceStatus.Disabled => Color.Error,
         DeviceStatus.Retired => Color.Default,
         _ => Color.Default,
     };
@@ -268,7 +268,7 @@ public static class UiHelpers
         return installerType switch
         {
             InstallerType.Msi => $"msiexec.exe /i \"{cacheDir}{fileName}\" /qn /norestart{MsiLog}{appended}",
-            InstallerType.Script => $"cmd.exe /c \"{cacheDir}{fileName}\"{appended}",
+            InstallerType.Batch => $"cmd.exe /c \"{cacheDir}{fileName}\"{appended}",
             _ => $"\"{cacheDir}{fileName}\"{appended}",
         };
     }

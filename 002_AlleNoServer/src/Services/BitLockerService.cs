@@ -178,7 +178,7 @@ public sealed class BitLockerService(AlleNo.Server.Data.AlleNoDbContext db, Secr
         // The system drive comes first, then by mount point; a missing mount point sorts as "~" so
         // it lands after letters.
         var volumes = volumesRaw
-            .OrderBy(v => v.VolumeType == BitLockerVolumeType.SystemDrive ? 0 : 1)
+            .OrderBy(v => v.VolumeType == BitLockerVolumeType.OperatingSystem ? 0 : 1)
             .ThenBy(v => v.MountPoint ?? "~", StringComparer.OrdinalIgnoreCase)
             .ToList();
         var keysRaw = await db.BitLockerRecoveryKeys.AsNoTracking()
@@ -355,12 +355,12 @@ public sealed class BitLockerService(AlleNo.Server.Data.AlleNoDbContext db, Secr
         BitLockerProtectorType.ExternalKey => "Startschlüssel (USB)",
         BitLockerProtectorType.RecoveryPassword => "Wiederherstellungskennwort",
         BitLockerProtectorType.TpmAndPin => "TPM + PIN",
-        BitLockerProtectorType.TpmAndKey => "TPM + Startschlüssel",
-        BitLockerProtectorType.TpmPinAndKey => "TPM + PIN + Startschlüssel",
+        BitLockerProtectorType.TpmAndStartupKey => "TPM + Startschlüssel",
+        BitLockerProtectorType.TpmAndPinAndStartupKey => "TPM + PIN + Startschlüssel",
         BitLockerProtectorType.PublicKey => "Zertifikat",
-        BitLockerProtectorType.Password => "Kennwort",
+        BitLockerProtectorType.Passphrase => "Kennwort",
         BitLockerProtectorType.TpmCertificate => "TPM-Zertifikat",
-        BitLockerProtectorType.DomainProtector => "AD-Konto",
+        BitLockerProtectorType.AdAccount => "AD-Konto",
         _ => "unbekannt",
     };
 
@@ -376,7 +376,7 @@ public sealed class BitLockerService(AlleNo.Server.Data.AlleNoDbContext db, Secr
 
     public static string VolumeTypeLabel(BitLockerVolumeType type) => type switch
     {
-        BitLockerVolumeType.SystemDrive => "Systemlaufwerk",
+        BitLockerVolumeType.OperatingSystem => "Systemlaufwerk",
         BitLockerVolumeType.FixedData => "Datenlaufwerk",
         BitLockerVolumeType.Removable => "Wechseldatenträger",
         _ => "Laufwerk",
@@ -398,7 +398,7 @@ public sealed class BitLockerService(AlleNo.Server.Data.AlleNoDbContext db, Secr
 
     // Systemlaufwerk: der Typ kommt vom Agenten, der Buchstabe C: nur als Rückfall.
     static BitLockerVolumeDto? PickSystemDrive(IReadOnlyList<BitLockerVolumeDto> volumes) =>
-        volumes.FirstOrDefault(v => v.VolumeType == BitLockerVolumeType.SystemDrive)
+        volumes.FirstOrDefault(v => v.VolumeType == BitLockerVolumeType.OperatingSystem)
         ?? volumes.FirstOrDefault(v => string.Equals(v.MountPoint, "C:", StringComparison.OrdinalIgnoreCase));
 
     static string? BuildSummary(IReadOnlyList<BitLockerVolumeDto> volumes, BitLockerVolumeDto? system)

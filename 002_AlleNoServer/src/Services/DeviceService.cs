@@ -65,7 +65,7 @@ public sealed class DeviceService
             Notes = d.Notes,
             AgentUpdateFailedVersion = d.AgentUpdateFailedVersion,
             LastLoggedOnUser = d.LastLoggedOnUser,
-            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.RemoteConsent)
+            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.Remote)
         }).ToList();
     }
 
@@ -93,8 +93,8 @@ public sealed class DeviceService
             SerialNumber = d.SerialNumber,
             Status = d.Status,
             IsOnline = IsOnline(d.LastSeenUtc, DateTime.UtcNow, offlineThresholdSeconds),
-            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.RemoteConsent),
-            SupportsWindowsUpdateInstall = JobService.DeviceSupportsAction(d.SupportedActionsCsv, JobAction.WindowsUpdateInstall),
+            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.Remote),
+            SupportsWindowsUpdateInstall = JobService.DeviceSupportsAction(d.SupportedActionsCsv, JobAction.InstallWindowsUpdates),
             LastSeenUtc = d.LastSeenUtc,
             EnrolledAtUtc = d.EnrolledAtUtc,
             // Nur IPv4 (siehe Liste).
@@ -118,11 +118,11 @@ public sealed class DeviceService
         var device = await db.Devices.FirstOrDefaultAsync(d => d.Id == id);
         // Only Pending devices can be approved; approved or retired devices return false without
         // any change.
-        if (device == null || device.Status != DeviceStatus.Pending)
+        if (device == null || device.Status != DeviceStatus.PendingApproval)
         {
             return false;
         }
-        device.Status = DeviceStatus.Approved;
+        device.Status = DeviceStatus.Active;
         await db.SaveChangesAsync();
         events.Publish(new UiEvent(UiEventType.DeviceStatusChanged, DeviceId: id));
         logger.LogInformation("Gerät {Hostname} ({DeviceId}) wurde freigegeben.", device.Hostname, id);

@@ -97,9 +97,9 @@ public sealed class ImportExportService
                     MsiProductVersion = v.MsiProductVersion,
                     Notes = v.Notes,
                     IsEnabled = v.IsEnabled,
-                    NetworkPath = v.SourceType == PackageSourceType.Share ? v.NetworkPath : null,
-                    NetworkUser = v.SourceType == PackageSourceType.Share ? v.NetworkUser : null,
-                    FileEntry = v.SourceType == PackageSourceType.Managed && v.StorageRelativePath != null
+                    NetworkPath = v.SourceType == PackageSourceType.NetworkShare ? v.NetworkPath : null,
+                    NetworkUser = v.SourceType == PackageSourceType.NetworkShare ? v.NetworkUser : null,
+                    FileEntry = v.SourceType == PackageSourceType.Upload && v.StorageRelativePath != null
                         ? $"files/{v.Id:D}.bin" : null,
                 }).ToList(),
             },
@@ -110,7 +110,7 @@ public sealed class ImportExportService
         using var zip = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
         await WriteManifestAsync(zip, manifest, ct);
 
-        foreach (var v in package.Versions.Where(v => v.SourceType == PackageSourceType.Managed
+        foreach (var v in package.Versions.Where(v => v.SourceType == PackageSourceType.Upload
                                                       && v.StorageRelativePath != null))
         {
             string absolute;
@@ -280,7 +280,7 @@ public sealed class ImportExportService
                     continue;
                 }
                 tempId = built.Value.TempId;
-                if (built.Value.Request.SourceType == PackageSourceType.Share)
+                if (built.Value.Request.SourceType == PackageSourceType.NetworkShare)
                 {
                     hasShare = true;
                 }
@@ -340,12 +340,12 @@ public sealed class ImportExportService
     {
         // An unknown or missing source type is treated as Managed, so such a version needs a file
         // entry in the archive or it is skipped.
-        var sourceType = ParseEnum(v.SourceType, PackageSourceType.Managed);
-        if (sourceType == PackageSourceType.Share)
+        var sourceType = ParseEnum(v.SourceType, PackageSourceType.Upload);
+        if (sourceType == PackageSourceType.NetworkShare)
         {
             return (new CreatePackageVersionRequest
             {
-                SourceType = PackageSourceType.Share,
+                SourceType = PackageSourceType.NetworkShare,
                 OriginalFileName = string.IsNullOrWhiteSpace(v.OriginalFileName) ? "installer" : v.OriginalFileName,
                 Version = v.Version,
                 NetworkPath = v.NetworkPath,
@@ -429,7 +429,7 @@ public sealed class ImportExportService
 
         return (new CreatePackageVersionRequest
         {
-            SourceType = PackageSourceType.Managed,
+            SourceType = PackageSourceType.Upload,
             TempUploadId = tempId,
             OriginalFileName = string.IsNullOrWhiteSpace(v.OriginalFileName) ? "installer.msi" : v.OriginalFileName,
             Sha256 = hashHex,

@@ -158,8 +158,8 @@ public sealed class InventoryService
         // Only jobs finished within the last six hours count; with a report at 14:00 the cutoff is
         // 08:00, and a job finished at 07:59 is no longer checked.
         var candidates = await _db.DeploymentJobs.Include(j => j.PackageVersion)
-            .Where(j => j.DeviceId == deviceId && j.Action == DeploymentAction.Uninstall
-                && (j.Status == JobStatus.Succeeded || j.Status == JobStatus.SucceededRebootPending)
+            .Where(j => j.DeviceId == deviceId && j.Action == JobAction.Uninstall
+                && (j.Status == JobStatus.Succeeded || j.Status == JobStatus.SucceededRebootRequired)
                 && j.FinishedAtUtc != null && j.FinishedAtUtc > cutoff
                 && j.PackageVersionId != null)
             .ToListAsync();
@@ -216,7 +216,7 @@ public sealed class InventoryService
             // Saves only when at least one warning was added, and UI events are published only
             // after that save.
             await _db.SaveChangesAsync();
-            foreach (var jobId in flagged) _events.Publish(new UiEvent(UiEventType.JobStatusChanged, deviceId, jobId));
+            foreach (var jobId in flagged) _events.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, jobId));
             _logger.LogWarning("Nachprüfung: {Count} Deinstallation(en) auf Gerät {DeviceId} melden Erfolg, " +
                                "die Software wird aber weiterhin erkannt.", flagged.Count, deviceId);
         }

@@ -33,6 +33,6 @@ public sealed record JobListItem
     /// <summary>
     /// True for a queued job whose device does not yet support its action.
     /// </summary>
-    public bool WaitsForAgentUpdate => Status == JobStatus.Queued
+    public bool WaitsForAgentUpdate => Status == JobStatus.Pending
         && !JobService.DeviceSupportsAction(DeviceSupportedActionsCsv, Action);
 }

@@ -55,7 +55,7 @@ public sealed partial class JobService
         // Duplicate ids yield one job per device. Unknown ids drop out of the query.
         var distinctIds = deviceIds.Distinct().ToList();
         var targetIds = await ata.Devices
-            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Deactivated && d.Status != DeviceStatus.Uninstalled)
+            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Disabled && d.Status != DeviceStatus.Retired)
             .Select(d => d.Id)
             .ToListAsync();
 
@@ -72,7 +72,7 @@ public sealed partial class JobService
             {
                 BatchId = batchId,
                 DeviceId = deviceId,
-                Action = JobAction.Message,
+                Action = JobAction.ShowMessage,
                 MessageTitle = title,
                 MessageBody = body,
                 Status = JobStatus.Pending,
@@ -138,7 +138,7 @@ public sealed partial class JobService
         // most one reason, the first check that fails.
         foreach (var d in devices)
         {
-            if (d.Status == DeviceStatus.Deactivated || d.Status == DeviceStatus.Uninstalled)
+            if (d.Status == DeviceStatus.Disabled || d.Status == DeviceStatus.Retired)
             {
                 skipped.Add((d.Id, "nicht beauftragbar (deaktiviert/deinstalliert)"));
                 continue;
@@ -150,7 +150,7 @@ public sealed partial class JobService
                 continue;
             }
 
-            if (!DeviceSupportsAction(d.SupportedActions, JobAction.WindowsUpdate))
+            if (!DeviceSupportsAction(d.SupportedActions, JobAction.InstallWindowsUpdates))
             {
                 skipped.Add((d.Id, "Agent unterstützt Windows Update nicht (Update alte Agenten-Version auf 0.17.0+)"));
                 continue;
@@ -176,7 +176,7 @@ public sealed partial class JobService
             {
                 BatchId = batchId,
                 DeviceId = deviceId,
-                Action = JobAction.WindowsUpdate,
+                Action = JobAction.InstallWindowsUpdates,
                 WuSelection = selection,
                 Status = JobStatus.Pending,
                 CreatedAtUtc = now
@@ -223,7 +223,7 @@ public sealed partial class JobService
 
         var distinctIds = deviceIds.Distinct().ToList();
         var targetIds = await ata.Devices
-            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Deactivated && d.Status != DeviceStatus.Uninstalled)
+            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Disabled && d.Status != DeviceStatus.Retired)
             .Select(d => d.Id)
             .ToListAsync();
         if (targetIds.Count == 0)
@@ -313,7 +313,7 @@ public sealed partial class JobService
     public async Task<int> DeleteAllFinishedJobsAsync()
     {
         var jobs = await ata.DeploymentJobs.Where(j =>
-            j.Status == JobStatus.Completed ||
+            j.Status == JobStatus.Succeeded ||
             j.Status == JobStatus.Failed ||
             j.Status == JobStatus.Cancelled
         ).ToListAsync();
@@ -422,9 +422,9 @@ public sealed partial class JobService
         if (job.Status.IsTerminal())
             return JobOpResult.Ok;
 
-        if (report.Status == JobStatus.Completed)
+        if (report.Status == JobStatus.Succeeded)
         {
-            ChangeStatus(job, JobStatus.Completed, report.Message ?? "Erfolgreich abgeschlossen", SourceAgent);
+            ChangeStatus(job, JobStatus.Succeeded, report.Message ?? "Erfolgreich abgeschlossen", SourceAgent);
             // A missing exit code is stored as 0 on success. On failure it stays null.
             job.ExitCode = report.ExitCode ?? 0;
             job.ProgressPercent = 100;

@@ -46,14 +46,14 @@ public sealed partial class JobService
 
     private JobDto MapToDto(DeploymentJob job, string? messageSender = null)
     {
-        if (job.Action == JobAction.Reboot)
+        if (job.Action == JobAction.Restart)
         {
             // Neustart hat kein Paket - der Client startet direkt neu, ohne Download/Installer.
             int delay = job.RestartDelayMinutes ?? 0;
             return new JobDto
             {
                 JobId = job.Id,
-                Action = JobAction.Reboot,
+                Action = JobAction.Restart,
                 PackageName = "Neustart",
                 Version = delay == 0 ? "sofort" : $"in {delay} min",
                 RestartDelayMinutes = delay,
@@ -62,7 +62,7 @@ public sealed partial class JobService
                 // die Agent-Verbindung, ein spaeter eingehender Exit-Code 3010/1641 waere also irrelevant.
                 SuccessExitCodes = new[] { 0 },
                 TimeoutMinutes = 5,
-                RebootBehavior = RebootBehavior.SuppressReboot,
+                RebootBehavior = RebootBehavior.Never,
             };
         }
 
@@ -70,21 +70,21 @@ public sealed partial class JobService
          * Windows-Updates braucht kein Paket. WuSelection waehlt, welche Stufe in den Filter
          * kommt (nur Sicherheit + kritisch vs. alle Qualitaetsupdates).
          */
-        if (job.Action == JobAction.RunWindowsUpdate)
+        if (job.Action == JobAction.InstallWindowsUpdates)
         {
             // A Windows update job without a selection runs with MandatoryOnly, and the version
             // text the client sees shows "Sicherheit + kritisch".
-            WuUpdateSelection selection = job.WuSelection ?? WuUpdateSelection.MandatoryOnly;
+            WuUpdateSelection selection = job.WuSelection ?? WuUpdateSelection.SecurityAndCritical;
             return new JobDto
             {
                 JobId = job.Id,
-                Action = JobAction.RunWindowsUpdate,
+                Action = JobAction.InstallWindowsUpdates,
                 PackageName = "Windows-Updates",
-                Version = selection == WuUpdateSelection.AllQuality ? "alle Qualitätsupdates" : "Sicherheit + kritisch",
+                Version = selection == WuUpdateSelection.All ? "alle Qualitätsupdates" : "Sicherheit + kritisch",
                 WuSelection = selection,
                 SuccessExitCodes = new[] { 0 },
                 TimeoutMinutes = 180,
-                RebootBehavior = RebootBehavior.SuppressReboot,
+                RebootBehavior = RebootBehavior.Never,
             };
         }
 
@@ -102,7 +102,7 @@ public sealed partial class JobService
                 MessageSender = messageSender,
                 SuccessExitCodes = new[] { 0 },
                 TimeoutMinutes = 5,
-                RebootBehavior = RebootBehavior.SuppressReboot,
+                RebootBehavior = RebootBehavior.Never,
             };
         }
 
@@ -125,7 +125,7 @@ public sealed partial class JobService
                 NetworkPassword = atc.Unprotect(script.NetworkPasswordEncrypted),
                 SuccessExitCodes = ParseExitCodes(script.SuccessExitCodes),
                 TimeoutMinutes = script.TimeoutMinutes,
-                RebootBehavior = RebootBehavior.SuppressReboot,
+                RebootBehavior = RebootBehavior.Never,
             };
         }
 

@@ -107,7 +107,7 @@ public sealed partial class JobService
 
         // The UI event is published only after the save succeeds, so listeners never see a job id
         // that is not yet stored.
-        app.Publish(new UiEvent(UiEventType.JobsChanged, deviceId, job.Id));
+        app.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
         logger.LogInformation(
             "Deinstallationsauftrag für {Package} auf Gerät {DeviceId} angelegt (Quelle: {Source}).",
             package.Name, deviceId, useRegistryCommand ? "Registry (bestätigt)" : "Paketversion");

@@ -34,7 +34,7 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
                 // Out-of-range agent values are clamped, e.g. 120 becomes 100 and -5 becomes 0.
                 job.ProgressPercent = Math.Clamp(progressPct, 0, 100);
                 await db.SaveChangesAsync();
-                ui.Publish(new UiEvent(UiEventType.JobsChanged, job.DeviceId, job.Id));
+                ui.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
             }
             return JobOpResult.Ok;
         }
@@ -81,7 +81,7 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
 
         // Save before publishing, so the UI and the plan advance read the stored state.
         await db.SaveChangesAsync();
-        ui.Publish(new UiEvent(UiEventType.JobsChanged, job.DeviceId, job.Id));
+        ui.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
 
         // Ablaufpläne: den Lauf weitertakten, sobald der Job abgeschlossen ist.
         if (job.PlanRunId is { } runId && job.Status.IsTerminal())
@@ -149,7 +149,7 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
             Source = SourceServer
         });
         await db.SaveChangesAsync();
-        ui.Publish(new UiEvent(UiEventType.JobsChanged, run.DeviceId, job.Id));
+        ui.Publish(new UiEvent(UiEventType.JobUpdated, run.DeviceId, job.Id));
         return job.Id;
     }
 }

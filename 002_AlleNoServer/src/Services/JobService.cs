@@ -129,7 +129,7 @@ public sealed partial class JobService
 
             // A missing job (null) also lands here, so a step whose job has vanished counts as
             // failed, just like one that ended unsuccessfully.
-            if (job?.Status is not JobStatus.Succeeded and not JobStatus.SucceededNeedsRestart)
+            if (job?.Status is not JobStatus.Succeeded and not JobStatus.SucceededRebootRequired)
             {
                 var step = run.Plan.Steps.FirstOrDefault(s => s.Order == run.CurrentStepOrder);
                 if (step?.ContinueOnError != true)
@@ -223,7 +223,7 @@ public sealed partial class JobService
         // Repeated ids in the selection must not yield two jobs for the same device.
         var distinctIds = deviceIds.Distinct().ToList();
         var activeIds = await _db.Devices
-            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Blocked)
+            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Disabled)
             .Select(d => d.Id)
             .ToListAsync();
         // Throws only if every selected device is retired, blocked or unknown; otherwise those
@@ -236,7 +236,7 @@ public sealed partial class JobService
             .Where(j => activeIds.Contains(j.DeviceId)
                         && j.PackageVersionId == version.Id
                         && j.Action == action
-                        && (j.Status == JobStatus.Queued || j.Status == JobStatus.Notified
+                        && (j.Status == JobStatus.Pending || j.Status == JobStatus.Acknowledged
                             || j.Status == JobStatus.Downloading || j.Status == JobStatus.Installing))
             .Select(j => j.DeviceId)
             .Distinct()
@@ -264,7 +264,7 @@ public sealed partial class JobService
                 DeviceId = deviceId,
                 PackageVersionId = version.Id,
                 Action = action,
-                Status = JobStatus.Queued,
+                Status = JobStatus.Pending,
                 CreatedAtUtc = now,
             };
             _db.DeploymentJobs.Add(job);
@@ -274,7 +274,7 @@ public sealed partial class JobService
                 JobId = job.Id,
                 TimestampUtc = now,
                 OldStatus = null,
-                NewStatus = JobStatus.Queued,
+                NewStatus = JobStatus.Pending,
                 Message = action == JobAction.Install
                     ? $"Installationsauftrag angelegt: {version.Package?.Name} {version.Version}"
                     : $"Deinstallationsauftrag angelegt: {version.Package?.Name} {version.Version}",
@@ -286,7 +286,7 @@ public sealed partial class JobService
         // succeeds, so no notice refers to an unsaved job.
         await _db.SaveChangesAsync();
         foreach (var jobId in createdJobIds)
-            _events.Publish(new UiEvent(UiEventType.JobCreated, JobId: jobId));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
 
         _logger.LogInformation("{Count} Auftrag/Aufträge angelegt (Batch {BatchId}): {Action} {Package} {Version} ({Skipped} übersprungen — bereits offen).",
             createdJobIds.Count, batchId, action, version.Package?.Name, version.Version, skippedAlreadyOpen);
@@ -311,7 +311,7 @@ public sealed partial class JobService
         // All active device ids are loaded, not just the selected ones; the selection is
         // intersected in the loop below.
         var activeIds = (await _db.Devices.AsNoTracking()
-            .Where(d => d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Blocked)
+            .Where(d => d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Disabled)
             .Select(d => d.Id)
             .ToListAsync()).ToHashSet();
 
@@ -361,7 +361,7 @@ public sealed partial class JobService
         // Saves even when nothing was created; the batch id is then returned with created = 0.
         await _db.SaveChangesAsync();
         foreach (var job in createdJobs)
-            _events.Publish(new UiEvent(UiEventType.JobCreated, job.DeviceId, job.Id));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
 
         _logger.LogInformation("Paket-Deinstallation {Package}: {Created} Auftrag/Aufträge angelegt (Batch {BatchId}); {NotInstalled} nicht erkannt, {NoCommand} ohne vertrauenswürdigen Befehl, {Skipped} übersprungen.",
             package.Name, created, batchId, notInstalled, noCommand, skipped);
@@ -377,7 +377,7 @@ public sealed partial class JobService
             PackageVersionId = versionId,
             Action = JobAction.Uninstall,
             UninstallCommand = command,
-            Status = JobStatus.Queued,
+            Status = JobStatus.Pending,
             CreatedAtUtc = now,
         };
         _db.DeploymentJobs.Add(job);
@@ -395,7 +395,7 @@ public sealed partial class JobService
         _db.JobHistoryEntries.Add(new JobHistoryEntry
         {
             JobId = job.Id, TimestampUtc = now,
-            OldStatus = null, NewStatus = JobStatus.Queued,
+            OldStatus = null, NewStatus = JobStatus.Pending,
             Message = message, Source = SourceAdmin,
         });
     }
@@ -443,7 +443,7 @@ public sealed partial class JobService
 
         var distinctIds = deviceIds.Distinct().ToList();
         var activeIds = await _db.Devices
-            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Blocked)
+            .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Retired && d.Status != DeviceStatus.Disabled)
             .Select(d => d.Id)
             .ToListAsync();
         if (activeIds.Count == 0)
@@ -462,21 +462,21 @@ public sealed partial class JobService
                 DeviceId = deviceId,
                 ScriptId = script.Id,
                 Action = JobAction.RunScript,
-                Status = JobStatus.Queued,
+                Status = JobStatus.Pending,
                 CreatedAtUtc = now,
             };
             _db.DeploymentJobs.Add(job);
             _db.JobHistoryEntries.Add(new JobHistoryEntry
             {
                 JobId = job.Id, TimestampUtc = now,
-                OldStatus = null, NewStatus = JobStatus.Queued,
+                OldStatus = null, NewStatus = JobStatus.Pending,
                 Message = $"Skript-Auftrag angelegt: {script.Name} ({script.Kind})", Source = SourceAdmin,
             });
             createdJobIds.Add(job.Id);
         }
         await _db.SaveChangesAsync();
         foreach (var jobId in createdJobIds)
-            _events.Publish(new UiEvent(UiEventType.JobCreated, JobId: jobId));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
 
         _logger.LogInformation("{Count} Skript-Auftrag/Aufträge angelegt (Batch {BatchId}): {Script} ({Kind}).",
             createdJobIds.Count, batchId, script.Name, script.Kind);

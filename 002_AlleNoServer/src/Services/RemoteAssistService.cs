@@ -32,7 +32,7 @@ public sealed class RemoteAssistService(
             return new RemoteStartResult(false, Guid.Empty, Guid.Empty, "Dieser PC existiert nicht (mehr).");
         }
 
-        if (device.Status != DeviceStatus.Approved)
+        if (device.Status != DeviceStatus.Active)
         {
             return new RemoteStartResult(false, Guid.Empty, Guid.Empty, "Dieser PC ist nicht freigegeben oder stillgelegt.");
         }

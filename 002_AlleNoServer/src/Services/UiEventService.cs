@@ -1,5 +1,3 @@
-using AlleNo.Shared.Models;
-
 using Microsoft.Extensions.Logging;
 
 using System.Threading.Channels;

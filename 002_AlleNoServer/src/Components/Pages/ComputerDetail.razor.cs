@@ -76,7 +76,7 @@ public class ComputerDetail : LiveComponentBase
         // A device that is null fails the property pattern, so remote control is off until data
         // has loaded.
         var device = _device;
-        return device is { Status: DeviceStatus.Approved, IsOnline: true, SupportsRemote: true };
+        return device is { Status: DeviceStatus.Active, IsOnline: true, SupportsRemote: true };
     }
 
     private string RemoteHint()
@@ -88,7 +88,7 @@ public class ComputerDetail : LiveComponentBase
             return string.Empty;
         }
 
-        if (_device.Status != DeviceStatus.Approved)
+        if (_device.Status != DeviceStatus.Active)
         {
             return "PC ist nicht freigegeben";
         }
@@ -230,7 +230,7 @@ public class ComputerDetail : LiveComponentBase
     /// agent supports it.
     /// </summary>
     private bool CanInstallWu() =>
-        _device is { Status: DeviceStatus.Approved, SupportsWindowsUpdateInstall: true }
+        _device is { Status: DeviceStatus.Active, SupportsWindowsUpdateInstall: true }
         && _windowsUpdate is not { ManagedByWsus: true };
 
     /// <summary>
@@ -244,7 +244,7 @@ public class ComputerDetail : LiveComponentBase
             return "";
         }
 
-        if (_device.Status != DeviceStatus.Approved)
+        if (_device.Status != DeviceStatus.Active)
         {
             return "PC ist nicht freigegeben";
         }
@@ -678,10 +678,10 @@ public class ComputerDetail : LiveComponentBase
 
     private static string StatusText(DeviceStatus status) => status switch
     {
-        DeviceStatus.Pending => "Wartet auf Freigabe",
-        DeviceStatus.Approved => "Freigegeben",
-        DeviceStatus.Rejected => "Gesperrt",
-        DeviceStatus.Decommissioned => "Stillgelegt",
+        DeviceStatus.PendingApproval => "Wartet auf Freigabe",
+        DeviceStatus.Active => "Freigegeben",
+        DeviceStatus.Disabled => "Gesperrt",
+        DeviceStatus.Retired => "Stillgelegt",
         _ => status.ToString(),
     };
 
@@ -804,11 +804,11 @@ public class ComputerDetail : LiveComponentBase
         builder.AddContent(10, Chip(device.IsOnline ? Color.Success : Color.Default, device.IsOnline ? "Online" : "Offline", variant: Variant.Filled));
         // Pending and decommissioned get their own chip. An approved device shows only the online
         // state, and other statuses get no chip.
-        if (device.Status == DeviceStatus.Pending)
+        if (device.Status == DeviceStatus.PendingApproval)
         {
             builder.AddContent(11, Chip(Color.Warning, "Wartet auf Freigabe"));
         }
-        else if (device.Status == DeviceStatus.Decommissioned)
+        else if (device.Status == DeviceStatus.Retired)
         {
             builder.AddContent(12, Chip(Color.Default, "Stillgelegt"));
         }
@@ -837,12 +837,12 @@ public class ComputerDetail : LiveComponentBase
         var device = _device!;
         // A decommissioned PC keeps its page, but new jobs, messages, restarts and wake-up are
         // disabled or hidden.
-        var decommissioned = device.Status == DeviceStatus.Decommissioned;
+        var decommissioned = device.Status == DeviceStatus.Retired;
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "style", "display:flex; gap:8px; flex-wrap:wrap; margin:12px 0 20px 0; align-items:center;");
         builder.AddContent(2, Button("Zur PC-Liste", Variant.Text, startIcon: Icons.Material.Filled.ArrowBack, href: "/computer"));
-        if (device.Status == DeviceStatus.Pending)
+        if (device.Status == DeviceStatus.PendingApproval)
         {
             builder.AddContent(3, Button("Gerät freigeben", Variant.Filled, Color.Primary, Icons.Material.Filled.CheckCircle, onClick: Click(ApproveAsync)));
         }
@@ -1262,7 +1262,7 @@ public class ComputerDetail : LiveComponentBase
                 Plain("Der PC ist offline. Der Auftrag wird ausgeführt, sobald er sich wieder meldet."),
                 dense: true, cssClass: "mb-3"));
         }
-        if (_device is not null && _device.Status == DeviceStatus.Pending)
+        if (_device is not null && _device.Status == DeviceStatus.PendingApproval)
         {
             builder.AddContent(1, Alert(Severity.Warning,
                 Plain("Dieser PC wartet noch auf Freigabe. Der Auftrag wird erst nach der Freigabe ausgeliefert."),

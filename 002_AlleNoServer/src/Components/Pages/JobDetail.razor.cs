@@ -37,7 +37,7 @@ public partial class JobDetail : LiveComponentBase
     {
         { PackageVersion: { } v } => $"{(v.Package?.Name ?? "(unbekannt)")} {v.Version}",
         { Script: { } s } => s.Name,
-        { Action: JobAction.Reboot } => "Neustart",
+        { Action: JobAction.Restart } => "Neustart",
         _ => _job?.MessageTitle ?? "Nachricht"
     };
 
@@ -51,7 +51,7 @@ public partial class JobDetail : LiveComponentBase
     {
         { Action: JobAction.Install, PackageVersion: { } v } =>
             UiHelpers.BuildCommandPreview(v.InstallerType, v.OriginalFileName, v.InstallArgs,
-                v.SourceType == PackageSourceType.Internal),
+                v.SourceType == PackageSourceType.NetworkShare),
         { Action: JobAction.Uninstall } j =>
             j.UninstallCommand ?? j.PackageVersion?.UninstallCommand,
         _ => null

@@ -87,7 +87,7 @@ public partial class Jobs : LiveComponentBase
     private IEnumerable<JobListItem> FilteredJobs => _filter switch
     {
         JobFilter.Active => _jobs.Where(j => !j.Status.IsTerminal()),
-        JobFilter.Succeeded => _jobs.Where(j => j.Status is JobStatus.Succeeded or JobStatus.SucceededRestartRequired),
+        JobFilter.Succeeded => _jobs.Where(j => j.Status is JobStatus.Succeeded or JobStatus.SucceededRebootRequired),
         JobFilter.Failed => _jobs.Where(j => j.Status == JobStatus.Failed),
         JobFilter.CancelledOrExpired => _jobs.Where(j =>
             j.Status is JobStatus.Cancelled or JobStatus.Expired),

@@ -677,7 +677,7 @@ public class Packages : LiveComponentBase
                 }
             }
 
-            if (device.Status == AlleNo.Shared.Enums.DeviceStatus.OnTrial)
+            if (device.Status == AlleNo.Shared.Enums.DeviceStatus.PendingApproval)
             {
                 builder.OpenComponent<MudChip<string>>(41);
                 builder.AddComponentParameter(42, "Size", Size.Small);
@@ -1104,8 +1104,8 @@ public class Packages : LiveComponentBase
     /// count is based on this set.
     /// </summary>
     private System.Collections.Generic.IEnumerable<AlleNo.Server.Services.DeviceListItem> SelectableDevices =>
-        _devices.Where(d => d.Status is AlleNo.Shared.Enums.DeviceStatus.Approved
-            or AlleNo.Shared.Enums.DeviceStatus.OnTrial);
+        _devices.Where(d => d.Status is AlleNo.Shared.Enums.DeviceStatus.Active
+            or AlleNo.Shared.Enums.DeviceStatus.PendingApproval);
 
     /// <summary>
     ///     Ausgewählte, zurzeit offline melden Geräte — die Aufträge werden
@@ -1176,7 +1176,7 @@ public class Packages : LiveComponentBase
     /// </summary>
     protected override bool ShouldReload(AlleNo.Server.Services.UiEvent uiEvent) =>
         uiEvent.Type is AlleNo.Server.Services.UiEventType.ListsChanged
-            or AlleNo.Server.Services.UiEventType.JobChanged;
+            or AlleNo.Server.Services.UiEventType.JobUpdated;
 
     /// <summary>
     /// Only packages, devices and group names are reloaded. The package states of an open dialog
@@ -1497,7 +1497,7 @@ public class Packages : LiveComponentBase
             // list. A device without a state entry (no inventory known) is left out and so cannot
             // be selected for uninstall.
             list.AddRange(SelectableDevices.Where(d =>
-                    d.Status == AlleNo.Shared.Enums.DeviceStatus.Approved)
+                    d.Status == AlleNo.Shared.Enums.DeviceStatus.Active)
                 .Select(d => (Device: d,
                     State: _statesByDevice.TryGetValue(d.Id, out var s) ? s : null))
                 .Where(x => x.State is not null

@@ -923,7 +923,7 @@ public partial class Plans : LiveComponentBase
             var devices = new List<DeviceListItem>();
             // Only approved devices are offered, whether they are online or offline. The dialog
             // text states that offline PCs start once they report in.
-            devices.AddRange((await DeviceSvc.GetDevicesAsync(false)).Where(d => d.Status == AlleNo.Shared.Enums.DeviceStatus.Approved));
+            devices.AddRange((await DeviceSvc.GetDevicesAsync(false)).Where(d => d.Status == AlleNo.Shared.Enums.DeviceStatus.Active));
             _devices = devices;
             _runDialogOpen = true;
         }

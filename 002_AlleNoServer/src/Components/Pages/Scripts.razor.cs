@@ -75,7 +75,7 @@ public partial class Scripts : LiveComponentBase
         var devices = await DeviceSvc.GetDevicesAsync();
         // Pending devices are left out, so they never appear in the run dialog and cannot receive
         // script jobs.
-        _devices = devices.Where(d => d.Status != DeviceStatus.Pending).ToList();
+        _devices = devices.Where(d => d.Status != DeviceStatus.PendingApproval).ToList();
     }
 
     /// <summary>

@@ -476,7 +476,7 @@ public class WindowsUpdates : LiveComponentBase
             g.CloseComponent();
             g.AddMarkupContent(257, "\n            ");
             g.OpenComponent<MudToggleItem<WuUpdateSelection>>(258);
-            g.AddComponentParameter(259, "Value", WuUpdateSelection.AllQuality);
+            g.AddComponentParameter(259, "Value", WuUpdateSelection.All);
             g.AddAttribute(260, "ChildContent", (RenderFragment<bool>)(selected => i =>
             {
                 i.OpenComponent<MudIcon>(261);
@@ -496,7 +496,7 @@ public class WindowsUpdates : LiveComponentBase
         b.AddComponentParameter(269, "Class", "dc-kpi-hint mb-3");
         b.AddComponentParameter(270, "Style", "display:block;");
         b.AddAttribute(271, "ChildContent", (RenderFragment)(t => t.AddContent(272,
-            _selection == WuUpdateSelection.AllQuality
+            _selection == WuUpdateSelection.All
                 ? "Alle offenen Software-Updates (ohne Feature-Updates und Treiber)."
                 : "Empfohlen: Sicherheitsupdates und als „kritisch“ eingestufte Updates.")));
         b.CloseComponent();
@@ -525,7 +525,7 @@ public class WindowsUpdates : LiveComponentBase
     /// events leave the table unchanged.
     /// </summary>
     protected override bool ShouldReload(UiEvent e) => e.Type is
-        UiEventType.ComputerStatusChanged or UiEventType.ComputersChanged or
+        UiEventType.DeviceStatusChanged or UiEventType.DeviceStatusChanged or
         UiEventType.WindowsUpdateChanged;
 
     protected override async Task LoadDataAsync()

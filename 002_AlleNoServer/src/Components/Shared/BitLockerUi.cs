@@ -80,8 +80,8 @@ public static class BitLockerUi
     /// <summary>Zustand nur eines Laufwerks.</summary>
     public static BitLockerState VolumeState(BitLockerVolume volume) => volume.Conversion switch
     {
-        BitLockerConversion.Encrypting => BitLockerState.Encrypting,
-        BitLockerConversion.Decrypting => BitLockerState.Decrypting,
+        BitLockerConversion.EncryptionInProgress => BitLockerState.Encrypting,
+        BitLockerConversion.DecryptionInProgress => BitLockerState.Decrypting,
         BitLockerConversion.EncryptionPaused or BitLockerConversion.DecryptionPaused => BitLockerState.Paused,
         BitLockerConversion.FullyEncrypted
             => volume.Protection == BitLockerProtection.On ? BitLockerState.Protected : BitLockerState.Suspended,
