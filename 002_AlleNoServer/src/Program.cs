@@ -13,6 +13,7 @@ var builder = WebApplication.CreateBuilder(args);
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);
+var restoredFrom = BackupService.ApplyStagedRestore(paths);
 
 builder.Services.AddSerilog(log => log
     .MinimumLevel.Information()
@@ -58,8 +59,17 @@ builder.Services.AddSingleton<UiEventService>();
 builder.Services.AddScoped<SettingsService>();
 builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
+builder.Services.AddSingleton<LogReader>();
+builder.Services.AddScoped<UserService>();
+builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
+builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestService>();
+builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
+builder.Services.AddScoped<AgentUpdateService>();
+builder.Services.AddSingleton<BackupService>();
 
 var app = builder.Build();
+if (restoredFrom is not null)
+    app.Logger.LogWarning("Sicherung wiederhergestellt; der vorherige Stand liegt in {SafetyCopy}.", restoredFrom);
 
 using (var scope = app.Services.CreateScope())
 {
@@ -71,6 +81,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapStaticAssets();
+app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 
