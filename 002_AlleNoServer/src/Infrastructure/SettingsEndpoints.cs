@@ -29,6 +29,8 @@ public static class SettingsEndpoints
 
         app.MapGet("/api/admin/backup", async (HttpContext http, BackupService backup, bool packages) =>
         {
+            // ZipArchive schreibt beim Schließen eines Eintrags synchron.
+            http.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
             http.Response.ContentType = "application/octet-stream";
             http.Response.Headers.ContentDisposition = $"attachment; filename=\"AlleNo-Sicherung-{DateTime.Now:yyyy-MM-dd-HHmm}.dcbak\"";
             await backup.WriteBackupAsync(http.Response.Body, packages, http.RequestAborted);
