@@ -1,8 +1,12 @@
+using AlleNo.Server.Api;
 using AlleNo.Server.Auth;
 using AlleNo.Server.Components;
 using AlleNo.Server.Data;
 using AlleNo.Server.Infrastructure;
+using AlleNo.Server.Packaging;
 using AlleNo.Server.Services;
+using AlleNo.Shared;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
@@ -44,7 +48,8 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
     {
         options.LoginPath = "/login";
         options.Cookie.Name = "AlleNo.Auth";
-    });
+    })
+    .AddScheme<AuthenticationSchemeOptions, AgentAuthenticationHandler>(AgentAuthScheme.Scheme, null);
 builder.Services.AddAuthorization();
 builder.Services.AddCascadingAuthenticationState();
 
@@ -58,6 +63,14 @@ builder.Services.AddSingleton<UiEventService>();
 builder.Services.AddScoped<SettingsService>();
 builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
+builder.Services.AddSingleton<PackageStore>();
+builder.Services.AddScoped<UpdateMatrixService>();
+builder.Services.AddScoped<JobService>();
+builder.Services.AddScoped<DeviceService>();
+builder.Services.AddScoped<InventoryService>();
+builder.Services.AddScoped<WindowsUpdateService>();
+builder.Services.AddScoped<BitLockerService>();
+builder.Services.AddScoped<WakeOnLanService>();
 
 var app = builder.Build();
 
@@ -71,6 +84,7 @@ app.UseAuthorization();
 app.UseAntiforgery();
 
 app.MapStaticAssets();
+app.MapAgentApi();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 

@@ -12,8 +12,7 @@ public class SetupAndLoginTests : IDisposable
 
     public SetupAndLoginTests()
     {
-        var settings = new SettingsService(_t.Db);
-        _setup = new SetupService(_t.Db, settings, new EnrollmentService(_t.Db, _t.Secrets), new CertificateManager(_t.Paths));
+        _setup = new SetupService(_t.Db, _t.Settings, _t.Enrollment, new CertificateManager(_t.Paths));
     }
 
     public void Dispose() => _t.Dispose();

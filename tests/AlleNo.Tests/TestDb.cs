@@ -1,9 +1,11 @@
 using AlleNo.Server.Data;
 using AlleNo.Server.Infrastructure;
+using AlleNo.Server.Services;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AlleNo.Tests;
 
@@ -26,6 +28,9 @@ public sealed class TestDb : IDisposable
     public ServerPaths Paths { get; }
     public AlleNoDbContext Db { get; }
     public SecretProtector Secrets { get; } = new(new EphemeralDataProtectionProvider());
+    public UiEventService Events { get; } = new(NullLogger<UiEventService>.Instance);
+    public SettingsService Settings => new(Db);
+    public EnrollmentService Enrollment => new(Db, Secrets, Settings, Events, NullLogger<EnrollmentService>.Instance);
 
     /// <summary>A second context on the same database, as another request would have.</summary>
     public AlleNoDbContext NewContext()
@@ -34,6 +39,7 @@ public sealed class TestDb : IDisposable
     public void Dispose()
     {
         Db.Dispose();
+        Events.Dispose();
         _connection.Dispose();
         try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
     }

@@ -22,4 +22,5 @@ public sealed class ServerPaths
     public string DatabasePath => Path.Combine(DataDir, "alleno.db");
     public string KeysDir => Path.Combine(DataDir, "keys");
     public string CertificatePath => Path.Combine(DataDir, "server.pfx");
+    public string PackagesDir => Path.Combine(DataDir, "packages");
 }

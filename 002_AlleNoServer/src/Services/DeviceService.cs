@@ -1,5 +1,7 @@
 using AlleNo.Server.Data;
 using AlleNo.Server.Data.Entities;
+using AlleNo.Server.Packaging;
+using AlleNo.Shared.Dtos;
 using AlleNo.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 
@@ -35,6 +37,7 @@ public sealed class DeviceService
         // Sorting happens in the database before the projection, so the result is ordered by
         // Hostname even when DisplayName is shown as Name.
         var devices = await query.OrderBy(d => d.Hostname).ToListAsync();
+        var bitLocker = await db.BitLockerStatuses.AsNoTracking().ToDictionaryAsync(b => b.DeviceId);
 
         // The threshold is read once and "now" taken once so every row in this list is judged
         // against the same moment.
@@ -65,7 +68,12 @@ public sealed class DeviceService
             Notes = d.Notes,
             AgentUpdateFailedVersion = d.AgentUpdateFailedVersion,
             LastLoggedOnUser = d.LastLoggedOnUser,
-            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.Remote)
+            SupportsRemote = SupportsFeature(d.SupportedFeaturesCsv, AgentFeature.Remote),
+            BitLockerState = bitLocker.GetValueOrDefault(d.Id)?.SystemDriveState,
+            BitLockerPercent = bitLocker.GetValueOrDefault(d.Id)?.SystemDrivePercent ?? 0,
+            BitLockerSummary = bitLocker.GetValueOrDefault(d.Id)?.Summary,
+            BitLockerReportedAtUtc = bitLocker.GetValueOrDefault(d.Id)?.ReportedAtUtc,
+            SupportsBitLocker = VersionComparer.Compare(d.AgentVersion, "1.19.0") >= 0
         }).ToList();
     }
 
@@ -109,6 +117,47 @@ public sealed class DeviceService
             ReEnrollWasOnline = d.ReEnrollWasOnline,
             ReEnrollApprovedAtUtc = d.ReEnrollApprovedAtUtc,
             Notes = d.Notes
+        };
+    }
+
+    /// <summary>
+    /// Nimmt den Check-in eines Agents an: übernimmt die gemeldeten Gerätedaten und antwortet mit
+    /// dem Inventar-Wunsch und, für freigegebene PCs, den auslieferbaren Aufträgen.
+    /// </summary>
+    public async Task<CheckinResponse> CheckinAsync(Guid deviceId, CheckinRequest request, string? peerAddress)
+    {
+        var device = await db.Devices.FirstAsync(d => d.Id == deviceId);
+        var now = DateTime.UtcNow;
+        var wasOnline = IsOnline(device.LastSeenUtc, now, await settings.GetOfflineThresholdSecondsAsync());
+        var supportedActions = request.SupportedActions is null ? null : string.Join(",", request.SupportedActions);
+        var supportedFeatures = request.SupportedFeatures is null ? null : string.Join(",", request.SupportedFeatures);
+        var changed = !wasOnline
+            || device.Hostname != request.Hostname || device.AgentVersion != request.AgentVersion
+            || device.LastLoggedOnUser != request.LastLoggedOnUser || device.PendingReboot != request.PendingReboot
+            || device.OsName != request.OsName || device.OsVersion != request.OsVersion
+            || device.AgentUpdateFailedVersion != request.AgentUpdateFailedVersion || device.IpAddress != peerAddress
+            || device.SupportedActionsCsv != supportedActions || device.SupportedFeaturesCsv != supportedFeatures;
+
+        device.Hostname = request.Hostname;
+        device.AgentVersion = request.AgentVersion;
+        device.LastLoggedOnUser = request.LastLoggedOnUser;
+        device.PendingReboot = request.PendingReboot;
+        device.OsName = request.OsName;
+        device.OsVersion = request.OsVersion;
+        device.AgentUpdateFailedVersion = request.AgentUpdateFailedVersion;
+        device.IpAddress = peerAddress;
+        device.SupportedActionsCsv = supportedActions;
+        device.SupportedFeaturesCsv = supportedFeatures;
+        device.LastSeenUtc = now;
+        await db.SaveChangesAsync();
+        if (changed)
+            events.Publish(new UiEvent(UiEventType.DeviceStatusChanged, DeviceId: deviceId));
+
+        return new CheckinResponse
+        {
+            InventoryRequested = request.InventoryHash != device.LastInventoryHash,
+            // Aufträge erst, wenn das Gerät freigegeben ist.
+            Jobs = device.Status == DeviceStatus.Active ? await jobs.GetDeliverableJobsAsync(deviceId) : [],
         };
     }
 

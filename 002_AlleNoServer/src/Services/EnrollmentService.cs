@@ -4,6 +4,7 @@ using System.Text;
 using AlleNo.Server.Data;
 using AlleNo.Server.Data.Entities;
 using AlleNo.Server.Infrastructure;
+using AlleNo.Shared.Dtos;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlleNo.Server.Services;
@@ -17,11 +18,79 @@ public sealed class EnrollmentService
 {
     private readonly AlleNoDbContext _db;
     private readonly SecretProtector _secrets;
+    private readonly SettingsService _settings;
+    private readonly UiEventService _events;
+    private readonly ILogger<EnrollmentService> _logger;
 
-    public EnrollmentService(AlleNoDbContext db, SecretProtector secrets)
+    public EnrollmentService(AlleNoDbContext db, SecretProtector secrets, SettingsService settings, UiEventService events, ILogger<EnrollmentService> logger)
     {
         _db = db;
         _secrets = secrets;
+        _settings = settings;
+        _events = events;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Meldet einen PC mit einem gültigen Anmeldeschlüssel an. Ein neuer PC wartet auf Freigabe,
+    /// sofern sie verlangt wird; ein bekannter PC (gleiche Machine-UUID) bekommt ein neues Token
+    /// erst, nachdem die Neu-Anmeldung bestätigt wurde; ein stillgelegter PC gar keines.
+    /// </summary>
+    public async Task<EnrollmentResult> EnrollAsync(EnrollRequest request, string? peerAddress)
+    {
+        var hash = HashToken(request.EnrollmentToken);
+        var token = await _db.EnrollmentTokens.FirstOrDefaultAsync(t => t.TokenHash == hash && t.RevokedAtUtc == null);
+        if (token is null)
+            return new EnrollmentResult(EnrollOutcome.InvalidToken);
+
+        var now = DateTime.UtcNow;
+        var device = await _db.Devices.FirstOrDefaultAsync(d => d.MachineUuid == request.MachineUuid);
+        if (device is not null)
+        {
+            if (device.Status == DeviceStatus.Retired)
+                return new EnrollmentResult(EnrollOutcome.Retired);
+            if (device.ReEnrollApprovedAtUtc is null)
+            {
+                if (device.ReEnrollRequestedAtUtc is null)
+                {
+                    var threshold = await _settings.GetOfflineThresholdSecondsAsync();
+                    device.ReEnrollRequestedAtUtc = now;
+                    device.ReEnrollWasOnline = device.LastSeenUtc is { } seen && (now - seen).TotalSeconds < threshold;
+                    await _db.SaveChangesAsync();
+                    _events.Publish(new UiEvent(UiEventType.DeviceStatusChanged, device.Id));
+                    _logger.LogInformation("PC {Hostname} ({DeviceId}) bittet um Neu-Anmeldung.", device.Hostname, device.Id);
+                }
+                return new EnrollmentResult(EnrollOutcome.AwaitingReEnrollApproval);
+            }
+            device.ReEnrollRequestedAtUtc = null;
+            device.ReEnrollApprovedAtUtc = null;
+            device.ReEnrollWasOnline = false;
+        }
+        else
+        {
+            device = new Device
+            {
+                MachineUuid = request.MachineUuid,
+                EnrolledAtUtc = now,
+                Status = await _settings.GetRequireDeviceApprovalAsync() ? DeviceStatus.PendingApproval : DeviceStatus.Active,
+            };
+            _db.Devices.Add(device);
+        }
+
+        var apiToken = NewSecret();
+        device.ApiTokenHash = HashToken(apiToken);
+        device.Hostname = request.Hostname;
+        device.SerialNumber = request.SerialNumber ?? device.SerialNumber;
+        device.OsName = request.OsName;
+        device.OsVersion = request.OsVersion;
+        device.AgentVersion = request.AgentVersion;
+        device.IpAddress = peerAddress;
+        device.LastSeenUtc = now;
+        token.LastUsedAtUtc = now;
+        await _db.SaveChangesAsync();
+        _events.Publish(new UiEvent(UiEventType.DeviceStatusChanged, device.Id));
+        _logger.LogInformation("PC {Hostname} ({DeviceId}) angemeldet, Status {Status}.", device.Hostname, device.Id, device.Status);
+        return new EnrollmentResult(EnrollOutcome.Success, new EnrollResponse { DeviceId = device.Id, ApiToken = apiToken });
     }
 
     /// <summary>SHA-256 eines Schlüssels oder API-Tokens als Hex in Kleinbuchstaben.</summary>

@@ -54,7 +54,7 @@ public sealed partial class JobService
 
         // Duplicate ids yield one job per device. Unknown ids drop out of the query.
         var distinctIds = deviceIds.Distinct().ToList();
-        var targetIds = await ata.Devices
+        var targetIds = await _db.Devices
             .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Disabled && d.Status != DeviceStatus.Retired)
             .Select(d => d.Id)
             .ToListAsync();
@@ -79,10 +79,10 @@ public sealed partial class JobService
                 CreatedAtUtc = now,
                 MaxAttempts = 1   // Nachrichten werden nicht automatisch wiederholt
             };
-            ata.DeploymentJobs.Add(job);
+            _db.DeploymentJobs.Add(job);
             // job.Id is read before SaveChangesAsync, so the new entity must already hold its
             // final Id for the history entry and the published events.
-            ata.JobHistoryEntries.Add(new JobHistoryEntry
+            _db.JobHistoryEntries.Add(new JobHistoryEntry
             {
                 JobId = job.Id,
                 TimestampUtc = now,
@@ -96,12 +96,12 @@ public sealed partial class JobService
 
         // One save persists all jobs and their history entries together. Events are published only
         // afterwards, so the UI never sees unsaved jobs.
-        await ata.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         foreach (var jobId in createdJobIds)
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
 
-        atf.LogInformation("{Count} Nachricht(en) angelegt (Batch {BatchId}): {Title}",
+        _logger.LogInformation("{Count} Nachricht(en) angelegt (Batch {BatchId}): {Title}",
             createdJobIds.Count, batchId, title);
 
         // The skipped count includes both unknown and blocked devices. Example: 5 ids with one
@@ -110,9 +110,9 @@ public sealed partial class JobService
     }
 
     /// <summary>
-    /// Legt je Gerät einen Windows-Update-Auftrag an. Der Agenttyp wird VOR dem Anlegen
-    /// geprüft: für Geräte, die Update-Suche/Installation nicht ausführen können,
-    /// wird kein Auftrag erzeugt.
+    /// Legt je Gerät einen Windows-Update-Auftrag an. Vor dem Anlegen wird geprüft, ob das Gerät
+    /// beauftragbar ist: nicht aktive, per WSUS verwaltete, zu alte und bereits beauftragte Geräte
+    /// erhalten keinen Auftrag.
     /// Das Ergebnis nennt übersprungene Geräte für das UI-Feedback an den Admin.
     /// </summary>
     public async Task<WuJobBatchResult> CreateWindowsUpdateJobsAsync(IReadOnlyCollection<Guid> deviceIds, WuUpdateSelection selection)
@@ -121,48 +121,52 @@ public sealed partial class JobService
             throw new ArgumentException("Mindestens ein Gerät muss ausgewählt sein.");
 
         var distinctIds = deviceIds.Distinct().ToList();
-        var devices = await ata.Devices
+        var devices = await _db.Devices
             .Where(d => distinctIds.Contains(d.Id))
             .Select(d => new
             {
                 d.Id,
-                d.AgentType,
                 d.Status,
-                d.SupportedActions
+                d.SupportedActionsCsv,
+                ManagedByWsus = d.WindowsUpdateStatus != null && d.WindowsUpdateStatus.ManagedByWsus,
+                HasOpenJob = _db.DeploymentJobs.Any(j => j.DeviceId == d.Id && j.Action == JobAction.InstallWindowsUpdates
+                    && (j.Status == JobStatus.Pending || j.Status == JobStatus.Acknowledged
+                        || j.Status == JobStatus.Downloading || j.Status == JobStatus.Installing))
             })
             .ToListAsync();
 
         var eligibleIds = new List<Guid>();
-        var skipped = new List<(Guid DeviceId, string Reason)>();
-        // Ids missing from the database appear neither here nor in skipped. Each device gets at
-        // most one reason, the first check that fails.
+        int skippedInactive = 0, skippedWsus = 0, skippedOldAgent = 0, skippedAlreadyOpen = 0;
+        // Ids missing from the database are not counted. Each device gets at most one reason, the
+        // first check that fails.
         foreach (var d in devices)
         {
-            if (d.Status == DeviceStatus.Disabled || d.Status == DeviceStatus.Retired)
+            if (d.Status != DeviceStatus.Active)
             {
-                skipped.Add((d.Id, "nicht beauftragbar (deaktiviert/deinstalliert)"));
+                skippedInactive++;
                 continue;
             }
 
-            if (d.AgentType != AgentType.PowerShell)
+            if (d.ManagedByWsus)
             {
-                skipped.Add((d.Id, $"nicht PowerShell-Agent ({d.AgentType})"));
+                skippedWsus++;
                 continue;
             }
 
-            if (!DeviceSupportsAction(d.SupportedActions, JobAction.InstallWindowsUpdates))
+            if (!DeviceSupportsAction(d.SupportedActionsCsv, JobAction.InstallWindowsUpdates))
             {
-                skipped.Add((d.Id, "Agent unterstützt Windows Update nicht (Update alte Agenten-Version auf 0.17.0+)"));
+                skippedOldAgent++;
+                continue;
+            }
+
+            if (d.HasOpenJob)
+            {
+                skippedAlreadyOpen++;
                 continue;
             }
 
             eligibleIds.Add(d.Id);
         }
-
-        // No jobs are created when every device was skipped, and the skip reasons are not returned
-        // in that case.
-        if (eligibleIds.Count == 0)
-            throw new InvalidOperationException("Mindestens ein Gerät muss ein PowerShell-Agent ≥ 0.17.0 sein (Scripted/DSC-Agenten können keine Updates ausführen).");
 
         var batchId = Guid.NewGuid();
         var now = DateTime.UtcNow;
@@ -181,8 +185,8 @@ public sealed partial class JobService
                 Status = JobStatus.Pending,
                 CreatedAtUtc = now
             };
-            ata.DeploymentJobs.Add(job);
-            ata.JobHistoryEntries.Add(new JobHistoryEntry
+            _db.DeploymentJobs.Add(job);
+            _db.JobHistoryEntries.Add(new JobHistoryEntry
             {
                 JobId = job.Id,
                 TimestampUtc = now,
@@ -194,15 +198,15 @@ public sealed partial class JobService
             createdJobIds.Add(job.Id);
         }
 
-        await ata.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         foreach (var jobId in createdJobIds)
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
 
-        atf.LogInformation("{Count} Windows-Update-Auftrag/Aufträge angelegt (Batch {BatchId}, Auswahl {Selection})",
+        _logger.LogInformation("{Count} Windows-Update-Auftrag/Aufträge angelegt (Batch {BatchId}, Auswahl {Selection})",
             createdJobIds.Count, batchId, selection);
 
-        return new WuJobBatchResult(batchId, createdJobIds.Count, skipped);
+        return new WuJobBatchResult(createdJobIds.Count, skippedInactive, skippedWsus, skippedOldAgent, skippedAlreadyOpen);
     }
 
     /// <summary>
@@ -222,7 +226,7 @@ public sealed partial class JobService
         if (message?.Length > MaxMessageBodyLength) message = message[..MaxMessageBodyLength];
 
         var distinctIds = deviceIds.Distinct().ToList();
-        var targetIds = await ata.Devices
+        var targetIds = await _db.Devices
             .Where(d => distinctIds.Contains(d.Id) && d.Status != DeviceStatus.Disabled && d.Status != DeviceStatus.Retired)
             .Select(d => d.Id)
             .ToListAsync();
@@ -247,8 +251,8 @@ public sealed partial class JobService
                 CreatedAtUtc = now,
                 MaxAttempts = 1
             };
-            ata.DeploymentJobs.Add(job);
-            ata.JobHistoryEntries.Add(new JobHistoryEntry
+            _db.DeploymentJobs.Add(job);
+            _db.JobHistoryEntries.Add(new JobHistoryEntry
             {
                 JobId = job.Id,
                 TimestampUtc = now,
@@ -260,11 +264,11 @@ public sealed partial class JobService
             createdJobIds.Add(job.Id);
         }
 
-        await ata.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         foreach (var jobId in createdJobIds)
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, JobId: jobId));
 
-        atf.LogInformation("{Count} Neustart-Auftrag/Aufträge angelegt (Batch {BatchId}, {Delay}).",
+        _logger.LogInformation("{Count} Neustart-Auftrag/Aufträge angelegt (Batch {BatchId}, {Delay}).",
             createdJobIds.Count, batchId, delayText);
         // Only the batch id is returned. The caller gets no count of skipped devices.
         return batchId;
@@ -281,7 +285,7 @@ public sealed partial class JobService
         // An empty selection deletes nothing and is not an error.
         if (jobIds.Count == 0) return (0, null);
 
-        var jobs = await ata.DeploymentJobs.Where(j => jobIds.Contains(j.Id)).ToListAsync();
+        var jobs = await _db.DeploymentJobs.Where(j => jobIds.Contains(j.Id)).ToListAsync();
         // One active job blocks the whole selection, so deletion is all or nothing. Ids that no
         // longer exist are ignored.
         var active = jobs.Where(j => !j.Status.IsTerminal()).ToList();
@@ -294,15 +298,15 @@ public sealed partial class JobService
         var ids = jobs.Select(j => j.Id).ToList();
         // History entries are removed in the same save as their jobs, so no orphaned history
         // remains.
-        var history = await ata.JobHistoryEntries.Where(h => ids.Contains(h.JobId)).ToListAsync();
-        ata.JobHistoryEntries.RemoveRange(history);
-        ata.DeploymentJobs.RemoveRange(jobs);
-        await ata.SaveChangesAsync();
+        var history = await _db.JobHistoryEntries.Where(h => ids.Contains(h.JobId)).ToListAsync();
+        _db.JobHistoryEntries.RemoveRange(history);
+        _db.DeploymentJobs.RemoveRange(jobs);
+        await _db.SaveChangesAsync();
 
-        atf.LogInformation("{Count} Auftrag/Aufträge gelöscht.", jobs.Count);
+        _logger.LogInformation("{Count} Auftrag/Aufträge gelöscht.", jobs.Count);
         // An event without an id signals a general list change. It is published even when none of
         // the ids existed.
-        atb.Publish(new UiEvent(UiEventType.JobUpdated));
+        _events.Publish(new UiEvent(UiEventType.JobUpdated));
         return (jobs.Count, null);
     }
 
@@ -312,22 +316,24 @@ public sealed partial class JobService
     /// <returns>Anzahl gelöschter Aufträge.</returns>
     public async Task<int> DeleteAllFinishedJobsAsync()
     {
-        var jobs = await ata.DeploymentJobs.Where(j =>
+        var jobs = await _db.DeploymentJobs.Where(j =>
             j.Status == JobStatus.Succeeded ||
+            j.Status == JobStatus.SucceededRebootRequired ||
             j.Status == JobStatus.Failed ||
-            j.Status == JobStatus.Cancelled
+            j.Status == JobStatus.Cancelled ||
+            j.Status == JobStatus.Expired
         ).ToListAsync();
 
         if (jobs.Count > 0)
         {
             var ids = jobs.Select(j => j.Id).ToList();
-            var history = await ata.JobHistoryEntries.Where(h => ids.Contains(h.JobId)).ToListAsync();
-            ata.JobHistoryEntries.RemoveRange(history);
-            ata.DeploymentJobs.RemoveRange(jobs);
-            await ata.SaveChangesAsync();
+            var history = await _db.JobHistoryEntries.Where(h => ids.Contains(h.JobId)).ToListAsync();
+            _db.JobHistoryEntries.RemoveRange(history);
+            _db.DeploymentJobs.RemoveRange(jobs);
+            await _db.SaveChangesAsync();
 
-            atf.LogInformation("{Count} abgeschlossene/fehlgeschlagene/abgebrochene Auftrag/Aufträge gelöscht.", jobs.Count);
-            atb.Publish(new UiEvent(UiEventType.JobUpdated));
+            _logger.LogInformation("{Count} abgeschlossene/fehlgeschlagene/abgebrochene Auftrag/Aufträge gelöscht.", jobs.Count);
+            _events.Publish(new UiEvent(UiEventType.JobUpdated));
         }
 
         return jobs.Count;
@@ -340,126 +346,35 @@ public sealed partial class JobService
     public async Task<IReadOnlyList<JobDto>> GetDeliverableJobsAsync(Guid deviceId)
     {
         var now = DateTime.UtcNow;
-        // Cancelling jobs are delivered too, so the agent learns of the cancellation. NotBeforeUtc
-        // and NextAttemptNotBeforeUtc are inclusive, NotAfterUtc is exclusive. Oldest jobs come
-        // first.
-        var jobs = await ata.DeploymentJobs
+        // NotBeforeUtc and NextAttemptNotBeforeUtc are inclusive, NotAfterUtc is exclusive. Oldest
+        // jobs come first. Jobs whose action the device's agent cannot run wait for its update.
+        var jobs = await _db.DeploymentJobs
+            .Include(j => j.Device)
+            .Include(j => j.PackageVersion).ThenInclude(v => v!.Package)
+            .Include(j => j.Script)
             .Where(j => j.DeviceId == deviceId
-                     && (j.Status == JobStatus.Pending || j.Status == JobStatus.Cancelling)
+                     && j.Status == JobStatus.Pending
                      && (j.NotBeforeUtc == null || j.NotBeforeUtc <= now)
                      && (j.NotAfterUtc == null || j.NotAfterUtc > now)
                      && (j.NextAttemptNotBeforeUtc == null || j.NextAttemptNotBeforeUtc <= now))
             .OrderBy(j => j.CreatedAtUtc)
             .ToListAsync();
 
-        return jobs.Select(JobMapper.ToDto).ToList();
+        var sender = await _settings.GetMessageSenderNameAsync();
+        return jobs.Where(j => DeviceSupportsAction(j.Device?.SupportedActionsCsv, j.Action))
+            .Select(j => MapToDto(j, sender)).ToList();
     }
 
     /// <summary>Prüft, ob für ein Gerät noch aktive Aufträge vorliegen.</summary>
     public async Task<bool> HasActiveJobsAsync(Guid deviceId)
     {
         // This status set must stay the same as the one in CancelOpenJobsForDeviceAsync.
-        return await ata.DeploymentJobs
+        return await _db.DeploymentJobs
             .AnyAsync(j => j.DeviceId == deviceId &&
                 (j.Status == JobStatus.Pending ||
                  j.Status == JobStatus.Acknowledged ||
-                 j.Status == JobStatus.Running ||
-                 j.Status == JobStatus.Cancelling));
-    }
-
-    /// <summary>
-    /// Agent bestätigt Übernahme in die Ausführung (atomar — einziger erlaubter
-    /// Weg von Pending nach Acknowledged).
-    /// </summary>
-    public async Task<JobOpResult> AcknowledgeAsync(Guid jobId, Guid deviceId)
-    {
-        // Matching on deviceId as well means one device cannot acknowledge another device's job. A
-        // mismatch is reported as NotFound.
-        var job = await ata.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId && j.DeviceId == deviceId);
-        if (job is null) return JobOpResult.NotFound;
-        if (job.Status == JobStatus.Cancelled) return JobOpResult.Cancelled;
-        // Every status other than Pending and Cancelled, including Cancelling and terminal ones,
-        // returns Ok without any change, so repeated acknowledgements are harmless.
-        if (job.Status != JobStatus.Pending) return JobOpResult.Ok; // bereits bestätigt — idempotent
-
-        ChangeStatus(job, JobStatus.Acknowledged, "Vom Agent übernommen", SourceAgent);
-        job.AcknowledgedAtUtc = DateTime.UtcNow;
-        await ata.SaveChangesAsync();
-        atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-        return JobOpResult.Ok;
-    }
-
-    /// <summary>
-    /// Agent meldet einen Ausführungsstatus (Running, Completed, Failed).
-    /// Abbruch hat Vorrang: Cancelling bleibt bestehen; Folgemeldungen werden zu
-    /// Cancelled/Cancelling-Quittierung oder ignoriert (US-007-Rest).
-    /// </summary>
-    public async Task<JobOpResult> ReportStatusAsync(Guid jobId, Guid deviceId, JobStatusReport report)
-    {
-        var job = await ata.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId && j.DeviceId == deviceId);
-        if (job is null) return JobOpResult.NotFound;
-
-        // Agent quittiert den Abbruch
-        if (report.Status == JobStatus.Cancelled)
-        {
-            // A cancel acknowledgement is accepted from Cancelling or any cancellable status. From
-            // anything else it is a Conflict and nothing changes.
-            if (job.Status != JobStatus.Cancelling && !job.Status.IsCancellable()) return JobOpResult.Conflict;
-            ChangeStatus(job, JobStatus.Cancelled, report.Message ?? "Vom Agent abgebrochen", SourceAgent);
-            job.FinishedAtUtc = DateTime.UtcNow;
-            job.ProgressPercent = null;
-            await ata.SaveChangesAsync();
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-            await AdvanceOwningPlanRunAsync(job);
-            return JobOpResult.Ok;
-        }
-
-        // Nachgemeldete/alte Statusmeldungen werden bei laufendem Abbruch ignoriert
-        if (job.Status == JobStatus.Cancelling)
-            return JobOpResult.Cancelled;
-
-        // Ein beendeter Auftrag bleibt beendet — verspätete Meldungen werden ignoriert.
-        if (job.Status.IsTerminal())
-            return JobOpResult.Ok;
-
-        if (report.Status == JobStatus.Succeeded)
-        {
-            ChangeStatus(job, JobStatus.Succeeded, report.Message ?? "Erfolgreich abgeschlossen", SourceAgent);
-            // A missing exit code is stored as 0 on success. On failure it stays null.
-            job.ExitCode = report.ExitCode ?? 0;
-            job.ProgressPercent = 100;
-            job.FinishedAtUtc = DateTime.UtcNow;
-            job.LogExcerpt = Truncate(report.LogExcerpt, MaxLogExcerptLength);
-            await ata.SaveChangesAsync();
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-            await AdvanceOwningPlanRunAsync(job);
-            return JobOpResult.Ok;
-        }
-
-        if (report.Status == JobStatus.Failed)
-        {
-            ApplyFailure(job, report, DateTime.UtcNow);
-            await ata.SaveChangesAsync();
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-            // AdvanceOwningPlanRunAsync acts only on terminal jobs, so a failure that ApplyFailure
-            // requeued as Pending does not advance the plan run.
-            await AdvanceOwningPlanRunAsync(job);
-            return JobOpResult.Ok;
-        }
-
-        // Running (oder jeder andere laufende Status)
-        ChangeStatus(job, JobStatus.Running, report.Message ?? "In Ausführung", SourceAgent);
-        // Repeated Running reports keep the first start time.
-        job.StartedAtUtc = job.StartedAtUtc ?? DateTime.UtcNow;
-        job.ProgressPercent = report.ProgressPercent;
-        // Each Running report replaces the excerpt, and a report without one clears it.
-        job.LogExcerpt = Truncate(report.LogExcerpt, MaxLogExcerptLength);
-        // An explicit IsStuck from the agent wins. Otherwise it is derived from an exact,
-        // case-sensitive match of the message text.
-        job.IsStuck = report.IsStuck ?? string.Equals(report.Message, "Installationsassistent reagiert nicht", StringComparison.Ordinal);
-        await ata.SaveChangesAsync();
-        atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-        return JobOpResult.Ok;
+                 j.Status == JobStatus.Downloading ||
+                 j.Status == JobStatus.Installing));
     }
 
     /// <summary>
@@ -509,7 +424,7 @@ public sealed partial class JobService
     /// </summary>
     public async Task<bool> CancelAsync(Guid jobId)
     {
-        var job = await ata.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
+        var job = await _db.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
         // Non-cancellable and unknown jobs both return false.
         if (job is null || !job.Status.IsCancellable()) return false;
 
@@ -519,8 +434,8 @@ public sealed partial class JobService
         // The job is marked as notified, as in ForceCancelAsync, because the admin ended it
         // personally.
         job.FailureNotifiedAtUtc = DateTime.UtcNow;
-        await ata.SaveChangesAsync();
-        atb.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
+        await _db.SaveChangesAsync();
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
         await AdvanceOwningPlanRunAsync(job);
         return true;
     }
@@ -542,7 +457,7 @@ public sealed partial class JobService
     /// </summary>
     public async Task<bool> ForceCancelAsync(Guid jobId)
     {
-        var job = await ata.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
+        var job = await _db.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
         if (job is null || job.Status.IsTerminal()) return false;
 
         // A job that is still cancellable takes the normal cancel path, which loads it again.
@@ -559,10 +474,10 @@ public sealed partial class JobService
         // Der Admin hat selbst beendet — keine weitere Fehlerbenachrichtigung.
         job.FailureNotifiedAtUtc = DateTime.UtcNow;
         job.ErrorMessage = "Der Auftrag wurde vom Administrator beendet, während er in der Installation stand. Bitte auf dem PC prüfen, ob die Software installiert ist.";
-        await ata.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
-        atf.LogWarning("Auftrag {JobId} wurde vom Admin erzwungen beendet (Status war {Status}).", job.Id, previousStatus);
-        atb.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
+        _logger.LogWarning("Auftrag {JobId} wurde vom Admin erzwungen beendet (Status war {Status}).", job.Id, previousStatus);
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
         await AdvanceOwningPlanRunAsync(job);
         return true;
     }
@@ -572,7 +487,7 @@ public sealed partial class JobService
     /// </summary>
     public async Task<bool> RetryAsync(Guid jobId)
     {
-        var job = await ata.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
+        var job = await _db.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId);
         // Only terminal jobs can be retried. The reset gives the job its full MaxAttempts again.
         // NotBeforeUtc and NotAfterUtc are kept, so the original delivery window still applies.
         if (job is null || !job.Status.IsTerminal()) return false;
@@ -590,8 +505,8 @@ public sealed partial class JobService
         job.FailureNotifiedAtUtc = null;
         // The status changes last, after every leftover from the earlier run has been cleared.
         ChangeStatus(job, JobStatus.Pending, "Manuell erneut gestartet", SourceAdmin);
-        await ata.SaveChangesAsync();
-        atb.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
+        await _db.SaveChangesAsync();
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
         return true;
     }
 
@@ -600,12 +515,12 @@ public sealed partial class JobService
     /// </summary>
     public async Task<int> CancelOpenJobsForDeviceAsync(Guid deviceId, string reason)
     {
-        var openJobs = await ata.DeploymentJobs
+        var openJobs = await _db.DeploymentJobs
             .Where(j => j.DeviceId == deviceId &&
                 (j.Status == JobStatus.Pending ||
                  j.Status == JobStatus.Acknowledged ||
-                 j.Status == JobStatus.Running ||
-                 j.Status == JobStatus.Cancelling))
+                 j.Status == JobStatus.Downloading ||
+                 j.Status == JobStatus.Installing))
             .ToListAsync();
 
         if (openJobs.Count == 0) return 0;
@@ -619,10 +534,10 @@ public sealed partial class JobService
             job.FinishedAtUtc = now;
             job.ProgressPercent = null;
         }
-        await ata.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         foreach (var job in openJobs)
-            atb.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
+            _events.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
 
         return openJobs.Count;
     }
@@ -631,7 +546,7 @@ public sealed partial class JobService
     public async Task<IReadOnlyList<JobListItem>> GetJobsAsync(int limit = 200)
     {
         // These are read-only lists, so entities are not tracked.
-        return await ata.DeploymentJobs.AsNoTracking()
+        return await _db.DeploymentJobs.AsNoTracking()
             .OrderByDescending(j => j.CreatedAtUtc)
             .Take(limit)
             .Select(ToListItem)
@@ -641,7 +556,7 @@ public sealed partial class JobService
     /// <summary>Aufträge eines Geräts, neueste zuerst.</summary>
     public async Task<IReadOnlyList<JobListItem>> GetJobsForDeviceAsync(Guid deviceId, int limit = 100)
     {
-        return await ata.DeploymentJobs.AsNoTracking()
+        return await _db.DeploymentJobs.AsNoTracking()
             .Where(j => j.DeviceId == deviceId)
             .OrderByDescending(j => j.CreatedAtUtc)
             .Take(limit)

@@ -16,7 +16,7 @@ public sealed partial class JobService
 {
     /// <summary>Gibt einen Auftrag inklusive Historie und allen Details fuer die Detailseite zurueck, null wenn nicht vorhanden.</summary>
     public async Task<DeploymentJob?> GetJobWithHistoryAsync(Guid jobId) =>
-        await ata.DeploymentJobs.AsNoTracking()
+        await _db.DeploymentJobs.AsNoTracking()
             .Include(j => j.Device)
             .Include(j => j.PackageVersion)
                 .ThenInclude(v => v!.Package)
@@ -30,7 +30,7 @@ public sealed partial class JobService
     {
         // The history entry must be added before job.Status is overwritten, because OldStatus
         // reads the current status; after the assignment both fields would hold the new value.
-        ata.JobHistoryEntries.Add(new JobHistoryEntry
+        _db.JobHistoryEntries.Add(new JobHistoryEntry
         {
             JobId = job.Id,
             TimestampUtc = DateTime.UtcNow,
@@ -72,7 +72,7 @@ public sealed partial class JobService
          */
         if (job.Action == JobAction.InstallWindowsUpdates)
         {
-            // A Windows update job without a selection runs with MandatoryOnly, and the version
+            // A Windows update job without a selection runs with SecurityAndCritical, and the version
             // text the client sees shows "Sicherheit + kritisch".
             WuUpdateSelection selection = job.WuSelection ?? WuUpdateSelection.SecurityAndCritical;
             return new JobDto
@@ -122,7 +122,7 @@ public sealed partial class JobService
                 ScriptKind = script.Kind,
                 NetworkPath = script.NetworkPath,
                 NetworkUser = script.NetworkUser,
-                NetworkPassword = atc.Unprotect(script.NetworkPasswordEncrypted),
+                NetworkPassword = _secrets.Unprotect(script.NetworkPasswordEncrypted),
                 SuccessExitCodes = ParseExitCodes(script.SuccessExitCodes),
                 TimeoutMinutes = script.TimeoutMinutes,
                 RebootBehavior = RebootBehavior.Never,
@@ -150,7 +150,7 @@ public sealed partial class JobService
             UninstallCommand = job.Action == JobAction.Uninstall ? job.UninstallCommand ?? v.UninstallCommand : null,
             NetworkPath = v.NetworkPath,
             NetworkUser = v.NetworkUser,
-            NetworkPassword = atc.Unprotect(v.NetworkPasswordEncrypted),
+            NetworkPassword = _secrets.Unprotect(v.NetworkPasswordEncrypted),
             SuccessExitCodes = ParseExitCodes(v.SuccessExitCodes),
             TimeoutMinutes = v.TimeoutMinutes,
             RebootBehavior = v.RebootBehavior,

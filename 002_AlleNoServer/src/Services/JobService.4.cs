@@ -23,24 +23,23 @@ public sealed partial class JobService
     /// geprüft, dass genau dieser Befehl zur installierten Version gehört;
     /// sonst wird nichts angelegt.
     /// </remarks>
-    public async Task<Guid> CreateRegistryUninstallJobAsync(
-        Guid deviceId, Guid packageId, string confirmedCommand, bool useRegistryCommand)
+    public async Task<Guid> CreateUninstallJobAsync(
+        Guid deviceId, Guid packageId, bool useRegistryCommand, string? confirmedCommand)
     {
         if (string.IsNullOrWhiteSpace(confirmedCommand))
         {
             throw new ArgumentException("Es wurde kein bestätigter Deinstallationsbefehl übergeben.", nameof(confirmedCommand));
         }
 
-        var device = await db.Devices.AsNoTracking().FirstOrDefaultAsync(d => d.Id == deviceId)
+        var device = await _db.Devices.AsNoTracking().FirstOrDefaultAsync(d => d.Id == deviceId)
                      ?? throw new ArgumentException("Der PC existiert nicht (mehr).", nameof(deviceId));
-        // A device that has been removed or is waiting for removal gets no new jobs, even though
-        // its row still exists.
-        if (device.Status is DeviceStatus.Removed or DeviceStatus.PendingRemoval)
+        // A retired or disabled device gets no new jobs, even though its row still exists.
+        if (device.Status is DeviceStatus.Retired or DeviceStatus.Disabled)
         {
             throw new InvalidOperationException("Dieser PC nimmt keine Aufträge mehr an.");
         }
 
-        var package = await db.Packages.AsNoTracking()
+        var package = await _db.Packages.AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == packageId && !p.IsDeleted)
                   ?? throw new ArgumentException("Das Paket existiert nicht (mehr).", nameof(packageId));
 
@@ -80,7 +79,7 @@ public sealed partial class JobService
         // is written.
         if (!string.Equals(actualCommand.Trim(), confirmedCommand.Trim(), StringComparison.Ordinal))
         {
-            logger.LogWarning(
+            _logger.LogWarning(
                 "Deinstallation abgelehnt: Der Befehl für {Package} auf Gerät {DeviceId} hat sich " +
                 "zwischen Anzeige und Bestätigung geändert.",
                 package.Name, deviceId);
@@ -103,12 +102,12 @@ public sealed partial class JobService
 
         // The job and the history entry are saved together in one call, so a failed save leaves
         // neither of them behind.
-        await db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         // The UI event is published only after the save succeeds, so listeners never see a job id
         // that is not yet stored.
-        app.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
-        logger.LogInformation(
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, deviceId, job.Id));
+        _logger.LogInformation(
             "Deinstallationsauftrag für {Package} auf Gerät {DeviceId} angelegt (Quelle: {Source}).",
             package.Name, deviceId, useRegistryCommand ? "Registry (bestätigt)" : "Paketversion");
 

@@ -2,7 +2,6 @@ using AlleNo.Server.Data.Entities;
 using AlleNo.Server.Packaging;
 using AlleNo.Shared.Dtos;
 using AlleNo.Shared.Enums;
-using AlleNo.Shared.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlleNo.Server.Services;
@@ -16,18 +15,18 @@ public sealed partial class JobService
     /// alongside, flagged when it looks interactive. Also reports whether an uninstall job for
     /// this package is already open on the device.
     /// </summary>
-    /// <param name="packageId">The package to uninstall.</param>
     /// <param name="deviceId">The device the package is installed on.</param>
+    /// <param name="packageId">The package to uninstall.</param>
     /// <returns>The uninstall plan; <c>IsInstalled</c> is false when the device does not report the package.</returns>
-    public async Task<UninstallPlan> GetUninstallPlanAsync(Guid packageId, Guid deviceId)
+    public async Task<UninstallPlan> GetUninstallPlanAsync(Guid deviceId, Guid packageId)
     {
-        IReadOnlyList<PackageStateOnDevice> states = await atd.GetForDeviceAsync(deviceId);
+        IReadOnlyList<PackageStateOnDevice> states = await _matrix.GetForDeviceAsync(deviceId);
         PackageStateOnDevice? state = states.FirstOrDefault(s => s.PackageId == packageId);
         if (state == null)
         {
             return new UninstallPlan { IsInstalled = false };
         }
-        var versions = await ata.PackageVersions
+        var versions = await _db.PackageVersions
             .AsNoTracking()
             .Where(v => v.PackageId == packageId && v.IsDeleted == false)
             .Select(v => new { v.Id, v.Version, v.MsiProductCode, v.UninstallCommand })
@@ -50,12 +49,12 @@ public sealed partial class JobService
         Guid? versionId = installed == null
             ? versions.OrderByDescending(v => v.Version, Comparer<string>.Create(VersionComparer.Compare)).FirstOrDefault()?.Id
             : new Guid?(installed.Id);
-        // These four statuses are the same open set HasOpenJobsAsync uses, so the two views of
+        // These four statuses are the same open set HasActiveJobsAsync uses, so the two views of
         // "open" stay consistent.
-        bool hasOpenUninstallJob = await ata.DeploymentJobs.AnyAsync(j => j.DeviceId == deviceId
+        bool hasOpenUninstallJob = await _db.DeploymentJobs.AnyAsync(j => j.DeviceId == deviceId
             && j.Action == JobAction.Uninstall
-            && j.PackageVersion.PackageId == packageId
-            && (j.Status == JobStatus.Idle || j.Status == JobStatus.InProgress || j.Status == JobStatus.InstallQueued || j.Status == JobStatus.ReinstallRequired));
+            && j.PackageVersion!.PackageId == packageId
+            && (j.Status == JobStatus.Pending || j.Status == JobStatus.Acknowledged || j.Status == JobStatus.Downloading || j.Status == JobStatus.Installing));
         return new UninstallPlan
         {
             IsInstalled = true,
@@ -70,29 +69,5 @@ public sealed partial class JobService
             VersionId = versionId,
             HasOpenUninstallJob = hasOpenUninstallJob
         };
-    }
-
-    private async Task<bool> HasOpenJobsAsync(Guid deviceId)
-    {
-        var jobs = await (from j in ata.DeploymentJobs
-                          where j.DeviceId == deviceId && (j.Status == JobStatus.Idle || j.Status == JobStatus.InProgress || j.Status == JobStatus.InstallQueued || j.Status == JobStatus.ReinstallRequired)
-                          select new { j.Action, j.Status }).ToListAsync();
-        // Returning early here skips the device query when nothing is open.
-        if (jobs.Count == 0)
-        {
-            return false;
-        }
-        // Any open job that isn't Idle makes the device busy, whatever actions it supports.
-        if (jobs.Any(j => j.Status != JobStatus.Idle))
-        {
-            return true;
-        }
-        // The result is null when the device row is absent, and the null goes to
-        // GetSupportedActionsForDevice unchanged.
-        string? supportedActionsCsv = await (from d in ata.Devices.AsNoTracking()
-                                             where d.Id == deviceId
-                                             select d.SupportedActionsCsv).FirstOrDefaultAsync();
-        // Only Idle jobs are left: they count as open when the device can actually run one of them.
-        return jobs.Any(j => GetSupportedActionsForDevice(supportedActionsCsv).Contains(j.Action));
     }
 }

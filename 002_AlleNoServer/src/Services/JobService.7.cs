@@ -6,14 +6,14 @@ using AlleNo.Shared.Dtos;
 using AlleNo.Shared.Enums;
 
 namespace AlleNo.Server.Services;
-public sealed partial class JobService(AppDbContext db, UiEventService ui)
+public sealed partial class JobService
 {
     /// <summary>
     /// Verarbeitet einen Statusbericht des Agenten: aktualisiert deklarative Felder (Progress, Exit-Code, Log), protokolliert Statusänderungen.
     /// </summary>
     public async Task<JobOpResult> ApplyAgentStatusAsync(Guid jobId, Guid deviceId, JobStatusReport report)
     {
-        var job = await db.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId && j.DeviceId == deviceId);
+        var job = await _db.DeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId && j.DeviceId == deviceId);
         if (job is null) return JobOpResult.NotFound;
         // Checked before the terminal test so that the agent learns of a cancellation instead of
         // getting a plain Ok.
@@ -33,8 +33,8 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
             {
                 // Out-of-range agent values are clamped, e.g. 120 becomes 100 and -5 becomes 0.
                 job.ProgressPercent = Math.Clamp(progressPct, 0, 100);
-                await db.SaveChangesAsync();
-                ui.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
+                await _db.SaveChangesAsync();
+                _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
             }
             return JobOpResult.Ok;
         }
@@ -80,8 +80,8 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
         }
 
         // Save before publishing, so the UI and the plan advance read the stored state.
-        await db.SaveChangesAsync();
-        ui.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
+        await _db.SaveChangesAsync();
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, job.DeviceId, job.Id));
 
         // Ablaufpläne: den Lauf weitertakten, sobald der Job abgeschlossen ist.
         if (job.PlanRunId is { } runId && job.Status.IsTerminal())
@@ -111,7 +111,7 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
         if (step.PackageId is { } pkgId)
         {
             // „Neueste verfügbare Version" wählen – wie beim Deploy/„Neueste" (höchste Version gewinnt).
-            var candidates = await db.PackageVersions.AsNoTracking()
+            var candidates = await _db.PackageVersions.AsNoTracking()
                 .Where(v => v.PackageId == pkgId && v.IsEnabled && !v.IsDeleted
                             && !v.Package.IsDeleted)
                 .Select(v => new { v.Id, v.Version, PackageName = v.Package.Name })
@@ -127,7 +127,7 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
         }
         else if (step.ScriptId is { } scriptId)
         {
-            var script = await db.Scripts.AsNoTracking()
+            var script = await _db.Scripts.AsNoTracking()
                 .FirstOrDefaultAsync(s => s.Id == scriptId && !s.IsDeleted);
             if (script is null) return null;
             job.ScriptId = script.Id;
@@ -136,10 +136,10 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
         }
         else return null;
 
-        db.DeploymentJobs.Add(job);
+        _db.DeploymentJobs.Add(job);
         // Added before the single save, so the job and its first history entry are stored
         // together.
-        db.JobHistoryEntries.Add(new JobHistoryEntry
+        _db.JobHistoryEntries.Add(new JobHistoryEntry
         {
             JobId = job.Id,
             TimestampUtc = now,
@@ -148,8 +148,8 @@ public sealed partial class JobService(AppDbContext db, UiEventService ui)
             Message = $"Ablaufplan „{run.Plan?.Name}“, Schritt {step.Order} von {run.TotalSteps}: {stepTarget}",
             Source = SourceServer
         });
-        await db.SaveChangesAsync();
-        ui.Publish(new UiEvent(UiEventType.JobUpdated, run.DeviceId, job.Id));
+        await _db.SaveChangesAsync();
+        _events.Publish(new UiEvent(UiEventType.JobUpdated, run.DeviceId, job.Id));
         return job.Id;
     }
 }

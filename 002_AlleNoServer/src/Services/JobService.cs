@@ -2,7 +2,6 @@ using AlleNo.Server.Data;
 using AlleNo.Server.Data.Entities;
 using AlleNo.Server.Infrastructure;
 using AlleNo.Shared.Enums;
-using AlleNo.Shared.Protocol;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlleNo.Server.Services;
@@ -62,41 +61,35 @@ public sealed partial class JobService
     /// Projektion eines Auftrags auf die Listenzeile.
     /// </summary>
     private static readonly System.Linq.Expressions.Expression<System.Func<DeploymentJob, JobListItem>> ToListItem = j =>
-        new JobListItem(
-            j.Id,
-            j.BatchId,
-            j.DeviceId,
-            j.Device!.DnsName,
-            j.Device.UserName,
-            j.PackageVersionId ?? JobListItem.ScriptSentinel,
-            j.Package != null ? j.Package.Name : j.Script!.Name,
-            j.PackageVersion != null ? j.PackageVersion.Version : "Skript",
-            j.PackageVersion != null && j.PackageVersion.InstallerType == InstallerType.Msi,
-            j.Action,
-            j.Status,
-            j.AttemptCount,
-            j.CreatedAtUtc,
-            j.SentAtUtc,
-            j.DownloadStartedAtUtc,
-            j.InstallStartedAtUtc,
-            j.FinishedAtUtc,
-            j.LastHeartbeatUtc,
-            j.LastErrorCode,
-            j.LastErrorMessage,
-            j.StatusDetail,
-            j.Package != null ? j.Package.IconBase64 : j.Script!.IconBase64,
-            LogExcerpt.Truncate(j.ResultJson, LogExcerpt.WithLogMaxLength),
-            LogExcerpt.Truncate(j.DeviceResponseJson, LogExcerpt.DeviceResponseMaxLength),
-            j.MaintenanceWindowId,
-            j.MaintenanceOverride,
-            j.PlanRunId,
-            j.NotBeforeUtc,
-            j.WatchdogDelayMinutes,
-            j.Phase,
-            j.RetriedFromJobId,
-            j.TargetVersion,
-            j.AnnouncementTitle,
-            j.AnnouncementMessage);
+        new JobListItem
+        {
+            Id = j.Id,
+            BatchId = j.BatchId,
+            DeviceId = j.DeviceId,
+            DeviceName = j.Device!.DisplayName ?? j.Device.Hostname,
+            // Names and version texts as MapToDto sends them to the agent.
+            PackageName = j.PackageVersion != null ? j.PackageVersion.Package!.Name
+                : j.Script != null ? j.Script.Name
+                : j.Action == JobAction.Restart ? "Neustart"
+                : j.Action == JobAction.InstallWindowsUpdates ? "Windows-Updates"
+                : j.MessageTitle ?? "Nachricht",
+            Version = j.PackageVersion != null ? j.PackageVersion.Version
+                : j.Script != null ? (j.Script.Kind == ScriptKind.PowerShell ? "PowerShell" : "Eingabeaufforderung")
+                : j.Action == JobAction.Restart ? (j.RestartDelayMinutes == null || j.RestartDelayMinutes == 0 ? "sofort" : "in " + j.RestartDelayMinutes + " min")
+                : j.Action == JobAction.InstallWindowsUpdates ? (j.WuSelection == WuUpdateSelection.All ? "alle Qualitätsupdates" : "Sicherheit + kritisch")
+                : "",
+            Action = j.Action,
+            Status = j.Status,
+            ProgressPercent = j.ProgressPercent,
+            ExitCode = j.ExitCode,
+            ErrorMessage = j.ErrorMessage,
+            CreatedAtUtc = j.CreatedAtUtc,
+            FinishedAtUtc = j.FinishedAtUtc,
+            AttemptCount = j.AttemptCount,
+            MaxAttempts = j.MaxAttempts,
+            IsStuck = j.IsStuck,
+            DeviceSupportedActionsCsv = j.Device.SupportedActionsCsv,
+        };
 
     // ---------------------------------------------------------------------------------------
     //  Ablaufpläne: schrittweise Weitergabe
@@ -153,7 +146,7 @@ public sealed partial class JobService
         {
             // A null id means the step cannot be run. Its job is never created, so it is handled
             // like a failure without waiting.
-            var jobId = await TryCreatePlanStepJobAsync(run, next);
+            var jobId = await CreateJobForPlanStepAsync(run, next);
             if (jobId is not null)
             {
                 run.CurrentStepOrder = next.Order;

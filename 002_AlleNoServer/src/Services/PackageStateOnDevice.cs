@@ -23,6 +23,9 @@ public sealed record PackageStateOnDevice
     public string? InstalledProductCode { get; init; }
     public string? InstalledQuietUninstallString { get; init; }
 
+    /// <summary>Die Paketversion, zu der das installierte Produkt passt (Produktcode oder Version).</summary>
+    public Guid? InstalledVersionId { get; init; }
+
     /// <summary>Neueste bekannte Version des Pakets.</summary>
     public string? NewestVersion { get; init; }
     public Guid? NewestVersionId { get; init; }

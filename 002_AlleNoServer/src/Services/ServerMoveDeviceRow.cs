@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using AlleNo.Server.Config;
-using AlleNo.Server.Entities;
-using AlleNo.Server.Hubs;
 using AlleNo.Server.Infrastructure;
-using AlleNo.Shared.ApiContracts;
 using AlleNo.Shared.Enums;
-using AlleNo.Shared.Hubs;
-using AlleNo.Shared.Secrets;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
