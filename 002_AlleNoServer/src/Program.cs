@@ -64,6 +64,7 @@ builder.Services.AddScoped<SettingsService>();
 builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
 builder.Services.AddSingleton<PackageStore>();
+builder.Services.AddScoped<PackageService>();
 builder.Services.AddScoped<UpdateMatrixService>();
 builder.Services.AddScoped<JobService>();
 builder.Services.AddScoped<DeviceService>();
