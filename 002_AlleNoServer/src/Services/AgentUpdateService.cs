@@ -1,6 +1,7 @@
 using AlleNo.Server.Data;
 using AlleNo.Server.Data.Entities;
 using AlleNo.Server.Infrastructure;
+using AlleNo.Server.Packaging;
 
 namespace AlleNo.Server.Services;
 
@@ -27,37 +28,8 @@ public sealed class AgentUpdateService
         _package = package;
     }
 
-    /// <summary>Ist <paramref name="candidate"/> neuer als <paramref name="current"/>? Eine fehlende oder unlesbare aktuelle Version gilt als älter.</summary>
-    public static bool IsNewer(string candidate, string? current)
-    {
-        var c = Parse(candidate);
-        if (c is null)
-            return false;
-        var cur = Parse(current);
-        if (cur is null)
-            return true;
-        for (var i = 0; i < Math.Max(c.Length, cur.Length); i++)
-        {
-            var diff = c.ElementAtOrDefault(i).CompareTo(cur.ElementAtOrDefault(i));
-            if (diff != 0)
-                return diff > 0;
-        }
-        return false;
-    }
-
-    /// <summary>"1.2.3", "v1.2.3-beta" oder "1.2.3+abc" → [1, 2, 3]; fehlende Stellen zählen als 0.</summary>
-    private static int[]? Parse(string? version)
-    {
-        var core = version?.Trim().TrimStart('v', 'V').Split('-', '+')[0];
-        if (string.IsNullOrEmpty(core))
-            return null;
-        var parts = core.Split('.');
-        var numbers = new int[parts.Length];
-        for (var i = 0; i < parts.Length; i++)
-            if (!int.TryParse(parts[i], out numbers[i]))
-                return null;
-        return numbers;
-    }
+    /// <summary>Ist <paramref name="candidate"/> neuer als <paramref name="current"/>? Eine fehlende aktuelle Version gilt als älter.</summary>
+    public static bool IsNewer(string candidate, string? current) => VersionComparer.Compare(candidate, current) > 0;
 
     public async Task<TestDeviceGateState> GetTestDeviceStateAsync()
     {

@@ -1,5 +1,4 @@
 using AlleNo.Server.Services;
-using AlleNo.Server.Updates;
 using AlleNo.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
