@@ -63,7 +63,8 @@ public sealed class SmtpFailureDigestService : BackgroundService
         foreach (var job in failed.OrderBy(j => j.FinishedAtUtc))
         {
             var what = job.Script?.Name ?? $"{job.PackageVersion?.Package?.Name} {job.PackageVersion?.Version}".Trim();
-            body.Append($"- {job.Device?.DisplayName ?? job.Device?.Hostname}: {job.Action} „{what}“");
+            var action = job.Action switch { JobAction.Install => "Installation", JobAction.Uninstall => "Deinstallation", _ => "Skript" };
+            body.Append($"- {job.Device?.DisplayName ?? job.Device?.Hostname}: {action} „{what}“");
             body.Append(job.ExitCode is { } code ? $", Exit-Code {code}" : "");
             body.Append(string.IsNullOrWhiteSpace(job.ErrorMessage) ? "\n" : $" — {job.ErrorMessage}\n");
         }
