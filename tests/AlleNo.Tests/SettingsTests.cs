@@ -8,9 +8,11 @@ using AlleNo.Server.Infrastructure;
 using AlleNo.Server.Messaging;
 using AlleNo.Server.Services;
 using AlleNo.Shared.Enums;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AlleNo.Tests;
 
@@ -106,6 +108,19 @@ public class SettingsTests : IDisposable
         Assert.Null(await updates.GetOfferAsync(test));
         await _t.Settings.SetAgentAutoUpdateAsync(false);
         Assert.Null(await updates.GetOfferAsync(other));
+    }
+
+    [Fact]
+    public async Task AgentMsi_IsServedWithoutSignIn_TheSetupScriptIsNot()
+    {
+        using var server = new ServerFactory();
+        var msi = Path.Combine(server.DataDir, "agent.msi");
+        await File.WriteAllTextAsync(msi, "MSI");
+        using var app = server.WithWebHostBuilder(b => b.ConfigureTestServices(s
+            => s.AddSingleton<IAgentPackageInfo>(new FakeAgentPackage(new("1.5.0", "abc", msi, 3)))));
+        using var client = app.CreateClient(new() { AllowAutoRedirect = false });
+        Assert.Equal("MSI", await client.GetStringAsync("/downloads/agent.msi"));
+        Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/downloads/agent-setup.cmd")).StatusCode);
     }
 
     [Fact]
