@@ -30,7 +30,7 @@ public static class SettingsEndpoints
         app.MapGet("/api/admin/backup", async (HttpContext http, BackupService backup, bool packages) =>
         {
             // ZipArchive schreibt beim Schließen eines Eintrags synchron.
-            http.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
+            http.Features.Get<IHttpBodyControlFeature>()?.AllowSynchronousIO = true;
             http.Response.ContentType = "application/octet-stream";
             http.Response.Headers.ContentDisposition = $"attachment; filename=\"AlleNo-Sicherung-{DateTime.Now:yyyy-MM-dd-HHmm}.dcbak\"";
             await backup.WriteBackupAsync(http.Response.Body, packages, http.RequestAborted);
@@ -39,7 +39,7 @@ public static class SettingsEndpoints
         // Eine Voll-Sicherung kann mehrere GB groß sein.
         app.MapPut("/api/admin/restore", (HttpContext http, BackupService backup) =>
         {
-            http.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = null;
+            http.Features.Get<IHttpMaxRequestBodySizeFeature>()?.MaxRequestBodySize = null;
             return backup.StageRestoreAsync(http.Request.Body, http.RequestAborted);
         }).RequireAuthorization();
     }
