@@ -14,6 +14,8 @@ using MudBlazor.Services;
 using Serilog;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves the framework and package assets (blazor.web.js, MudBlazor) also outside Development.
+builder.WebHost.UseStaticWebAssets();
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);

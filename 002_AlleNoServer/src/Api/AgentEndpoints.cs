@@ -30,8 +30,14 @@ public static class AgentEndpoints
 
         var agent = app.MapGroup("").RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = AgentAuthScheme.Scheme });
 
-        agent.MapPost(ApiRoutes.Checkin, async (CheckinRequest request, DeviceService devices, HttpContext http)
-            => Results.Ok(await devices.CheckinAsync(DeviceId(http), request, PeerAddress(http))));
+        agent.MapPost(ApiRoutes.Checkin, async (CheckinRequest request, DeviceService devices, AgentUpdateService updates,
+            AlleNoDbContext db, HttpContext http) =>
+        {
+            var deviceId = DeviceId(http);
+            var response = await devices.CheckinAsync(deviceId, request, PeerAddress(http));
+            var offer = await updates.GetOfferAsync((await db.Devices.FindAsync(deviceId))!);
+            return Results.Ok(response with { AgentUpdateVersion = offer?.Version, AgentUpdateSha256 = offer?.Sha256 });
+        });
 
         agent.MapPost(ApiRoutes.Unenroll, async (DeviceService devices, HttpContext http) =>
         {

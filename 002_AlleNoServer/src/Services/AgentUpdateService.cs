@@ -59,7 +59,9 @@ public sealed class AgentUpdateService
     public async Task<AgentUpdateOffer?> GetOfferAsync(Device device)
     {
         var package = _package.GetCurrent();
-        if (package is null || !await _settings.GetAgentAutoUpdateAsync() || !IsNewer(package.Version, device.AgentVersion))
+        // A version the agent reported as failed is not offered to it again.
+        if (package is null || !await _settings.GetAgentAutoUpdateAsync() || !IsNewer(package.Version, device.AgentVersion)
+            || package.Version == device.AgentUpdateFailedVersion)
             return null;
         var gateOpen = await _settings.GetAgentUpdateTestDeviceIdAsync() == device.Id
             || await GetTestDeviceStateAsync() is TestDeviceGateState.NoTestDevice or TestDeviceGateState.Passed or TestDeviceGateState.Overridden;
