@@ -65,6 +65,8 @@ builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
 builder.Services.AddSingleton<PackageStore>();
 builder.Services.AddScoped<PackageService>();
+builder.Services.AddSingleton<InstallerAnalyzer>();
+builder.Services.AddScoped<ImportExportService>();
 builder.Services.AddScoped<UpdateMatrixService>();
 builder.Services.AddScoped<JobService>();
 builder.Services.AddScoped<DeviceService>();
@@ -72,6 +74,7 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddScoped<ScriptService>();
 
 var app = builder.Build();
 
@@ -86,6 +89,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapAgentApi();
+app.MapPackageAdminEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 

@@ -4,6 +4,17 @@ using Microsoft.Extensions.Logging;
 
 namespace AlleNo.Server.Packaging;
 
+/// <summary>Die Bauart eines EXE-Installers, erkannt an Markern in der Datei.</summary>
+public enum ExeInstallerKind
+{
+    Unknown,
+    WixBurn,
+    InstallShield,
+    InnoSetup,
+    Nsis,
+    MsiWrapper,
+}
+
 /// <summary>Ein vorgeschlagener Satz an Parametern für die stille Installation.</summary>
 public sealed record SilentArgsSuggestion(string Arguments, string Label, bool IsRecommended);
 

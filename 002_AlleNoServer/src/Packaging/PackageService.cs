@@ -168,6 +168,8 @@ public sealed partial class PackageService
         package.IsDeleted = true;
         package.UpdatedAtUtc = DateTime.UtcNow;
         await _db.SaveChangesAsync();
+        foreach (var version in await _db.PackageVersions.Where(v => v.PackageId == id && !v.IsDeleted).ToListAsync())
+            DeleteStoredFile(version);
         _events.Publish(new UiEvent(UiEventType.PackageChanged));
         return (true, null);
     }
@@ -184,6 +186,7 @@ public sealed partial class PackageService
             return (false, "Die Version wird von einem wiederkehrenden Auftrag verteilt. Bitte diesen erst löschen.");
         version.IsDeleted = true;
         await _db.SaveChangesAsync();
+        DeleteStoredFile(version);
         _events.Publish(new UiEvent(UiEventType.PackageChanged));
         return (true, null);
     }
@@ -239,6 +242,19 @@ public sealed partial class PackageService
     private Task<bool> HasOpenJobsAsync(System.Linq.Expressions.Expression<Func<DeploymentJob, bool>> filter)
         => _db.DeploymentJobs.Where(filter).AnyAsync(j => j.Status == JobStatus.Pending || j.Status == JobStatus.Acknowledged
             || j.Status == JobStatus.Downloading || j.Status == JobStatus.Installing);
+
+    /// <summary>Die hochgeladene Datei einer gelöschten Version wird entfernt (schafft Platz); die Zeile bleibt.</summary>
+    private void DeleteStoredFile(PackageVersion version)
+    {
+        if (version.StorageRelativePath is null)
+            return;
+        var path = _store.GetAbsolutePath(version.StorageRelativePath);
+        if (File.Exists(path))
+            File.Delete(path);
+        var folder = Path.GetDirectoryName(path)!;
+        if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+            Directory.Delete(folder);
+    }
 
     private static void ValidateVersion(CreatePackageVersionRequest request)
     {

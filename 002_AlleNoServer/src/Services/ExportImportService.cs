@@ -3,6 +3,30 @@ using System.Text.Json;
 
 namespace AlleNo.Server.Services;
 
+/// <summary>Inhalt von manifest.json in einer .dcx-Datei: genau ein Paket oder ein Skript.</summary>
+public sealed record ExportManifest
+{
+    public int FormatVersion { get; init; }
+    /// <summary>"package" oder "script".</summary>
+    public string Type { get; init; } = "";
+    public DateTime ExportedAtUtc { get; init; }
+    public string? ExportedFrom { get; init; }
+    public ExportPackage? Package { get; init; }
+    public ExportScript? Script { get; init; }
+}
+
+/// <summary>Ein Paket samt seinen Versionen in einem Export.</summary>
+public sealed record ExportPackage
+{
+    public string? Name { get; init; }
+    public string? Vendor { get; init; }
+    public string? Description { get; init; }
+    public string? GroupName { get; init; }
+    public string? DetectionNamePattern { get; init; }
+    public string? MsiUpgradeCode { get; init; }
+    public List<ExportPackageVersion> Versions { get; init; } = [];
+}
+
 /// <summary>Single package version inside an export.</summary>
 public sealed record ExportPackageVersion
 {

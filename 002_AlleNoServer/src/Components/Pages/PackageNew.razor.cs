@@ -687,9 +687,14 @@ public class PackageNew : ComponentBase, IDisposable
             // The script streams the file to the upload endpoint and calls OnUploadProgress
             // through _selfRef. It returns the server's result, including temp id, hash and
             // analysis.
-            var result = await JS.InvokeAsync<UploadJsResult>(
-                "alleNo.uploadPackage", UploadInputId, uploadUrl,
-                _selfRef);
+            var (result, error) = await UploadInterop.UploadAsync<UploadJsResult>(
+                JS, UploadInputId, uploadUrl,
+                _selfRef!);
+            if (result is null)
+            {
+                Snackbar.Add(error ?? "Das Hochladen ist fehlgeschlagen.", Severity.Error);
+                return;
+            }
 
             _upload = result;
             // The installer type must be set before ApplyAnalysis, which reads _isMsi.

@@ -2,7 +2,6 @@
 using System.Linq;
 using AlleNo.Server.Data.Entities;
 using AlleNo.Server.Services;
-using AlleNo.Server.UI;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -1175,7 +1174,8 @@ public class Packages : LiveComponentBase
     /// Reloads only on list or job changes. Other UI events leave the loaded data as it is.
     /// </summary>
     protected override bool ShouldReload(AlleNo.Server.Services.UiEvent uiEvent) =>
-        uiEvent.Type is AlleNo.Server.Services.UiEventType.ListsChanged
+        uiEvent.Type is AlleNo.Server.Services.UiEventType.PackageChanged
+            or AlleNo.Server.Services.UiEventType.DeviceStatusChanged
             or AlleNo.Server.Services.UiEventType.JobUpdated;
 
     /// <summary>

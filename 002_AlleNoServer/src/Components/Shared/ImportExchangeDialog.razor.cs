@@ -225,11 +225,15 @@ public class ImportExchangeDialog : ComponentBase
         {
             // The upload runs in the browser through the shared package upload helper, so the file
             // never passes through the Blazor circuit; the last argument is sent as null.
-            var result = await JS.InvokeAsync<ImportResultDto>(
-                "alleNo.uploadPackage", "dc-import-input", "/api/admin/import", null);
+            var (result, error) = await UploadInterop.UploadAsync<ImportResultDto>(
+                JS, "dc-import-input", "/api/admin/import", null!);
             // Only a successful result replaces the body; on failure the picker stays visible so
             // the user can retry with the same or another file.
-            if (result.Success)
+            if (result is null)
+            {
+                _error = error ?? "Der Import ist fehlgeschlagen.";
+            }
+            else if (result.Success)
             {
                 _result = result;
                 // The parent is notified only after a successful import, so lists refresh only
