@@ -113,28 +113,28 @@ public class Packages : LiveComponentBase
         AddDialog(builder, 10, _deleteDialogOpen, value => _deleteDialogOpen = value,
             DialogTitle(_deleteVersion is null ? "Paket löschen" : "Version löschen"),
             RenderDeleteContent,
-            DialogActions(() => _deleteDialogOpen = false, Color.Error, _busy, null, DeleteAsync,
-                "Endgültig löschen"));
+            DialogActions(() => _deleteDialogOpen = false, Color.Error, () => _busy, null, DeleteAsync,
+                () => "Endgültig löschen"));
 
         AddDialog(builder, 11, _distributeDialogOpen, value => _distributeDialogOpen = value,
             DialogTitle("Verteilen – " + _distributePackage?.Name),
             RenderDistributeContent,
             DialogActions(() => _distributeDialogOpen = false, Color.Primary,
-                _distributeVersionId is null || _selectedDeviceIds.Count == 0 || _busy, null, DistributeAsync,
-                $"Auf {_selectedDeviceIds.Count} PC{(_selectedDeviceIds.Count == 1 ? "" : "s")} verteilen"));
+                () => _distributeVersionId is null || _selectedDeviceIds.Count == 0 || _busy, null, DistributeAsync,
+                () => $"Auf {_selectedDeviceIds.Count} PC{(_selectedDeviceIds.Count == 1 ? "" : "s")} verteilen"));
 
         AddDialog(builder, 12, _packageEditOpen, value => _packageEditOpen = value,
             DialogTitle("Paket bearbeiten – " + _editName),
             RenderEditContent,
-            DialogActions(() => _packageEditOpen = false, Color.Primary, _busy, Icons.Material.Filled.Save,
-                SavePackageAsync, "Speichern"));
+            DialogActions(() => _packageEditOpen = false, Color.Primary, () => _busy, Icons.Material.Filled.Save,
+                SavePackageAsync, () => "Speichern"));
 
         AddDialog(builder, 13, _uninstallDialogOpen, value => _uninstallDialogOpen = value,
             DialogTitle("Deinstallieren – " + _uninstallPackage?.Name),
             RenderUninstallContent,
             DialogActions(() => _uninstallDialogOpen = false, Color.Warning,
-                _uninstallDeviceIds.Count == 0 || _busy, Icons.Material.Filled.DeleteSweep, UninstallAsync,
-                $"Auf {_uninstallDeviceIds.Count} PC{(_uninstallDeviceIds.Count == 1 ? "" : "s")} deinstallieren"));
+                () => _uninstallDeviceIds.Count == 0 || _busy, Icons.Material.Filled.DeleteSweep, UninstallAsync,
+                () => $"Auf {_uninstallDeviceIds.Count} PC{(_uninstallDeviceIds.Count == 1 ? "" : "s")} deinstallieren"));
 
         builder.OpenComponent<AlleNo.Server.Components.Shared.ImportExchangeDialog>(14);
         builder.AddComponentParameter(15, "Title", "Paket");
@@ -935,8 +935,10 @@ public class Packages : LiveComponentBase
         builder.CloseComponent();
     };
 
-    private RenderFragment DialogActions(System.Action cancel, Color confirmColor, bool confirmDisabled,
-        string? confirmIcon, System.Func<System.Threading.Tasks.Task> confirm, string confirmText) => builder =>
+    // Disabled state and text are read when the actions render: MudBlazor's inline dialog keeps the
+    // fragments it was opened with, so values captured here would go stale.
+    private RenderFragment DialogActions(System.Action cancel, Color confirmColor, System.Func<bool> confirmDisabled,
+        string? confirmIcon, System.Func<System.Threading.Tasks.Task> confirm, System.Func<string> confirmText) => builder =>
     {
         builder.OpenComponent<MudButton>(0);
         builder.AddComponentParameter(1, "OnClick", Click(cancel));
@@ -946,7 +948,7 @@ public class Packages : LiveComponentBase
         builder.OpenComponent<MudButton>(4);
         builder.AddComponentParameter(5, "Variant", Variant.Filled);
         builder.AddComponentParameter(6, "Color", confirmColor);
-        builder.AddComponentParameter(7, "Disabled", confirmDisabled);
+        builder.AddComponentParameter(7, "Disabled", confirmDisabled());
         // Sequence number 8 is skipped when there is no icon. Because the numbers are fixed,
         // diffing still stays stable.
         if (confirmIcon is not null)
@@ -955,7 +957,7 @@ public class Packages : LiveComponentBase
         }
 
         builder.AddComponentParameter(9, "OnClick", Click(confirm));
-        builder.AddAttribute(10, "ChildContent", TextContent(confirmText));
+        builder.AddAttribute(10, "ChildContent", TextContent(confirmText()));
         builder.CloseComponent();
     };
 
