@@ -17,6 +17,7 @@ var builder = WebApplication.CreateBuilder(args);
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);
+var restoredFrom = BackupService.ApplyStagedRestore(paths);
 
 builder.Services.AddSerilog(log => log
     .MinimumLevel.Information()
@@ -75,8 +76,17 @@ builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
 builder.Services.AddScoped<ScriptService>();
+builder.Services.AddSingleton<LogReader>();
+builder.Services.AddScoped<UserService>();
+builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
+builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestService>();
+builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
+builder.Services.AddScoped<AgentUpdateService>();
+builder.Services.AddSingleton<BackupService>();
 
 var app = builder.Build();
+if (restoredFrom is not null)
+    app.Logger.LogWarning("Sicherung wiederhergestellt; der vorherige Stand liegt in {SafetyCopy}.", restoredFrom);
 
 using (var scope = app.Services.CreateScope())
 {
@@ -90,6 +100,7 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapAgentApi();
 app.MapPackageAdminEndpoints();
+app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 

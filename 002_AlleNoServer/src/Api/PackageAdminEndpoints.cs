@@ -62,7 +62,7 @@ public static class PackageAdminEndpoints
     /// <summary>Schreibt den Body (bis mehrere GB) in die Datei und gibt Größe und SHA-256 zurück.</summary>
     private static async Task<(long Size, string Sha256)> SaveBodyAsync(HttpContext http, string path)
     {
-        http.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = null;
+        http.Features.Get<IHttpMaxRequestBodySizeFeature>()?.MaxRequestBodySize = null;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         try
         {
@@ -87,7 +87,7 @@ public static class PackageAdminEndpoints
     private static IResult Archive(HttpContext http, string name, Func<Stream, Task> write)
     {
         // ZipArchive schreibt beim Schließen synchron in den Antwort-Stream.
-        http.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
+        http.Features.Get<IHttpBodyControlFeature>()?.AllowSynchronousIO = true;
         var fileName = string.Concat(name.Split(Path.GetInvalidFileNameChars())) + ".dcx";
         return Results.Stream(write, "application/octet-stream", fileName);
     }

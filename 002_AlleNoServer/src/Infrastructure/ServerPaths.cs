@@ -23,4 +23,6 @@ public sealed class ServerPaths
     public string KeysDir => Path.Combine(DataDir, "keys");
     public string CertificatePath => Path.Combine(DataDir, "server.pfx");
     public string PackagesDir => Path.Combine(DataDir, "packages");
+    /// <summary>Vorgemerkte Wiederherstellung und die Sicherheitskopien vorheriger Stände.</summary>
+    public string RestoreDir => Path.Combine(DataDir, "restore");
 }
