@@ -68,6 +68,8 @@ builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
 builder.Services.AddSingleton<PackageStore>();
 builder.Services.AddScoped<PackageService>();
+builder.Services.AddSingleton<InstallerAnalyzer>();
+builder.Services.AddScoped<ImportExportService>();
 builder.Services.AddScoped<UpdateMatrixService>();
 builder.Services.AddScoped<JobService>();
 builder.Services.AddScoped<DeviceService>();
@@ -75,6 +77,7 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddScoped<ScriptService>();
 builder.Services.AddSingleton<LogReader>();
 builder.Services.AddScoped<UserService>();
 builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
@@ -98,6 +101,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapAgentApi();
+app.MapPackageAdminEndpoints();
 app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
