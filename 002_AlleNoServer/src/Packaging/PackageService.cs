@@ -71,7 +71,16 @@ public sealed partial class PackageService
             UpdatedAtUtc = now,
         };
         _db.Packages.Add(package);
-        return await AddVersionToAsync(package, request);
+        try
+        {
+            return await AddVersionToAsync(package, request);
+        }
+        catch
+        {
+            // The context lives as long as the page: an unsaved package must not be stored by a later save.
+            _db.Entry(package).State = EntityState.Detached;
+            throw;
+        }
     }
 
     public async Task<PackageVersion> AddVersionAsync(Guid packageId, CreatePackageVersionRequest request)

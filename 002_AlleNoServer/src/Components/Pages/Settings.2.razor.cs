@@ -144,7 +144,7 @@ public partial class Settings : ComponentBase
             // restore endpoint. A result with Success false and no Error gets the generic message
             // below.
             var result = await JS.InvokeAsync<RestoreStageResult>(
-                "alleNo.uploadPackage", "dc-restore-input", "/api/admin/restore", null);
+                "alleNo.uploadPackage", UploadInterop.MaxWait, new object?[] { "dc-restore-input", "/api/admin/restore", null });
             if (result.Success)
             {
                 // The staged result is kept for the confirmation step. On success, _restoreError
