@@ -4,6 +4,7 @@ using AlleNo.Server.Components;
 using AlleNo.Server.Data;
 using AlleNo.Server.Infrastructure;
 using AlleNo.Server.Packaging;
+using AlleNo.Server.Remote;
 using AlleNo.Server.Services;
 using AlleNo.Shared;
 using Microsoft.AspNetCore.Authentication;
@@ -85,6 +86,9 @@ builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestServi
 builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
 builder.Services.AddScoped<AgentUpdateService>();
 builder.Services.AddSingleton<BackupService>();
+builder.Services.AddSingleton<RemoteSessionRegistry>();
+builder.Services.AddScoped<RemoteAssistService>();
+builder.Services.AddHostedService<RemoteSessionSweeper>();
 
 var app = builder.Build();
 if (restoredFrom is not null)
@@ -98,11 +102,13 @@ using (var scope = app.Services.CreateScope())
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseAntiforgery();
+app.UseWebSockets();
 
 app.MapStaticAssets();
 app.MapAgentApi();
 app.MapPackageAdminEndpoints();
 app.MapSettingsEndpoints();
+app.MapRemoteRelay();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 

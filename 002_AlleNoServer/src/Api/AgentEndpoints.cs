@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using AlleNo.Server.Data;
 using AlleNo.Server.Packaging;
+using AlleNo.Server.Remote;
 using AlleNo.Server.Services;
 using AlleNo.Shared;
 using AlleNo.Shared.Dtos;
@@ -31,12 +32,18 @@ public static class AgentEndpoints
         var agent = app.MapGroup("").RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = AgentAuthScheme.Scheme });
 
         agent.MapPost(ApiRoutes.Checkin, async (CheckinRequest request, DeviceService devices, AgentUpdateService updates,
-            AlleNoDbContext db, HttpContext http) =>
+            RemoteSessionRegistry remote, AlleNoDbContext db, HttpContext http) =>
         {
             var deviceId = DeviceId(http);
             var response = await devices.CheckinAsync(deviceId, request, PeerAddress(http));
             var offer = await updates.GetOfferAsync((await db.Devices.FindAsync(deviceId))!);
-            return Results.Ok(response with { AgentUpdateVersion = offer?.Version, AgentUpdateSha256 = offer?.Sha256 });
+            var handshake = remote.TakePendingHandshake(deviceId);
+            return Results.Ok(response with
+            {
+                AgentUpdateVersion = offer?.Version, AgentUpdateSha256 = offer?.Sha256,
+                RemoteSessionId = handshake?.SessionId, RemoteSessionSecret = handshake?.Secret,
+                RemoteAdminName = handshake?.AdminUserName, RemoteConsentRequired = handshake?.RequireConsent ?? false,
+            });
         });
 
         agent.MapPost(ApiRoutes.Unenroll, async (DeviceService devices, HttpContext http) =>

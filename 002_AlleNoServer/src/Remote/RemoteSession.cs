@@ -31,6 +31,9 @@ internal sealed class RemoteSession
     /// </summary>
     public bool RequireConsent { get; init; }
 
+    /// <summary>Ansehen oder Steuern; im Ansehen-Modus verwirft das Relais jede Eingabe des Browsers.</summary>
+    public RemoteSessionMode Mode { get; init; }
+
     /// <summary>Nutzer-Entscheidung. Null = noch offen.</summary>
     public RemoteConsentOutcome? ConsentOutcome { get; set; }
 

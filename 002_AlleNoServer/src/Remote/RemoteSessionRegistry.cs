@@ -33,7 +33,7 @@ public sealed class RemoteSessionRegistry
     }
 
     /// <summary>Legt eine neue Sitzung an. Liefert die Session-Id und das Klartext-Geheimnis (Hash im Arbeitsspeicher).</summary>
-    internal (Guid SessionId, string Secret) Create(Guid deviceId, string adminUserName, bool requireConsent = false)
+    internal (Guid SessionId, string Secret) Create(Guid deviceId, string adminUserName, bool requireConsent = false, RemoteSessionMode mode = RemoteSessionMode.View)
     {
         var id = Guid.NewGuid();
         // 32 random bytes become a 64-character uppercase hex string; only its SHA256 hash is kept
@@ -47,6 +47,7 @@ public sealed class RemoteSessionRegistry
             CreatedAtUtc = DateTime.UtcNow,
             AdminUserName = adminUserName,
             RequireConsent = requireConsent,
+            Mode = mode,
             LastActivityUtc = DateTime.UtcNow,
         };
         // Logs ids and the admin name only, never the secret.

@@ -70,7 +70,7 @@ public sealed class RemoteAssistService(
 
         // The consent flag is fixed into the session at creation, so changing the PC setting later
         // does not affect a running session.
-        var (sessionId, secret) = registry.Create(deviceId, displayName, device.RequireRemoteConsent);
+        var (sessionId, secret) = registry.Create(deviceId, displayName, device.RequireRemoteConsent, mode);
 
         // Den Code liefert die Relaisverbindung aus.
         registry.SetSecretForDelivery(sessionId, secret);
