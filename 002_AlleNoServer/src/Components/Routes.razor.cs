@@ -13,12 +13,35 @@ public class Routes : ComponentBase
 
     [Parameter] public bool InitialDark { get; set; } = true;
 
+    [CascadingParameter] private HttpContext? HttpContext { get; set; }
+
+    /// <summary>
+    /// Adresse des Admin-Browsers aus der HTTP-Anfrage, mit der die Seite zuerst geholt wurde (Vorab-Rendern);
+    /// die interaktive Verbindung kennt sie nicht mehr. Die Fernwartung schreibt sie ins Protokoll.
+    /// </summary>
+    [PersistentState] public string? AdminIp { get; set; }
+
+    protected override void OnInitialized()
+    {
+        if (HttpContext?.Connection.RemoteIpAddress is { } address)
+            AdminIp ??= (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<CascadingValue<bool>>(0);
         builder.AddComponentParameter(1, nameof(CascadingValue<bool>.Name), "DcInitialDark");
         builder.AddComponentParameter(2, nameof(CascadingValue<bool>.Value), InitialDark);
-        builder.AddComponentParameter(3, nameof(CascadingValue<bool>.ChildContent), (RenderFragment)RenderRouter);
+        builder.AddComponentParameter(3, nameof(CascadingValue<bool>.ChildContent), (RenderFragment)RenderAdminIp);
+        builder.CloseComponent();
+    }
+
+    private void RenderAdminIp(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<CascadingValue<string?>>(0);
+        builder.AddComponentParameter(1, nameof(CascadingValue<string?>.Name), "DcAdminIp");
+        builder.AddComponentParameter(2, nameof(CascadingValue<string?>.Value), AdminIp);
+        builder.AddComponentParameter(3, nameof(CascadingValue<string?>.ChildContent), (RenderFragment)RenderRouter);
         builder.CloseComponent();
     }
 
