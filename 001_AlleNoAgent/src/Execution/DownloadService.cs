@@ -130,7 +130,7 @@ public sealed class DownloadService
     /// <summary>Pfad der lokalen Installerdatei einer Paketversion im Cache.</summary>
     public string GetInstallerPath(JobDto job)
     {
-        string extension = job.InstallerType == InstallerType.Msi ? ".msi" : ".exe";
+        string extension = job.InstallerType switch { InstallerType.Msi => ".msi", InstallerType.Batch => ".cmd", _ => ".exe" };
         return Path.Combine(_paths.CacheDir, job.PackageVersionId.ToString("D"), "installer" + extension);
     }
 

@@ -143,7 +143,8 @@ public sealed class ConfigProvider
             key.SetValue(registryName, value, Microsoft.Win32.RegistryValueKind.String);
             return;
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        // Outside Windows Registry.LocalMachine is null, so the write throws NullReferenceException.
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException or NullReferenceException)
         {
             /* Kein Schreibrecht auf HKLM (kein Admin / Dev) -> Fallback-Datei. */
         }

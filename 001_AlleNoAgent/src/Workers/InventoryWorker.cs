@@ -37,6 +37,7 @@ public sealed class InventoryWorker : BackgroundService
     private readonly WmiHardwareCollector _hardwareCollector;
     private readonly RegistrySoftwareCollector _softwareCollector;
     private readonly InventoryTrigger _trigger;
+    private readonly BitLockerCollector _bitLockerCollector;
     private readonly ILogger<InventoryWorker> _logger;
 
     public InventoryWorker(
@@ -45,6 +46,7 @@ public sealed class InventoryWorker : BackgroundService
         WmiHardwareCollector hardwareCollector,
         RegistrySoftwareCollector softwareCollector,
         InventoryTrigger trigger,
+        BitLockerCollector bitLockerCollector,
         ILogger<InventoryWorker> logger)
     {
         _paths = paths;
@@ -52,6 +54,7 @@ public sealed class InventoryWorker : BackgroundService
         _hardwareCollector = hardwareCollector;
         _softwareCollector = softwareCollector;
         _trigger = trigger;
+        _bitLockerCollector = bitLockerCollector;
         _logger = logger;
     }
 
@@ -96,8 +99,14 @@ public sealed class InventoryWorker : BackgroundService
     private async Task<bool> WaitForTriggerAsync(TimeSpan timeout, CancellationToken stoppingToken)
         => await _trigger.WaitAsync(timeout, stoppingToken);
 
-    private async Task RunOnceAsync(bool forceUpload, CancellationToken cancellationToken)
+    internal async Task RunOnceAsync(bool forceUpload, CancellationToken cancellationToken)
     {
+        // Der Laufwerkscheck (BitLocker) läuft mit jedem Inventarlauf, auch ohne Inventaränderung.
+        if (!await _api.UploadBitLockerAsync(_bitLockerCollector.Collect(), cancellationToken))
+        {
+            _logger.LogWarning("BitLocker-Status wurde vom Server nicht angenommen.");
+        }
+
         HardwareDto hardware = _hardwareCollector.Collect();
         List<SoftwareItemDto> software = _softwareCollector.Collect();
         string hash = ComputeInventoryHash(hardware, software);
