@@ -4,45 +4,54 @@ using AlleNo.Agent.Inventory;
 using AlleNo.Agent.Workers;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
-// Verben: "version" und "unenroll" (CLI), "tray" (Begleitprogramm in der Benutzersitzung); ohne Verb läuft der Dienst.
-switch (args.FirstOrDefault()?.ToLowerInvariant())
+namespace AlleNo.Agent;
+
+/// <summary>Einstieg: Verb auswerten, sonst den Dienst (Windows-Dienst oder Konsole) starten.</summary>
+public static class Program
 {
-    case "version":
-        return CliCommands.RunVersion();
-    case "unenroll":
-        return await CliCommands.RunUnenrollAsync();
+    public static async Task<int> Main(string[] args)
+    {
+        // Verben: "version" und "unenroll" (CLI), "tray" (Begleitprogramm in der Benutzersitzung); ohne Verb läuft der Dienst.
+        switch (args.FirstOrDefault()?.ToLowerInvariant())
+        {
+            case "version":
+                return CliCommands.RunVersion();
+            case "unenroll":
+                return await CliCommands.RunUnenrollAsync();
+        }
+
+        var builder = Host.CreateApplicationBuilder(args);
+        builder.Services.AddWindowsService(options => options.ServiceName = "AlleNo Agent");
+
+        var paths = new AgentPaths(WindowsServiceHelpers.IsWindowsService());
+        paths.EnsureDirectories();
+        var config = new ConfigProvider(paths);
+        if (Enum.TryParse(config.GetLogLevel(), ignoreCase: true, out LogLevel logLevel))
+        {
+            builder.Logging.SetMinimumLevel(logLevel);
+        }
+
+        builder.Services.AddSingleton(paths);
+        builder.Services.AddSingleton(config);
+        builder.Services.AddSingleton<TokenStore>();
+        builder.Services.AddSingleton<MachineIdProvider>();
+        builder.Services.AddSingleton<IServerApiClient, ServerApiClient>();
+        builder.Services.AddSingleton<WmiHardwareCollector>();
+        builder.Services.AddSingleton<RegistrySoftwareCollector>();
+        builder.Services.AddSingleton<WindowsUpdateCollector>();
+        builder.Services.AddSingleton<BitLockerCollector>();
+        builder.Services.AddSingleton<InventoryTrigger>();
+        builder.Services.AddSingleton<JobQueue>();
+        builder.Services.AddSingleton<JobExecutor>();
+        builder.Services.AddSingleton<DownloadService>();
+        builder.Services.AddSingleton<IInstallerRunner, InstallerRunner>();
+
+        builder.Services.AddHostedService<CheckinWorker>();
+        builder.Services.AddHostedService<JobRunnerWorker>();
+        builder.Services.AddHostedService<InventoryWorker>();
+        builder.Services.AddHostedService<WindowsUpdateWorker>();
+
+        await builder.Build().RunAsync();
+        return 0;
+    }
 }
-
-var builder = Host.CreateApplicationBuilder(args);
-builder.Services.AddWindowsService(options => options.ServiceName = "AlleNo Agent");
-
-var paths = new AgentPaths(WindowsServiceHelpers.IsWindowsService());
-paths.EnsureDirectories();
-var config = new ConfigProvider(paths);
-if (Enum.TryParse(config.GetLogLevel(), ignoreCase: true, out LogLevel logLevel))
-{
-    builder.Logging.SetMinimumLevel(logLevel);
-}
-
-builder.Services.AddSingleton(paths);
-builder.Services.AddSingleton(config);
-builder.Services.AddSingleton<TokenStore>();
-builder.Services.AddSingleton<MachineIdProvider>();
-builder.Services.AddSingleton<IServerApiClient, ServerApiClient>();
-builder.Services.AddSingleton<WmiHardwareCollector>();
-builder.Services.AddSingleton<RegistrySoftwareCollector>();
-builder.Services.AddSingleton<WindowsUpdateCollector>();
-builder.Services.AddSingleton<BitLockerCollector>();
-builder.Services.AddSingleton<InventoryTrigger>();
-builder.Services.AddSingleton<JobQueue>();
-builder.Services.AddSingleton<JobExecutor>();
-builder.Services.AddSingleton<DownloadService>();
-builder.Services.AddSingleton<IInstallerRunner, InstallerRunner>();
-
-builder.Services.AddHostedService<CheckinWorker>();
-builder.Services.AddHostedService<JobRunnerWorker>();
-builder.Services.AddHostedService<InventoryWorker>();
-builder.Services.AddHostedService<WindowsUpdateWorker>();
-
-await builder.Build().RunAsync();
-return 0;

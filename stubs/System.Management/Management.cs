@@ -149,7 +149,8 @@ internal static class Machine
             }
 
             Dictionary<string, object?> values = props is ["*"] ? all : ToValues(instance, props);
-            result.Add(new ManagementObject(values, Find(instance, "_methods")));
+            // Clone: the answers must outlive the parsed document.
+            result.Add(new ManagementObject(values, Find(instance, "_methods")?.Clone()));
         }
 
         return result;

@@ -1,0 +1,194 @@
+using AlleNo.Agent.Execution;
+using AlleNo.Agent.Infrastructure;
+using AlleNo.Agent.Inventory;
+using AlleNo.Agent.Workers;
+using AlleNo.Shared.Dtos;
+using AlleNo.Shared.Enums;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlleNo.Tests;
+
+/// <summary>The agent's own parts against a fake server; the data root comes from ALLENO_AGENT_DATA (process-wide, hence one collection).</summary>
+[Collection("agent")]
+public sealed class AgentTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("alleno-agent-").FullName;
+    private readonly AgentPaths _paths;
+    private readonly FakeServer _api = new();
+
+    public AgentTests()
+    {
+        Environment.SetEnvironmentVariable(AgentPaths.DataRootEnvVar, _root);
+        _paths = new AgentPaths(isWindowsService: false);
+        _paths.EnsureDirectories();
+    }
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Theory]
+    [InlineData(0, false, JobStatus.Succeeded)]
+    [InlineData(3010, false, JobStatus.SucceededRebootRequired)]
+    [InlineData(1641, false, JobStatus.SucceededRebootRequired)]
+    [InlineData(1603, false, JobStatus.Failed)]
+    [InlineData(0, true, JobStatus.Failed)]
+    public async Task Executor_ReportsAcknowledgeInstallingAndTheClassifiedExitCode(int exitCode, bool timedOut, JobStatus expected)
+    {
+        var runner = new FakeRunner(exitCode, timedOut);
+        await Executor(runner).ExecuteAsync(UninstallJob(), default);
+
+        Assert.Equal([JobStatus.Acknowledged, JobStatus.Installing, expected], _api.Reports.Select(r => r.Status));
+        Assert.Equal(exitCode, _api.Reports[^1].ExitCode);
+        Assert.Equal(1, runner.Calls);
+        Assert.False(File.Exists(_paths.CurrentJobFile));
+    }
+
+    [Fact]
+    public async Task Executor_RejectsUnknownAction_WithoutRunningAnything()
+    {
+        var runner = new FakeRunner(0, false);
+        await Executor(runner).ExecuteAsync(new JobDto { JobId = Guid.NewGuid(), Action = JobAction.Unknown, PackageName = "?", Version = "?" }, default);
+
+        Assert.Equal(JobStatus.Failed, Assert.Single(_api.Reports).Status);
+        Assert.Equal(0, runner.Calls);
+    }
+
+    [Fact]
+    public async Task Executor_KeepsReportsTheServerDidNotTake_AndSendsThemLater()
+    {
+        var executor = Executor(new FakeRunner(0, false));
+        _api.Offline = true;
+        await executor.ExecuteAsync(UninstallJob(), default);
+        Assert.Single(Directory.GetFiles(_paths.OutboxDir));
+
+        _api.Offline = false;
+        await executor.FlushOutboxAsync(default);
+        Assert.Equal(JobStatus.Succeeded, Assert.Single(_api.Reports).Status);
+        Assert.Empty(Directory.GetFiles(_paths.OutboxDir));
+    }
+
+    [Fact]
+    public void JobQueue_SkipsIdsQueuedOrRunning_UntilCompleted()
+    {
+        var queue = new JobQueue();
+        var job = UninstallJob();
+        Assert.True(queue.TryEnqueue(job));
+        Assert.False(queue.TryEnqueue(job));
+        Assert.True(queue.Reader.TryRead(out _));
+        Assert.False(queue.TryEnqueue(job));
+        queue.Complete(job.JobId);
+        Assert.True(queue.TryEnqueue(job));
+    }
+
+    [Fact]
+    public async Task Inventory_UploadsWhenChangedOrRequested_NotWhenUnchanged_AndBitLockerEveryRun()
+    {
+        var worker = new InventoryWorker(_paths, _api, new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance),
+            new RegistrySoftwareCollector(NullLogger<RegistrySoftwareCollector>.Instance), new InventoryTrigger(),
+            new BitLockerCollector(NullLogger<BitLockerCollector>.Instance), NullLogger<InventoryWorker>.Instance);
+
+        await worker.RunOnceAsync(forceUpload: false, default);
+        await worker.RunOnceAsync(forceUpload: false, default);
+        Assert.Single(_api.Inventories);
+        Assert.Equal(_api.Inventories[0].InventoryHash, InventoryStateFile.LoadHash(_paths));
+        await worker.RunOnceAsync(forceUpload: true, default);
+        Assert.Equal(2, _api.Inventories.Count);
+
+        Assert.Equal(3, _api.BitLockerReports.Count);
+        var system = _api.BitLockerReports[0].Volumes.Single(v => v.MountPoint == "C:");
+        Assert.Equal((BitLockerVolumeType.OperatingSystem, BitLockerProtection.On, BitLockerConversion.FullyEncrypted),
+            (system.VolumeType, system.Protection, system.Conversion));
+        Assert.NotNull(system.KeyProtectors.Single(p => p.Type == BitLockerProtectorType.RecoveryPassword).RecoveryPassword);
+    }
+
+    [Fact]
+    public async Task Checkin_EnrolsQueuesJobsOnce_AndEnrolsAgainAfter401()
+    {
+        File.WriteAllText(_paths.DevConfigFile, """{ "serverUrl": "https://127.0.0.1:9501/", "enrollmentToken": "setup-token" }""");
+        var config = new ConfigProvider(_paths);
+        var tokens = new TokenStore(_paths);
+        var queue = new JobQueue();
+        var trigger = new InventoryTrigger();
+        var job = UninstallJob();
+        _api.Checkin = new CheckinResponse { Jobs = [job, job], InventoryRequested = true };
+        var worker = new CheckinWorker(config, tokens, new MachineIdProvider(config, NullLogger<MachineIdProvider>.Instance),
+            new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance), _api, queue, Executor(new FakeRunner(0, false)),
+            trigger, _paths, NullLogger<CheckinWorker>.Instance);
+
+        Assert.True(await worker.RunOnceAsync(default));
+        Assert.Equal("token-1", tokens.GetApiToken());
+        Assert.Equal(FakeServer.DeviceId, config.GetDeviceId());
+        Assert.True(queue.Reader.TryRead(out _));
+        Assert.False(queue.Reader.TryRead(out _));
+        Assert.True(await trigger.WaitAsync(TimeSpan.Zero, default));
+
+        _api.Checkin = null;
+        Assert.True(await worker.RunOnceAsync(default));
+        Assert.Equal(2, _api.Enrolls);
+        Assert.Equal("token-2", tokens.GetApiToken());
+    }
+
+    private JobExecutor Executor(IInstallerRunner runner) => new(_paths, _api,
+        new DownloadService(_paths, _api, NullLogger<DownloadService>.Instance), runner,
+        new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
+
+    private static JobDto UninstallJob() => new()
+    {
+        JobId = Guid.NewGuid(), Action = JobAction.Uninstall, PackageName = "7-Zip", Version = "24.08",
+        UninstallCommand = "msiexec /x {23170F69-40C1-2702-2408-000001000000} /qn",
+    };
+
+    private sealed class FakeRunner(int exitCode, bool timedOut) : IInstallerRunner
+    {
+        public int Calls { get; private set; }
+
+        public Task<InstallerRunResult> RunAsync(JobDto job, string installerFilePath, CancellationToken cancellationToken)
+        {
+            Calls++;
+            return Task.FromResult(new InstallerRunResult { ExitCode = exitCode, TimedOut = timedOut });
+        }
+    }
+
+    /// <summary>Accepts everything; Offline makes job reports fail; a null Checkin answers 401.</summary>
+    private sealed class FakeServer : IServerApiClient
+    {
+        public static readonly Guid DeviceId = Guid.NewGuid();
+
+        public bool Offline { get; set; }
+        public CheckinResponse? Checkin { get; set; }
+        public int Enrolls { get; private set; }
+        public List<JobStatusReport> Reports { get; } = [];
+        public List<InventoryReport> Inventories { get; } = [];
+        public List<BitLockerReport> BitLockerReports { get; } = [];
+
+        public Task<EnrollApiResult> TryEnrollOnceAsync(EnrollRequest body, CancellationToken ct)
+            => Task.FromResult(new EnrollApiResult(EnrollApiOutcome.Success, new EnrollResponse { DeviceId = DeviceId, ApiToken = $"token-{++Enrolls}" }));
+
+        public Task<CheckinApiResult> TryCheckinOnceAsync(CheckinRequest body, CancellationToken ct)
+            => Task.FromResult(new CheckinApiResult(Checkin is null ? CheckinApiOutcome.Unauthorized : CheckinApiOutcome.Success, Checkin));
+
+        public Task<DownloadApiOutcome> DownloadPackageAsync(Guid packageVersionId, string destinationPath, long expectedSizeBytes,
+            Func<long, long, Task>? progress, CancellationToken ct) => throw new NotSupportedException();
+
+        public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct)
+        {
+            Inventories.Add(report);
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct) => Task.FromResult(true);
+
+        public Task<bool> UploadBitLockerAsync(BitLockerReport report, CancellationToken ct)
+        {
+            BitLockerReports.Add(report);
+            return Task.FromResult(true);
+        }
+
+        public Task<JobApiOutcome> ReportJobStatusAsync(Guid jobId, JobStatusReport report, CancellationToken ct)
+        {
+            if (Offline)
+                throw new HttpRequestException("Server nicht erreichbar");
+            Reports.Add(report);
+            return Task.FromResult(JobApiOutcome.Ok);
+        }
+    }
+}
