@@ -2,8 +2,11 @@ using AlleNo.Agent.Execution;
 using AlleNo.Agent.Infrastructure;
 using AlleNo.Agent.Inventory;
 using AlleNo.Agent.Workers;
+using AlleNo.Server.Data;
 using AlleNo.Shared.Dtos;
 using AlleNo.Shared.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AlleNo.Tests;
@@ -82,9 +85,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public async Task Inventory_UploadsWhenChangedOrRequested_NotWhenUnchanged_AndBitLockerEveryRun()
     {
-        var worker = new InventoryWorker(_paths, _api, new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance),
-            new RegistrySoftwareCollector(NullLogger<RegistrySoftwareCollector>.Instance), new InventoryTrigger(),
-            new BitLockerCollector(NullLogger<BitLockerCollector>.Instance), NullLogger<InventoryWorker>.Instance);
+        var worker = Inventory(_api);
 
         await worker.RunOnceAsync(forceUpload: false, default);
         await worker.RunOnceAsync(forceUpload: false, default);
@@ -110,9 +111,7 @@ public sealed class AgentTests : IDisposable
         var trigger = new InventoryTrigger();
         var job = UninstallJob();
         _api.Checkin = new CheckinResponse { Jobs = [job, job], InventoryRequested = true };
-        var worker = new CheckinWorker(config, tokens, new MachineIdProvider(config, NullLogger<MachineIdProvider>.Instance),
-            new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance), _api, queue, Executor(new FakeRunner(0, false)),
-            trigger, _paths, NullLogger<CheckinWorker>.Instance);
+        var worker = Checkin(config, tokens, _api, queue, trigger);
 
         Assert.True(await worker.RunOnceAsync(default));
         Assert.Equal("token-1", tokens.GetApiToken());
@@ -127,9 +126,41 @@ public sealed class AgentTests : IDisposable
         Assert.Equal("token-2", tokens.GetApiToken());
     }
 
-    private JobExecutor Executor(IInstallerRunner runner) => new(_paths, _api,
-        new DownloadService(_paths, _api, NullLogger<DownloadService>.Instance), runner,
+    [Fact]
+    public async Task Agent_EnrolsChecksInAndUploadsItsInventory_ToTheRealServer()
+    {
+        using var server = new ServerFactory();
+        string token = await server.SetupAsync();
+        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
+        var config = new ConfigProvider(_paths);
+        var tokens = new TokenStore(_paths);
+        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
+
+        Assert.True(await Checkin(config, tokens, api, new JobQueue(), new InventoryTrigger()).RunOnceAsync(default));
+        await Inventory(api).RunOnceAsync(forceUpload: false, default);
+
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AlleNoDbContext>();
+        var device = await db.Devices.Include(d => d.HardwareInventory).SingleAsync();
+        Assert.Equal(config.GetDeviceId(), device.Id);
+        Assert.Equal(string.Join(',', JobExecutor.SupportedActions), device.SupportedActionsCsv);
+        Assert.Equal("Dell Inc.", device.HardwareInventory!.Manufacturer);
+        Assert.Equal(InventoryStateFile.LoadHash(_paths), device.LastInventoryHash);
+        Assert.Equal(1, await db.BitLockerStatuses.CountAsync());
+    }
+
+    private JobExecutor Executor(IInstallerRunner runner, IServerApiClient? api = null) => new(_paths, api ?? _api,
+        new DownloadService(_paths, api ?? _api, NullLogger<DownloadService>.Instance), runner,
         new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
+
+    private InventoryWorker Inventory(IServerApiClient api) => new(_paths, api, new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance),
+        new RegistrySoftwareCollector(NullLogger<RegistrySoftwareCollector>.Instance), new InventoryTrigger(),
+        new BitLockerCollector(NullLogger<BitLockerCollector>.Instance), NullLogger<InventoryWorker>.Instance);
+
+    private CheckinWorker Checkin(ConfigProvider config, TokenStore tokens, IServerApiClient api, JobQueue queue, InventoryTrigger trigger)
+        => new(config, tokens, new MachineIdProvider(config, NullLogger<MachineIdProvider>.Instance),
+            new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance), api, queue, Executor(new FakeRunner(0, false), api),
+            trigger, _paths, NullLogger<CheckinWorker>.Instance);
 
     private static JobDto UninstallJob() => new()
     {
