@@ -18,6 +18,7 @@ public static class Program
                 return CliCommands.RunVersion();
             case "unenroll":
                 return await CliCommands.RunUnenrollAsync();
+            // "tray": das Begleitprogramm kommt mit seinem eigenen Issue (eine Zeile hier).
         }
 
         var builder = Host.CreateApplicationBuilder(args);

@@ -146,7 +146,7 @@ public sealed class AgentTests : IDisposable
         Assert.Equal(string.Join(',', JobExecutor.SupportedActions), device.SupportedActionsCsv);
         Assert.Equal("Dell Inc.", device.HardwareInventory!.Manufacturer);
         Assert.Equal(InventoryStateFile.LoadHash(_paths), device.LastInventoryHash);
-        Assert.Equal(1, await db.BitLockerStatuses.CountAsync());
+        Assert.Equal(1, await db.BitLockerRecoveryKeys.CountAsync());
     }
 
     private JobExecutor Executor(IInstallerRunner runner, IServerApiClient? api = null) => new(_paths, api ?? _api,
