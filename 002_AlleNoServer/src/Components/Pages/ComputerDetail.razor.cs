@@ -532,7 +532,7 @@ public class ComputerDetail : LiveComponentBase
             // The service's own message is shown. It is a warning when nothing was sent, which
             // does not throw.
             var result = await WakeSvc.WakeAsync(DeviceId);
-            Snackbar.Add(result.Message, result.Sent ? Severity.Success : Severity.Warning);
+            Snackbar.Add(result.Message, result.Success ? Severity.Success : Severity.Warning);
         });
 
     private void OpenRestartDialog()
