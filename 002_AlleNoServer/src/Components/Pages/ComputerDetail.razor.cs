@@ -6,8 +6,10 @@ using AlleNo.Server.Services;
 using AlleNo.Shared.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using MudBlazor;
 
 namespace AlleNo.Server.Components.Pages;
@@ -39,6 +41,9 @@ public class ComputerDetail : LiveComponentBase
     [Inject] private InventoryService Inventory { get; set; } = default!;
     [Inject] private WakeOnLanService WakeSvc { get; set; } = default!;
     [Inject] private DeviceService Devices { get; set; } = default!;
+    [Inject] private BitLockerService BitLocker { get; set; } = default!;
+    [Inject] private IJSRuntime JS { get; set; } = default!;
+    [CascadingParameter] private Task<AuthenticationState>? AuthState { get; set; }
 
     private DeviceDetail? _device;
     private DeviceHardwareView? _hardware;
@@ -53,6 +58,13 @@ public class ComputerDetail : LiveComponentBase
     // Letzte Windows-Update-Prüfung für diesen PC (null = noch keine — der Agent meldet
     // sie ab 0.13.0, d. h. nach dem nächsten Scan/Start).
     private WindowsUpdateStatus? _windowsUpdate;
+
+    // BitLocker-Stand, Schlüssel-Safe und Zugriffsprotokoll dieses PCs (null bis zum Laden).
+    private BitLockerDeviceView? _bitLocker;
+    // Angezeigte Wiederherstellungskennwörter je Schlüssel; bleiben beim Live-Nachladen sichtbar,
+    // bis „Verbergen“ geklickt wird.
+    private readonly Dictionary<Guid, string> _revealedKeys = new();
+    private bool _retireDialogOpen;
 
     // Deinstallieren-Assistent: bestätigt das aufgelöste Kommando vor dem Anlegen des
     // Auftrags (siehe UninstallPlan — der Registry-Befehl wird nie stillschweigend
@@ -402,7 +414,52 @@ public class ComputerDetail : LiveComponentBase
         // A null result is a valid state and means no Windows Update report has arrived yet; the
         // tab and CanInstallWu both handle it.
         _windowsUpdate = await WindowsUpdates.GetStatusAsync(DeviceId);
+        _bitLocker = await BitLocker.GetDeviceViewAsync(DeviceId);
     }
+
+    /// <summary>Zeigt oder kopiert einen Wiederherstellungsschlüssel; der Dienst trägt jeden Zugriff
+    /// ins Protokoll ein.</summary>
+    private Task RevealKeyAsync(BitLockerKeyView key, BitLockerKeyAccess action) =>
+        RunExclusiveAsync(async () =>
+        {
+            var user = AuthState is null ? null : (await AuthState).User;
+            var (value, error) = await BitLocker.RevealAsync(key.Id, user?.FindFirst("dc:username")?.Value ?? user?.Identity?.Name ?? "", action);
+            if (value is null)
+            {
+                Snackbar.Add(error ?? "Der Schlüssel ist nicht lesbar.", Severity.Error);
+                return;
+            }
+            if (action == BitLockerKeyAccess.Copied)
+            {
+                await JS.InvokeVoidAsync("alleNo.copyText", value);
+                Snackbar.Add("Wiederherstellungsschlüssel in die Zwischenablage kopiert.", Severity.Info);
+            }
+            else
+            {
+                _revealedKeys[key.Id] = value;
+            }
+            _bitLocker = await BitLocker.GetDeviceViewAsync(DeviceId);
+        });
+
+    private Task RequestBitLockerRefreshAsync() =>
+        RunExclusiveAsync(async () =>
+        {
+            if (await BitLocker.RequestRefreshAsync(DeviceId))
+            {
+                Snackbar.Add("Angefordert — der PC meldet den BitLocker-Stand mit seinem nächsten Inventar.", Severity.Info);
+            }
+        });
+
+    private Task RetireAsync() =>
+        RunExclusiveAsync(async () =>
+        {
+            _retireDialogOpen = false;
+            if (await Devices.RetireDeviceAsync(DeviceId))
+            {
+                Snackbar.Add("PC stillgelegt — offene Aufträge storniert, der Agent hat keinen Zugang mehr.", Severity.Success);
+            }
+            await LoadDataAsync();
+        });
 
     /// <summary>Paket-Aktualisieren: legt für genau dieses Gerät einen Installations-Auftrag der
     /// neuesten Version an — derselbe Weg wie die Update-Matrix (Duplikat-Schutz inklusive).</summary>
@@ -780,6 +837,15 @@ public class ComputerDetail : LiveComponentBase
             TextLine(Typo.h6, Plain($"Deinstallieren – {_uninstallState?.PackageName}")),
             RenderUninstallDialogContent(),
             RenderUninstallDialogActions()));
+
+        builder.AddContent(24, Dialog(_retireDialogOpen, value => _retireDialogOpen = value,
+            TextLine(Typo.h6, Plain($"Stilllegen – {_device?.Name}")),
+            Alert(Severity.Warning, Plain("Offene Aufträge werden storniert und der Agent verliert seinen Zugang. Der PC bleibt mit seinen Daten in der Liste der stillgelegten Geräte; eine erneute Anmeldung ist nicht möglich.")),
+            actions =>
+            {
+                actions.AddContent(0, CancelButton(() => _retireDialogOpen = false));
+                actions.AddContent(1, Button("Stilllegen", Variant.Filled, Color.Error, Icons.Material.Filled.Block, onClick: Click(RetireAsync)));
+            }));
     }
 
     private RenderFragment RenderHeader() => builder =>
@@ -860,6 +926,10 @@ public class ComputerDetail : LiveComponentBase
             builder.AddContent(8, Button("Einschalten (WOL)", Variant.Outlined, Color.Success, Icons.Material.Filled.FlashOn, onClick: Click(WakeAsync)));
         }
         builder.AddContent(9, Button("Alle Aufträge", Variant.Outlined, startIcon: Icons.Material.Filled.Refresh, href: "/auftraege"));
+        if (!decommissioned)
+        {
+            builder.AddContent(10, Button("Stilllegen", Variant.Text, Color.Error, Icons.Material.Filled.Block, onClick: Click(() => _retireDialogOpen = true)));
+        }
         builder.CloseElement();
     };
 
@@ -877,7 +947,8 @@ public class ComputerDetail : LiveComponentBase
             // The tab title shows the full inventory count, not the filtered one.
             tabs.AddContent(2, TabPanel($"Software ({_software.Count})", Icons.Material.Filled.Apps, RenderSoftwareTab()));
             tabs.AddContent(3, TabPanel("Windows-Update", Icons.Material.Filled.SystemUpdate, RenderWindowsUpdateTab()));
-            tabs.AddContent(4, TabPanel("Aufträge", Icons.Material.Filled.Assignment, RenderJobsTab()));
+            tabs.AddContent(4, TabPanel("BitLocker", Icons.Material.Filled.Lock, RenderBitLockerTab()));
+            tabs.AddContent(5, TabPanel("Aufträge", Icons.Material.Filled.Assignment, RenderJobsTab()));
         }));
         builder.CloseComponent();
     };
@@ -1200,6 +1271,123 @@ public class ComputerDetail : LiveComponentBase
                 // A size of zero or less is shown as an em dash.
                 table.AddContent(10, update.SizeBytes > 0 ? UiHelpers.FormatBytes(update.SizeBytes) : "—");
                 table.CloseElement();
+                table.CloseElement();
+            }
+            table.CloseElement();
+        }, striped: true));
+    };
+
+    private RenderFragment RenderBitLockerTab() => builder =>
+    {
+        var refresh = Button("Jetzt aktualisieren", Variant.Outlined, Color.Primary, Icons.Material.Filled.Refresh,
+            _device?.Status == DeviceStatus.Retired, onClick: Click(RequestBitLockerRefreshAsync), size: Size.Small);
+        if (_bitLocker?.Status is not { } status)
+        {
+            builder.AddContent(0, Alert(Severity.Info,
+                Plain("Noch keine BitLocker-Meldung. Der Agent (ab Version 1.19.0) meldet den Stand wenige Minuten nach dem Start."),
+                dense: true, cssClass: "mb-3"));
+            builder.AddContent(1, refresh);
+            return;
+        }
+
+        var view = _bitLocker;
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "style", "display:flex; align-items:center; gap:8px; flex-wrap:wrap;");
+        builder.AddAttribute(4, "class", "mb-3");
+        builder.AddContent(5, Chip(BitLockerUi.Color(status.SystemDriveState), BitLockerUi.LongLabel(status.SystemDriveState, status.SystemDrivePercent), variant: Variant.Filled));
+        builder.AddContent(6, TextLine(Typo.caption, Plain($"Stand: {UiHelpers.RelativeTime(status.ReportedAtUtc)}"), "dc-kpi-hint"));
+        builder.AddContent(7, refresh);
+        builder.CloseElement();
+        if (status.Error is not null)
+        {
+            builder.AddContent(8, Alert(Severity.Warning, Plain("Der Agent meldet: " + status.Error), dense: true, cssClass: "mb-3"));
+        }
+
+        if (view.Volumes.Count > 0)
+        {
+            builder.AddContent(9, SimpleTable(table =>
+            {
+                table.AddMarkupContent(0, "<thead><tr><th>Laufwerk</th><th>Art</th><th>Zustand</th><th>Verfahren</th><th>Schutz</th></tr></thead>");
+                table.OpenElement(1, "tbody");
+                foreach (var volume in view.Volumes)
+                {
+                    var state = BitLockerUi.VolumeState(volume);
+                    table.OpenElement(2, "tr");
+                    table.AddContent(3, Cell(volume.MountPoint ?? "—"));
+                    table.AddContent(4, Cell(BitLockerService.VolumeTypeLabel(volume.VolumeType)));
+                    table.OpenElement(5, "td");
+                    table.AddContent(6, Chip(BitLockerUi.Color(state), BitLockerUi.LongLabel(state, volume.EncryptionPercentage)));
+                    if (volume.IsLocked)
+                    {
+                        table.AddContent(7, Chip(Color.Warning, "gesperrt"));
+                    }
+                    table.CloseElement();
+                    table.AddContent(8, Cell(volume.EncryptionMethod));
+                    table.AddContent(9, Cell(BitLockerService.ProtectorList(volume.ProtectorTypesCsv)));
+                    table.CloseElement();
+                }
+                table.CloseElement();
+            }, cssClass: "mb-6"));
+        }
+
+        builder.AddContent(10, TextLine(Typo.h6, Plain("Wiederherstellungsschlüssel"), gutterBottom: true));
+        if (view.Keys.Count == 0)
+        {
+            builder.AddContent(11, Alert(Severity.Info, Plain("Der PC hat noch keinen Wiederherstellungsschlüssel gemeldet."), dense: true, cssClass: "mb-6"));
+        }
+        else
+        {
+            builder.AddContent(12, SimpleTable(table =>
+            {
+                table.AddMarkupContent(0, "<thead><tr><th>Laufwerk</th><th>Kennung</th><th>Wiederherstellungskennwort</th><th>Zuletzt gemeldet</th><th></th></tr></thead>");
+                table.OpenElement(1, "tbody");
+                foreach (var key in view.Keys)
+                {
+                    var shown = _revealedKeys.TryGetValue(key.Id, out var password);
+                    table.OpenElement(2, "tr");
+                    table.AddContent(3, Cell(key.MountPoint ?? "—"));
+                    table.AddContent(4, Cell(key.KeyId));
+                    table.OpenElement(5, "td");
+                    table.AddContent(6, Code(shown ? password! : BitLockerUi.MaskedPassword));
+                    table.CloseElement();
+                    table.OpenElement(7, "td");
+                    table.AddContent(8, UiHelpers.RelativeTime(key.LastSeenUtc));
+                    if (key.RemovedAtUtc is not null)
+                    {
+                        table.AddContent(9, Chip(Color.Default, "nicht mehr auf dem PC", "ml-2"));
+                    }
+                    table.CloseElement();
+                    table.OpenElement(10, "td");
+                    table.AddAttribute(11, "style", "text-align:right; white-space:nowrap;");
+                    table.AddContent(12, shown
+                        ? Button("Verbergen", size: Size.Small, startIcon: Icons.Material.Filled.VisibilityOff, onClick: Click(() => _revealedKeys.Remove(key.Id)))
+                        : Button("Anzeigen", size: Size.Small, startIcon: Icons.Material.Filled.Visibility, onClick: Click(() => RevealKeyAsync(key, BitLockerKeyAccess.Shown))));
+                    table.AddContent(13, Button("Kopieren", size: Size.Small, startIcon: Icons.Material.Filled.ContentCopy, onClick: Click(() => RevealKeyAsync(key, BitLockerKeyAccess.Copied))));
+                    table.CloseElement();
+                    table.CloseElement();
+                }
+                table.CloseElement();
+            }, cssClass: "mb-6"));
+        }
+
+        builder.AddContent(13, TextLine(Typo.h6, Plain($"Zugriffe auf Schlüssel (letzte {BitLockerService.AccessLogShown})"), gutterBottom: true));
+        if (view.Accesses.Count == 0)
+        {
+            builder.AddContent(14, TextLine(Typo.body2, Plain("Noch kein Schlüssel angezeigt oder kopiert.")));
+            return;
+        }
+        builder.AddContent(15, SimpleTable(table =>
+        {
+            table.AddMarkupContent(0, "<thead><tr><th>Zeitpunkt</th><th>Benutzer</th><th>Schlüssel</th><th>Laufwerk</th><th>Zugriff</th></tr></thead>");
+            table.OpenElement(1, "tbody");
+            foreach (var access in view.Accesses)
+            {
+                table.OpenElement(2, "tr");
+                table.AddContent(3, Cell(UiHelpers.AbsoluteTime(access.AccessedAtUtc)));
+                table.AddContent(4, Cell(access.UserName));
+                table.AddContent(5, Cell(access.KeyId));
+                table.AddContent(6, Cell(access.MountPoint ?? "—"));
+                table.AddContent(7, Cell(access.Action == BitLockerKeyAccess.Copied ? "kopiert" : "angezeigt"));
                 table.CloseElement();
             }
             table.CloseElement();
