@@ -14,6 +14,8 @@ using MudBlazor.Services;
 using Serilog;
 
 var builder = WebApplication.CreateBuilder(args);
+// Framework and MudBlazor files (_framework/, _content/) from the build output in every environment.
+builder.WebHost.UseStaticWebAssets();
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);
