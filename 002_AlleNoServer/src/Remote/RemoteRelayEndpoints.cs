@@ -11,12 +11,13 @@ namespace AlleNo.Server.Remote;
 /// Das Relais der Fernwartung: der Helfer-Agent tritt unter <see cref="ApiRoutes.RemoteAgentTemplate"/> bei
 /// (Agent-Token und Beitritts-Geheimnis), der Admin-Browser unter <see cref="ApiRoutes.RemoteViewerTemplate"/>
 /// (Anmelde-Cookie). Nachrichten laufen unverändert durch; das Relais liest nur ScreenInfo und ConsentState.
+/// Map statt MapGet: über HTTP/2 kommt der WebSocket-Aufbau als CONNECT.
 /// </summary>
 public static class RemoteRelayEndpoints
 {
     public static void MapRemoteRelay(this WebApplication app)
     {
-        app.MapGet(ApiRoutes.RemoteAgentTemplate, async (Guid sessionId, HttpContext http, RemoteSessionRegistry registry, RemoteAssistService remote) =>
+        app.Map(ApiRoutes.RemoteAgentTemplate, async (Guid sessionId, HttpContext http, RemoteSessionRegistry registry, RemoteAssistService remote) =>
         {
             if (!http.WebSockets.IsWebSocketRequest)
                 return Results.BadRequest();
@@ -59,7 +60,7 @@ public static class RemoteRelayEndpoints
             return Results.Empty;
         }).RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = AgentAuthScheme.Scheme });
 
-        app.MapGet(ApiRoutes.RemoteViewerTemplate, async (Guid sessionId, HttpContext http, RemoteSessionRegistry registry) =>
+        app.Map(ApiRoutes.RemoteViewerTemplate, async (Guid sessionId, HttpContext http, RemoteSessionRegistry registry) =>
         {
             if (!http.WebSockets.IsWebSocketRequest)
                 return Results.BadRequest();
