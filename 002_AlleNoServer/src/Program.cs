@@ -72,6 +72,10 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddScoped<ScriptService>();
+builder.Services.AddScoped<ScheduleService>();
+builder.Services.AddScoped<PlanService>();
+builder.Services.AddHostedService<ScheduleRunner>();
 
 var app = builder.Build();
 

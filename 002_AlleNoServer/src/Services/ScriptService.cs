@@ -9,8 +9,8 @@ public sealed class ScriptService
     /// <summary>Maximale Länge eines Skript-Inhalts (wird in die Datenbank geschrieben).</summary>
     private const int MaxContentLength = 200_000;
 
-    /// <summary>Status, in denen ein Paket-Schritt abgeschlossen ist.</summary>
-    private static readonly JobStatus[] TerminalStatuses = [JobStatus.Succeeded, JobStatus.Failed, JobStatus.Cancelled];
+    /// <summary>Status, in denen ein Skript-Auftrag abgeschlossen ist.</summary>
+    private static readonly JobStatus[] TerminalStatuses = [JobStatus.Succeeded, JobStatus.SucceededRebootRequired, JobStatus.Failed, JobStatus.Cancelled, JobStatus.Expired];
 
     private readonly Data.AlleNoDbContext _db;
     private readonly UiEventService _events;
@@ -118,7 +118,7 @@ public sealed class ScriptService
     }
 
     /// <summary>
-    /// Löscht ein Skript (weich). Skripte, die gerade in laufenden Paket-Schritten verwendet werden,
+    /// Löscht ein Skript (weich). Skripte, die gerade in offenen Aufträgen verwendet werden,
     /// können nicht gelöscht werden.
     /// </summary>
     public async Task<(bool Ok, string Message)> DeleteAsync(Guid id)
@@ -131,14 +131,14 @@ public sealed class ScriptService
 
         // Any status outside TerminalStatuses counts as active, so a status added to JobStatus
         // later also blocks deletion until it is listed there.
-        var activeRuns = await _db.PackageRunSteps
-            .CountAsync(s => s.ScriptId == id && !TerminalStatuses.Contains(s.Status));
+        var activeRuns = await _db.DeploymentJobs
+            .CountAsync(j => j.ScriptId == id && !TerminalStatuses.Contains(j.Status));
         if (activeRuns > 0)
         {
             return (false, $"'{script.Name}' läuft gerade auf {activeRuns} Geräte(n) und kann nicht gelöscht werden.");
         }
 
-        // Soft delete keeps the row, so existing package run steps still resolve their ScriptId.
+        // Soft delete keeps the row, so existing jobs still resolve their ScriptId.
         // Every query in this class filters on IsDeleted.
         script.IsDeleted = true;
         script.UpdatedAtUtc = DateTime.UtcNow;

@@ -38,6 +38,7 @@ public partial class JobDetail : LiveComponentBase
         { PackageVersion: { } v } => $"{(v.Package?.Name ?? "(unbekannt)")} {v.Version}",
         { Script: { } s } => s.Name,
         { Action: JobAction.Restart } => "Neustart",
+        { Action: JobAction.InstallWindowsUpdates } => "Windows-Updates",
         _ => _job?.MessageTitle ?? "Nachricht"
     };
 
@@ -68,7 +69,7 @@ public partial class JobDetail : LiveComponentBase
         => utc is null ? "—" : UiHelpers.AbsoluteTime(utc.Value);
 
     /// <summary>Beschriftung der Verlaufsquelle für die Zeitleiste.</summary>
-    private static string SourceLabel(string source) => source switch
+    private static string SourceLabel(string? source) => source switch
     {
         "Agent" => "gemeldet vom Agent",
         "Admin" => "Aktion des Administrators",
@@ -78,8 +79,8 @@ public partial class JobDetail : LiveComponentBase
     /// <summary>Farbpunkt eines Zeitleisten-Eintrags nach dem neuen Status.</summary>
     private static string DotColor(JobHistoryEntry entry) => entry.NewStatus switch
     {
-        JobStatus.Succeeded or JobStatus.AlreadyCompliant => "var(--mud-palette-success)",
-        JobStatus.Failed or JobStatus.Missed => "var(--mud-palette-error)",
+        JobStatus.Succeeded => "var(--mud-palette-success)",
+        JobStatus.Failed => "var(--mud-palette-error)",
         JobStatus.Expired => "var(--mud-palette-warning)",
         _ => "var(--mud-palette-info)"
     };

@@ -103,7 +103,7 @@ public partial class Jobs : LiveComponentBase
     protected override async Task LoadDataAsync()
     {
         // Only the first 200 jobs are loaded, so filters and counts cover just those.
-        _jobs = await JobSvc.GetJobsAsync(take: 200);
+        _jobs = await JobSvc.GetJobsAsync(limit: 200);
 
         _schedules = await ScheduleSvc.GetSchedulesAsync();
 
@@ -115,6 +115,15 @@ public partial class Jobs : LiveComponentBase
 
     private static string IntervalLabel(int hours) =>
         ScheduleService.IntervalPresets.FirstOrDefault(p => p.Hours == hours).Label ?? $"Alle {hours} h";
+
+    /// <summary>Beschriftung eines Neustart-Vorlaufs aus <see cref="JobService.AllowedRestartDelays"/>.</summary>
+    private static string RestartDelayLabel(int minutes) => minutes switch
+    {
+        < 60 => $"In {minutes} Minuten",
+        60 => "In 1 Stunde",
+        < 1440 => $"In {minutes / 60} Stunden",
+        _ => $"In {minutes / 1440} Tagen"
+    };
 
     private Task OpenScheduleDialog() => RunExclusiveAsync(async () =>
     {

@@ -1044,5 +1044,7 @@ public partial class Plans : LiveComponentBase
         /// place on the draft held in _editSteps.
         /// </summary>
         public bool ContinueOnError { get; set; }
+
+        public bool IsScript => ScriptId is not null;
     }
 }

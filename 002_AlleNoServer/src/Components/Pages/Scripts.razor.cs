@@ -71,7 +71,7 @@ public partial class Scripts : LiveComponentBase
     {
         // Hidden scripts are included so that withdrawn ones still show in the table and can be
         // edited or re-enabled.
-        _scripts = await ScriptSvc.GetScriptsAsync(includeHidden: true);
+        _scripts = await ScriptSvc.GetScriptsAsync(includeDisabled: true);
         var devices = await DeviceSvc.GetDevicesAsync();
         // Pending devices are left out, so they never appear in the run dialog and cannot receive
         // script jobs.

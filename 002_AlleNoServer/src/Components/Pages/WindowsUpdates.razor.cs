@@ -525,8 +525,7 @@ public class WindowsUpdates : LiveComponentBase
     /// events leave the table unchanged.
     /// </summary>
     protected override bool ShouldReload(UiEvent e) => e.Type is
-        UiEventType.DeviceStatusChanged or UiEventType.DeviceStatusChanged or
-        UiEventType.WindowsUpdateChanged;
+        UiEventType.DeviceStatusChanged or UiEventType.WindowsUpdateChanged;
 
     protected override async Task LoadDataAsync()
     {
