@@ -1,0 +1,56 @@
+using AlleNo.Server.Services;
+using AlleNo.Shared.Dtos;
+using AlleNo.Shared.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlleNo.Tests;
+
+/// <summary>The script library's rules.</summary>
+public class ScriptServiceTests : IDisposable
+{
+    private readonly TestDb _t = new();
+    private readonly ScriptService _scripts;
+
+    public ScriptServiceTests() => _scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
+
+    public void Dispose() => _t.Dispose();
+
+    private static ScriptRequest Request(string content = "Get-Date", string codes = "0", int timeout = 30, string? password = null)
+        => new() { Name = " Aufräumen ", Content = content, SuccessExitCodes = codes, TimeoutMinutes = timeout,
+            NetworkPath = @"\\srv\share", NetworkUser = "svc", NetworkPassword = password };
+
+    [Fact]
+    public async Task CreateAndUpdate_NormalizeInput_AndKeepTheStoredPassword()
+    {
+        var script = await _scripts.CreateAsync(Request(codes: " 3010, 0,3010 ", password: "geheim"));
+        Assert.Equal(("Aufräumen", "3010,0"), (script.Name, script.SuccessExitCodes));
+
+        Assert.True(await _scripts.UpdateAsync(script.Id, Request(content: "Get-Date -Format o")));
+        var stored = await _t.NewContext().Scripts.SingleAsync();
+        Assert.Equal("Get-Date -Format o", stored.Content);
+        Assert.Equal("geheim", _t.Secrets.Unprotect(stored.NetworkPasswordEncrypted));
+        Assert.False(await _scripts.UpdateAsync(Guid.NewGuid(), Request()));
+
+        await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(content: " ")));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(timeout: 1441)));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(codes: "0,x")));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(content: new string('a', 200_001))));
+    }
+
+    [Fact]
+    public async Task Delete_IsRefusedWhileAJobIsOpen_AndAllowedOnceItEndedWithReboot()
+    {
+        var script = await _scripts.CreateAsync(Request());
+        var device = JobTestData.Device(_t.Db);
+        var jobs = JobTestData.Jobs(_t);
+        await jobs.CreateScriptJobsAsync([device.Id], script.Id);
+        var jobId = await _t.Db.DeploymentJobs.Select(j => j.Id).SingleAsync();
+
+        Assert.False((await _scripts.DeleteAsync(script.Id)).Ok);
+        await jobs.ApplyAgentStatusAsync(jobId, device.Id, new JobStatusReport { Status = JobStatus.SucceededRebootRequired, ExitCode = 3010 });
+        Assert.True((await _scripts.DeleteAsync(script.Id)).Ok);
+        Assert.Empty(await _scripts.GetScriptsAsync());
+        await Assert.ThrowsAsync<ArgumentException>(() => jobs.CreateScriptJobsAsync([device.Id], script.Id));
+    }
+}
