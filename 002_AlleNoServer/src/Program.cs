@@ -14,9 +14,12 @@ using MudBlazor.Services;
 using Serilog;
 
 var builder = WebApplication.CreateBuilder(args);
+// Framework and MudBlazor files (_framework/, _content/) from the build output in every environment.
+builder.WebHost.UseStaticWebAssets();
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);
+var restoredFrom = BackupService.ApplyStagedRestore(paths);
 
 builder.Services.AddSerilog(log => log
     .MinimumLevel.Information()
@@ -72,12 +75,21 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddSingleton<LogReader>();
+builder.Services.AddScoped<UserService>();
+builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
+builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestService>();
+builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
+builder.Services.AddScoped<AgentUpdateService>();
+builder.Services.AddSingleton<BackupService>();
 builder.Services.AddScoped<ScriptService>();
 builder.Services.AddScoped<ScheduleService>();
 builder.Services.AddScoped<PlanService>();
 builder.Services.AddHostedService<ScheduleRunner>();
 
 var app = builder.Build();
+if (restoredFrom is not null)
+    app.Logger.LogWarning("Sicherung wiederhergestellt; der vorherige Stand liegt in {SafetyCopy}.", restoredFrom);
 
 using (var scope = app.Services.CreateScope())
 {
@@ -90,6 +102,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapAgentApi();
+app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 
