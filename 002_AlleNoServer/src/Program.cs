@@ -14,7 +14,7 @@ using MudBlazor.Services;
 using Serilog;
 
 var builder = WebApplication.CreateBuilder(args);
-// Framework and MudBlazor files (_framework/, _content/) from the build output in every environment.
+// Serves the framework and package assets (blazor.web.js, MudBlazor) also outside Development.
 builder.WebHost.UseStaticWebAssets();
 
 var paths = new ServerPaths(builder.Configuration);
@@ -68,6 +68,8 @@ builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
 builder.Services.AddSingleton<PackageStore>();
 builder.Services.AddScoped<PackageService>();
+builder.Services.AddSingleton<InstallerAnalyzer>();
+builder.Services.AddScoped<ImportExportService>();
 builder.Services.AddScoped<UpdateMatrixService>();
 builder.Services.AddScoped<JobService>();
 builder.Services.AddScoped<DeviceService>();
@@ -75,6 +77,7 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddScoped<ScriptService>();
 builder.Services.AddSingleton<LogReader>();
 builder.Services.AddScoped<UserService>();
 builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
@@ -82,7 +85,6 @@ builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestServi
 builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
 builder.Services.AddScoped<AgentUpdateService>();
 builder.Services.AddSingleton<BackupService>();
-builder.Services.AddScoped<ScriptService>();
 builder.Services.AddScoped<ScheduleService>();
 builder.Services.AddScoped<PlanService>();
 builder.Services.AddHostedService<ScheduleRunner>();
@@ -102,6 +104,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapAgentApi();
+app.MapPackageAdminEndpoints();
 app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();

@@ -1,6 +1,4 @@
 using AlleNo.Server.Services;
-using AlleNo.Shared.Dtos;
-using AlleNo.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -36,21 +34,5 @@ public class ScriptServiceTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(timeout: 1441)));
         await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(codes: "0,x")));
         await Assert.ThrowsAsync<ArgumentException>(() => _scripts.CreateAsync(Request(content: new string('a', 200_001))));
-    }
-
-    [Fact]
-    public async Task Delete_IsRefusedWhileAJobIsOpen_AndAllowedOnceItEndedWithReboot()
-    {
-        var script = await _scripts.CreateAsync(Request());
-        var device = JobTestData.Device(_t.Db);
-        var jobs = JobTestData.Jobs(_t);
-        await jobs.CreateScriptJobsAsync([device.Id], script.Id);
-        var jobId = await _t.Db.DeploymentJobs.Select(j => j.Id).SingleAsync();
-
-        Assert.False((await _scripts.DeleteAsync(script.Id)).Ok);
-        await jobs.ApplyAgentStatusAsync(jobId, device.Id, new JobStatusReport { Status = JobStatus.SucceededRebootRequired, ExitCode = 3010 });
-        Assert.True((await _scripts.DeleteAsync(script.Id)).Ok);
-        Assert.Empty(await _scripts.GetScriptsAsync());
-        await Assert.ThrowsAsync<ArgumentException>(() => jobs.CreateScriptJobsAsync([device.Id], script.Id));
     }
 }

@@ -9,7 +9,7 @@ public sealed class ScriptService
     /// <summary>Maximale Länge eines Skript-Inhalts (wird in die Datenbank geschrieben).</summary>
     private const int MaxContentLength = 200_000;
 
-    /// <summary>Status, in denen ein Skript-Auftrag abgeschlossen ist.</summary>
+    /// <summary>Status, in denen ein Auftrag abgeschlossen ist.</summary>
     private static readonly JobStatus[] TerminalStatuses = [JobStatus.Succeeded, JobStatus.SucceededRebootRequired, JobStatus.Failed, JobStatus.Cancelled, JobStatus.Expired];
 
     private readonly Data.AlleNoDbContext _db;
