@@ -44,6 +44,7 @@ public static class Program
         builder.Services.AddSingleton<InventoryTrigger>();
         builder.Services.AddSingleton<JobQueue>();
         builder.Services.AddSingleton<JobExecutor>();
+        builder.Services.AddSingleton<AgentUpdater>();
         builder.Services.AddSingleton<DownloadService>();
         builder.Services.AddSingleton<IInstallerRunner, InstallerRunner>();
 

@@ -13,7 +13,7 @@ namespace AlleNo.Tests;
 
 /// <summary>The agent's own parts against a fake server; the data root comes from ALLENO_AGENT_DATA (process-wide, hence one collection).</summary>
 [Collection("agent")]
-public sealed class AgentTests : IDisposable
+public sealed partial class AgentTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("alleno-agent-").FullName;
     private readonly AgentPaths _paths;
@@ -160,7 +160,7 @@ public sealed class AgentTests : IDisposable
     private CheckinWorker Checkin(ConfigProvider config, TokenStore tokens, IServerApiClient api, JobQueue queue, InventoryTrigger trigger)
         => new(config, tokens, new MachineIdProvider(config, NullLogger<MachineIdProvider>.Instance),
             new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance), api, queue, Executor(new FakeRunner(0, false), api),
-            trigger, _paths, NullLogger<CheckinWorker>.Instance);
+            trigger, new AgentUpdater(_paths, api, queue, NullLogger<AgentUpdater>.Instance), _paths, NullLogger<CheckinWorker>.Instance);
 
     private static JobDto UninstallJob() => new()
     {
@@ -199,6 +199,12 @@ public sealed class AgentTests : IDisposable
 
         public Task<DownloadApiOutcome> DownloadPackageAsync(Guid packageVersionId, string destinationPath, long expectedSizeBytes,
             Func<long, long, Task>? progress, CancellationToken ct) => throw new NotSupportedException();
+
+        public Task<bool> DownloadAgentMsiAsync(string destinationPath, CancellationToken ct)
+        {
+            File.WriteAllText(destinationPath, "MSI");
+            return Task.FromResult(true);
+        }
 
         public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct)
         {

@@ -29,6 +29,18 @@ public sealed class JobQueue
         return _channel.Writer.TryWrite(job);
     }
 
+    /// <summary>Kein Auftrag wartet oder läuft (Agent-Update).</summary>
+    public bool IsIdle
+    {
+        get
+        {
+            lock (_queuedOrRunning)
+            {
+                return _queuedOrRunning.Count == 0;
+            }
+        }
+    }
+
     /// <summary>Der Auftrag ist fertig (gleich wie): eine neue Lieferung darf wieder eingereiht werden.</summary>
     public void Complete(Guid jobId)
     {

@@ -90,6 +90,10 @@ public sealed class AgentPaths
     public string CompanionDir { get; }
     public string CurrentJobFile => Path.Combine(StateDir, "current-job.json");
     public string InventoryLastFile => Path.Combine(StateDir, "inventory-last.json");
+    /// <summary>Agent-Update: angebotene Version und Zahl der Versuche.</summary>
+    public string AgentUpdateStateFile => Path.Combine(StateDir, "agent-update.json");
+    /// <summary>Protokoll des Agent-Updates (mit dem msiexec-Protokoll).</summary>
+    public string AgentUpdateLogFile => Path.Combine(LogsDir, "agent-update.log");
 
     /// <summary>
     /// Entwicklungs-Fallback: Datei-Konfiguration im Root-Verzeichnis.

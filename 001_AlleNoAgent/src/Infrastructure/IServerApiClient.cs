@@ -12,6 +12,8 @@ public interface IServerApiClient
     Task<DownloadApiOutcome> DownloadPackageAsync(Guid packageVersionId, string destinationPath, long expectedSizeBytes,
         Func<long, long, Task>? progress, CancellationToken ct);
 
+    Task<bool> DownloadAgentMsiAsync(string destinationPath, CancellationToken ct);
+
     Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct);
 
     Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct);

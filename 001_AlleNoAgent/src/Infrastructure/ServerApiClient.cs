@@ -160,6 +160,22 @@ public sealed class ServerApiClient : IServerApiClient, IDisposable
         return DownloadApiOutcome.Downloaded;
     }
 
+    /// <summary>The agent MSI the server ships (GET downloads/agent.msi, no sign-in needed). False = not served; connection errors throw.</summary>
+    public async Task<bool> DownloadAgentMsiAsync(string destinationPath, CancellationToken ct)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, new Uri(BaseUrl(), "downloads/agent.msi"));
+        using HttpResponseMessage resp = await SendAsync(req, ct, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        if (!resp.IsSuccessStatusCode)
+        {
+            logger.LogWarning("Agent-MSI nicht geladen: {Status}", (int)resp.StatusCode);
+            return false;
+        }
+
+        await using FileStream target = new(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+        await resp.Content.CopyToAsync(target, ct).ConfigureAwait(false);
+        return true;
+    }
+
     public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct) => PostAcceptedAsync(ApiRoutes.Inventory, report, ct);
 
     public Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct) => PostAcceptedAsync(ApiRoutes.WindowsUpdates, report, ct);

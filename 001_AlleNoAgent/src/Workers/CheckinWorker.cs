@@ -8,8 +8,8 @@ namespace AlleNo.Agent.Workers;
 /// <summary>
 /// Registriert den Agent mit dem Enrollment-Token am Server (vorübergehende Fehler werden wiederholt,
 /// eine endgültige Ablehnung beendet die Versuche bis zum nächsten Start) und meldet sich danach in jedem
-/// Abfrageintervall. Die Antwort liefert Aufträge (Warteschlange), Inventuranforderungen und das
-/// Intervall. Ein 401 heißt: das Token gilt nicht mehr, der Agent registriert sich neu.
+/// Abfrageintervall. Die Antwort liefert Aufträge (Warteschlange), Inventuranforderungen, ein Agent-Update
+/// und das Intervall. Ein 401 heißt: das Token gilt nicht mehr, der Agent registriert sich neu.
 /// </summary>
 public sealed class CheckinWorker : BackgroundService
 {
@@ -21,6 +21,7 @@ public sealed class CheckinWorker : BackgroundService
     private readonly JobQueue _queue;
     private readonly JobExecutor _jobExecutor;
     private readonly InventoryTrigger _inventoryTrigger;
+    private readonly AgentUpdater _updater;
     private readonly AgentPaths _paths;
     private readonly ILogger<CheckinWorker> _logger;
 
@@ -35,6 +36,7 @@ public sealed class CheckinWorker : BackgroundService
         JobQueue queue,
         JobExecutor jobExecutor,
         InventoryTrigger inventoryTrigger,
+        AgentUpdater updater,
         AgentPaths paths,
         ILogger<CheckinWorker> logger)
     {
@@ -46,6 +48,7 @@ public sealed class CheckinWorker : BackgroundService
         _queue = queue;
         _jobExecutor = jobExecutor;
         _inventoryTrigger = inventoryTrigger;
+        _updater = updater;
         _paths = paths;
         _logger = logger;
         _pollIntervalSeconds = config.GetPollIntervalSeconds();
@@ -120,6 +123,7 @@ public sealed class CheckinWorker : BackgroundService
             _inventoryTrigger.Request();
         }
 
+        await _updater.OfferAsync(response.AgentUpdateVersion, response.AgentUpdateSha256, cancellationToken);
         return true;
     }
 
@@ -168,5 +172,6 @@ public sealed class CheckinWorker : BackgroundService
         OsVersion = SystemInfo.OsVersion,
         InventoryHash = InventoryStateFile.LoadHash(_paths),
         SupportedActions = JobExecutor.SupportedActions,
+        AgentUpdateFailedVersion = _updater.FailedVersion,
     };
 }
