@@ -89,6 +89,9 @@ builder.Services.AddSingleton<BackupService>();
 builder.Services.AddSingleton<RemoteSessionRegistry>();
 builder.Services.AddScoped<RemoteAssistService>();
 builder.Services.AddHostedService<RemoteSessionSweeper>();
+builder.Services.AddScoped<ScheduleService>();
+builder.Services.AddScoped<PlanService>();
+builder.Services.AddHostedService<ScheduleRunner>();
 
 var app = builder.Build();
 if (restoredFrom is not null)
