@@ -123,7 +123,7 @@ public static class RemoteRelayEndpoints
             while (!session.Ended && !(session.EverConnected && !session.AgentConnected))
                 await Task.Delay(500, ct);
             await viewer.CloseOutputAsync(WebSocketCloseStatus.NormalClosure,
-                session.Ended ? "Sitzung beendet" : "Verbindung zum PC getrennt", CancellationToken.None);
+                session.Ended ? null : "Verbindung zum PC getrennt", CancellationToken.None);
         }
         catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or ObjectDisposedException)
         {
