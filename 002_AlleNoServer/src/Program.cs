@@ -14,9 +14,12 @@ using MudBlazor.Services;
 using Serilog;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves the framework and package assets (blazor.web.js, MudBlazor) also outside Development.
+builder.WebHost.UseStaticWebAssets();
 
 var paths = new ServerPaths(builder.Configuration);
 builder.Services.AddSingleton(paths);
+var restoredFrom = BackupService.ApplyStagedRestore(paths);
 
 builder.Services.AddSerilog(log => log
     .MinimumLevel.Information()
@@ -65,6 +68,8 @@ builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<SetupService>();
 builder.Services.AddSingleton<PackageStore>();
 builder.Services.AddScoped<PackageService>();
+builder.Services.AddSingleton<InstallerAnalyzer>();
+builder.Services.AddScoped<ImportExportService>();
 builder.Services.AddScoped<UpdateMatrixService>();
 builder.Services.AddScoped<JobService>();
 builder.Services.AddScoped<DeviceService>();
@@ -72,8 +77,18 @@ builder.Services.AddScoped<InventoryService>();
 builder.Services.AddScoped<WindowsUpdateService>();
 builder.Services.AddScoped<BitLockerService>();
 builder.Services.AddScoped<WakeOnLanService>();
+builder.Services.AddScoped<ScriptService>();
+builder.Services.AddSingleton<LogReader>();
+builder.Services.AddScoped<UserService>();
+builder.Services.AddScoped<AlleNo.Server.Messaging.SmtpMailService>();
+builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestService>();
+builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
+builder.Services.AddScoped<AgentUpdateService>();
+builder.Services.AddSingleton<BackupService>();
 
 var app = builder.Build();
+if (restoredFrom is not null)
+    app.Logger.LogWarning("Sicherung wiederhergestellt; der vorherige Stand liegt in {SafetyCopy}.", restoredFrom);
 
 using (var scope = app.Services.CreateScope())
 {
@@ -86,6 +101,8 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapAgentApi();
+app.MapPackageAdminEndpoints();
+app.MapSettingsEndpoints();
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode();
 
