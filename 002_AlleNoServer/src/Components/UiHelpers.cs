@@ -155,6 +155,7 @@ public static class UiHelpers
         JobAction.RunScript => "Skript",
         JobAction.ShowMessage => "Nachricht",
         JobAction.Restart => "Neustart",
+        JobAction.InstallWindowsUpdates => "Windows-Updates",
         _ => action.ToString(),
     };
 
