@@ -85,6 +85,9 @@ builder.Services.AddHostedService<AlleNo.Server.Messaging.SmtpFailureDigestServi
 builder.Services.AddSingleton<IAgentPackageInfo, AgentPackageInfo>();
 builder.Services.AddScoped<AgentUpdateService>();
 builder.Services.AddSingleton<BackupService>();
+builder.Services.AddScoped<ScheduleService>();
+builder.Services.AddScoped<PlanService>();
+builder.Services.AddHostedService<ScheduleRunner>();
 
 var app = builder.Build();
 if (restoredFrom is not null)

@@ -1,6 +1,10 @@
 using AlleNo.Agent.Companion;
+using AlleNo.Agent.Execution;
 using AlleNo.Agent.Infrastructure;
+using AlleNo.Agent.Inventory;
 using AlleNo.Shared.Dtos;
+using AlleNo.Shared.Enums;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AlleNo.Tests;
 
@@ -16,20 +20,28 @@ public sealed class CompanionTests : IDisposable
     {
         Environment.SetEnvironmentVariable(AgentPaths.DataRootEnvVar, _root);
         _service = new AgentPaths(isWindowsService: true);
+        _service.EnsureDirectories();
         _tray = AgentPaths.ForCompanion();
     }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
-    public async Task Message_IsTakenByTheTray_AndBothFilesAreGone()
+    public async Task ShowMessageJob_IsHandedToTheTray_AndSucceedsOnceTheTrayTookIt()
     {
-        Task<bool> shown = CompanionChannel.ShowMessageAsync(_service, "Wartung", "Heute ab 18 Uhr", null, TimeSpan.FromSeconds(30), default);
+        var api = new ReportingServer();
+        var executor = new JobExecutor(_service, api, new DownloadService(_service, api, NullLogger<DownloadService>.Instance), null!,
+            new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
+        var job = new JobDto { JobId = Guid.NewGuid(), Action = JobAction.ShowMessage, PackageName = "Nachricht", Version = "",
+            MessageTitle = "Wartung", MessageBody = "Heute ab 18 Uhr", TimeoutMinutes = 5 };
+
+        Task run = executor.ExecuteAsync(job, default);
         CompanionRequest request = await NextRequestAsync();
         Assert.Equal((CompanionRequestKind.Message, "Wartung", "Heute ab 18 Uhr", null), (request.Kind, request.Title, request.Body, request.Sender));
-
         CompanionChannel.Answer(_tray, request, null);
-        Assert.True(await shown);
+        await run;
+
+        Assert.Equal([JobStatus.Acknowledged, JobStatus.Succeeded], api.Reports.Select(r => r.Status));
         Assert.Empty(Directory.GetFiles(_service.CompanionDir));
     }
 
@@ -65,5 +77,26 @@ public sealed class CompanionTests : IDisposable
         }
 
         throw new TimeoutException("Keine Anfrage im Kanal.");
+    }
+
+    /// <summary>Takes the job reports; nothing else is called for a message job.</summary>
+    private sealed class ReportingServer : IServerApiClient
+    {
+        public List<JobStatusReport> Reports { get; } = [];
+
+        public Task<JobApiOutcome> ReportJobStatusAsync(Guid jobId, JobStatusReport report, CancellationToken ct)
+        {
+            Reports.Add(report);
+            return Task.FromResult(JobApiOutcome.Ok);
+        }
+
+        public Task<EnrollApiResult> TryEnrollOnceAsync(EnrollRequest body, CancellationToken ct) => throw new NotSupportedException();
+        public Task<CheckinApiResult> TryCheckinOnceAsync(CheckinRequest body, CancellationToken ct) => throw new NotSupportedException();
+        public Task<DownloadApiOutcome> DownloadPackageAsync(Guid packageVersionId, string destinationPath, long expectedSizeBytes,
+            Func<long, long, Task>? progress, CancellationToken ct) => throw new NotSupportedException();
+        public Task<bool> DownloadAgentMsiAsync(string destinationPath, CancellationToken ct) => throw new NotSupportedException();
+        public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct) => throw new NotSupportedException();
+        public Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct) => throw new NotSupportedException();
+        public Task<bool> UploadBitLockerAsync(BitLockerReport report, CancellationToken ct) => throw new NotSupportedException();
     }
 }
