@@ -149,6 +149,46 @@ public sealed partial class AgentTests : IDisposable
         Assert.Equal(1, await db.BitLockerRecoveryKeys.CountAsync());
     }
 
+    [Fact]
+    public async Task InstallJob_TravelsFromCreationToSucceeded_ThroughServerAndAgent()
+    {
+        using var server = new ServerFactory();
+        string token = await server.SetupAsync();
+        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
+        var config = new ConfigProvider(_paths);
+        var tokens = new TokenStore(_paths);
+        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
+        var queue = new JobQueue();
+        var checkin = Checkin(config, tokens, api, queue, new InventoryTrigger());
+        Assert.True(await checkin.RunOnceAsync(default));
+
+        Guid jobId;
+        using (var scope = server.Services.CreateScope())
+        {
+            var services = scope.ServiceProvider;
+            var deviceId = config.GetDeviceId()!.Value;
+            Assert.True(await services.GetRequiredService<Server.Services.DeviceService>().ApproveDeviceAsync(deviceId));
+            var version = await services.GetRequiredService<Server.Packaging.PackageService>().CreatePackageWithVersionAsync("7-Zip", null, null,
+                PackageServiceTests.Upload(services.GetRequiredService<Server.Packaging.PackageStore>(), "7z.msi", "24.09", [1, 2, 3]), null);
+            var created = await services.GetRequiredService<Server.Services.JobService>().CreateJobsAsync([deviceId], version.Id, JobAction.Install);
+            Assert.Equal(1, created.Created);
+            jobId = await services.GetRequiredService<AlleNoDbContext>().DeploymentJobs.Select(j => j.Id).SingleAsync();
+        }
+
+        // The next check-in delivers the job; the executor downloads it from the server and reports each step.
+        Assert.True(await checkin.RunOnceAsync(default));
+        Assert.True(queue.Reader.TryRead(out var job));
+        Assert.Equal(jobId, job.JobId);
+        var runner = new FakeRunner(0, false);
+        await Executor(runner, api).ExecuteAsync(job, default);
+
+        Assert.Equal(1, runner.Calls);
+        using var check = server.Services.CreateScope();
+        var history = await check.ServiceProvider.GetRequiredService<AlleNoDbContext>().JobHistoryEntries
+            .Where(h => h.JobId == jobId).OrderBy(h => h.TimestampUtc).Select(h => h.NewStatus).ToListAsync();
+        Assert.Equal([JobStatus.Pending, JobStatus.Acknowledged, JobStatus.Downloading, JobStatus.Installing, JobStatus.Succeeded], history);
+    }
+
     private JobExecutor Executor(IInstallerRunner runner, IServerApiClient? api = null) => new(_paths, api ?? _api,
         new DownloadService(_paths, api ?? _api, NullLogger<DownloadService>.Instance), runner,
         new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
