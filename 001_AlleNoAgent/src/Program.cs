@@ -18,7 +18,13 @@ public static class Program
                 return CliCommands.RunVersion();
             case "unenroll":
                 return await CliCommands.RunUnenrollAsync();
-            // "tray": das Begleitprogramm kommt mit seinem eigenen Issue (eine Zeile hier).
+            case "tray":
+#if WINDOWS
+                return Companion.TrayCompanion.Run();
+#else
+                Console.Error.WriteLine("Das Begleitprogramm braucht Windows Forms: unter Linux läuft es als net48-Build unter Mono (001_AlleNoAgent/tray-mono).");
+                return 1;
+#endif
         }
 
         var builder = Host.CreateApplicationBuilder(args);
@@ -52,6 +58,7 @@ public static class Program
         builder.Services.AddHostedService<JobRunnerWorker>();
         builder.Services.AddHostedService<InventoryWorker>();
         builder.Services.AddHostedService<WindowsUpdateWorker>();
+        builder.Services.AddHostedService<CompanionWorker>();
 
         await builder.Build().RunAsync();
         return 0;

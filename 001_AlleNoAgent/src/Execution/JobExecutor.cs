@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using AlleNo.Agent.Companion;
 using AlleNo.Agent.Infrastructure;
 using AlleNo.Agent.Inventory;
 using AlleNo.Shared.Dtos;
@@ -22,7 +23,7 @@ public sealed class JobExecutor
     public static readonly IReadOnlyList<string> SupportedActions =
     [
         nameof(JobAction.Install), nameof(JobAction.Uninstall), nameof(JobAction.RunScript),
-        nameof(JobAction.Restart), nameof(JobAction.InstallWindowsUpdates),
+        nameof(JobAction.Restart), nameof(JobAction.InstallWindowsUpdates), nameof(JobAction.ShowMessage),
     ];
 
     /// <summary>So viel vom Ende der Logdatei geht als Auszug an den Server.</summary>
@@ -151,7 +152,7 @@ public sealed class JobExecutor
         JobAction.Install when job.InstallerType == InstallerType.Unknown => "Unbekannter Installer-Typ",
         JobAction.RunScript when job.ScriptKind is not (ScriptKind.PowerShell or ScriptKind.Cmd) => "Unbekannte Skriptart",
         JobAction.InstallWindowsUpdates when job.WuSelection == WuUpdateSelection.Unknown => "Unbekannte Update-Auswahl",
-        JobAction.Install or JobAction.Uninstall or JobAction.RunScript or JobAction.Restart or JobAction.InstallWindowsUpdates => null,
+        JobAction.Install or JobAction.Uninstall or JobAction.RunScript or JobAction.Restart or JobAction.InstallWindowsUpdates or JobAction.ShowMessage => null,
         _ => $"Auftragsart {job.Action} wird von diesem Agent nicht unterstützt",
     };
 
@@ -178,6 +179,13 @@ public sealed class JobExecutor
                 return exitCode == 0
                     ? new JobStatusReport { Status = JobStatus.Succeeded, ExitCode = 0 }
                     : Failed($"shutdown.exe endete mit Exit-Code {exitCode}.", exitCode);
+
+            case JobAction.ShowMessage:
+                // Der Dienst in Session 0 kann kein Fenster zeigen: das Begleitprogramm in der Benutzersitzung übernimmt die Nachricht.
+                return await CompanionChannel.ShowMessageAsync(_paths, job.MessageTitle, job.MessageBody, job.MessageSender,
+                        TimeSpan.FromMinutes(Math.Max(1, job.TimeoutMinutes)), cancellationToken)
+                    ? new JobStatusReport { Status = JobStatus.Succeeded, ExitCode = 0 }
+                    : Failed($"Kein Begleitprogramm hat die Nachricht innerhalb von {Math.Max(1, job.TimeoutMinutes)} min übernommen (kein Benutzer angemeldet?).");
 
             default: // InstallWindowsUpdates; alles andere ist schon abgelehnt
                 return await InstallWindowsUpdatesAsync(job, cancellationToken);
