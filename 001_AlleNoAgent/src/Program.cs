@@ -1,6 +1,7 @@
 using AlleNo.Agent.Execution;
 using AlleNo.Agent.Infrastructure;
 using AlleNo.Agent.Inventory;
+using AlleNo.Agent.Remote;
 using AlleNo.Agent.Workers;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
@@ -53,6 +54,7 @@ public static class Program
         builder.Services.AddSingleton<AgentUpdater>();
         builder.Services.AddSingleton<DownloadService>();
         builder.Services.AddSingleton<IInstallerRunner, InstallerRunner>();
+        builder.Services.AddSingleton<RemoteAssistClient>();
 
         builder.Services.AddHostedService<CheckinWorker>();
         builder.Services.AddHostedService<JobRunnerWorker>();

@@ -1,6 +1,7 @@
 using AlleNo.Agent.Execution;
 using AlleNo.Agent.Infrastructure;
 using AlleNo.Agent.Inventory;
+using AlleNo.Agent.Remote;
 using AlleNo.Agent.Workers;
 using AlleNo.Server.Data;
 using AlleNo.Shared.Dtos;
@@ -200,7 +201,8 @@ public sealed partial class AgentTests : IDisposable
     private CheckinWorker Checkin(ConfigProvider config, TokenStore tokens, IServerApiClient api, JobQueue queue, InventoryTrigger trigger)
         => new(config, tokens, new MachineIdProvider(config, NullLogger<MachineIdProvider>.Instance),
             new WmiHardwareCollector(NullLogger<WmiHardwareCollector>.Instance), api, queue, Executor(new FakeRunner(0, false), api),
-            trigger, new AgentUpdater(_paths, api, queue, NullLogger<AgentUpdater>.Instance), _paths, NullLogger<CheckinWorker>.Instance);
+            trigger, new AgentUpdater(_paths, api, queue, NullLogger<AgentUpdater>.Instance),
+            new RemoteAssistClient(api, _paths, NullLogger<RemoteAssistClient>.Instance), _paths, NullLogger<CheckinWorker>.Instance);
 
     private static JobDto UninstallJob() => new()
     {
@@ -267,5 +269,8 @@ public sealed partial class AgentTests : IDisposable
             Reports.Add(report);
             return Task.FromResult(JobApiOutcome.Ok);
         }
+
+        public Task<System.Net.WebSockets.WebSocket> ConnectRemoteAsync(Guid sessionId, string secret, CancellationToken ct)
+            => throw new NotSupportedException();
     }
 }

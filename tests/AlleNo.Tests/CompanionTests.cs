@@ -98,5 +98,6 @@ public sealed class CompanionTests : IDisposable
         public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct) => throw new NotSupportedException();
         public Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct) => throw new NotSupportedException();
         public Task<bool> UploadBitLockerAsync(BitLockerReport report, CancellationToken ct) => throw new NotSupportedException();
+        public Task<System.Net.WebSockets.WebSocket> ConnectRemoteAsync(Guid sessionId, string secret, CancellationToken ct) => throw new NotSupportedException();
     }
 }

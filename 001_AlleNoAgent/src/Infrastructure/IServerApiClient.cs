@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using AlleNo.Shared.Dtos;
 
 namespace AlleNo.Agent.Infrastructure;
@@ -21,4 +22,6 @@ public interface IServerApiClient
     Task<bool> UploadBitLockerAsync(BitLockerReport report, CancellationToken ct);
 
     Task<JobApiOutcome> ReportJobStatusAsync(Guid jobId, JobStatusReport report, CancellationToken ct);
+
+    Task<WebSocket> ConnectRemoteAsync(Guid sessionId, string secret, CancellationToken ct);
 }

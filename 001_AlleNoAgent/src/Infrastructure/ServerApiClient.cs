@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using AlleNo.Shared.Dtos;
@@ -201,6 +202,30 @@ public sealed class ServerApiClient : IServerApiClient, IDisposable
 
     /// <summary>Best effort: the caller bounds the time and ignores failures.</summary>
     public Task<bool> UnenrollAsync(CancellationToken ct) => PostAcceptedAsync<object?>(ApiRoutes.Unenroll, null, ct);
+
+    /// <summary>
+    /// Tritt einer Fernwartungs-Sitzung am Relais bei: das API-Token wie bei jedem Aufruf, das
+    /// Beitritts-Geheimnis aus dem Check-in in der Kopfzeile <see cref="RemoteProtocol.SecretHeader"/>.
+    /// </summary>
+    public async Task<WebSocket> ConnectRemoteAsync(Guid sessionId, string secret, CancellationToken ct)
+    {
+        var uri = new UriBuilder(new Uri(BaseUrl(), ApiRoutes.RemoteAgent(sessionId)));
+        uri.Scheme = uri.Scheme == Uri.UriSchemeHttp ? "ws" : "wss";
+        var socket = new ClientWebSocket();
+        socket.Options.RemoteCertificateValidationCallback = (_, certificate, _, _) => IsPinnedServerCertificate(certificate);
+        socket.Options.SetRequestHeader("Authorization", $"{AgentAuthScheme.Scheme} {tokens.GetApiToken()}");
+        socket.Options.SetRequestHeader(RemoteProtocol.SecretHeader, secret);
+        try
+        {
+            await socket.ConnectAsync(uri.Uri, ct).ConfigureAwait(false);
+            return socket;
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+    }
 
     public void Dispose() => http.Dispose();
 

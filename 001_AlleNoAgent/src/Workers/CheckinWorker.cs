@@ -1,6 +1,8 @@
 using AlleNo.Agent.Execution;
 using AlleNo.Agent.Infrastructure;
 using AlleNo.Agent.Inventory;
+using AlleNo.Agent.Remote;
+using AlleNo.Shared.Enums;
 using AlleNo.Shared.Dtos;
 
 namespace AlleNo.Agent.Workers;
@@ -22,6 +24,7 @@ public sealed class CheckinWorker : BackgroundService
     private readonly JobExecutor _jobExecutor;
     private readonly InventoryTrigger _inventoryTrigger;
     private readonly AgentUpdater _updater;
+    private readonly RemoteAssistClient _remote;
     private readonly AgentPaths _paths;
     private readonly ILogger<CheckinWorker> _logger;
 
@@ -37,6 +40,7 @@ public sealed class CheckinWorker : BackgroundService
         JobExecutor jobExecutor,
         InventoryTrigger inventoryTrigger,
         AgentUpdater updater,
+        RemoteAssistClient remote,
         AgentPaths paths,
         ILogger<CheckinWorker> logger)
     {
@@ -49,6 +53,7 @@ public sealed class CheckinWorker : BackgroundService
         _jobExecutor = jobExecutor;
         _inventoryTrigger = inventoryTrigger;
         _updater = updater;
+        _remote = remote;
         _paths = paths;
         _logger = logger;
         _pollIntervalSeconds = config.GetPollIntervalSeconds();
@@ -123,7 +128,9 @@ public sealed class CheckinWorker : BackgroundService
             _inventoryTrigger.Request();
         }
 
+        _remote.Start(response, cancellationToken);
         await _updater.OfferAsync(response.AgentUpdateVersion, response.AgentUpdateSha256, cancellationToken);
+
         return true;
     }
 
@@ -173,5 +180,6 @@ public sealed class CheckinWorker : BackgroundService
         InventoryHash = InventoryStateFile.LoadHash(_paths),
         SupportedActions = JobExecutor.SupportedActions,
         AgentUpdateFailedVersion = _updater.FailedVersion,
+        SupportedFeatures = [nameof(AgentFeature.Remote)],
     };
 }
