@@ -190,6 +190,76 @@ public sealed partial class AgentTests : IDisposable
         Assert.Equal([JobStatus.Pending, JobStatus.Acknowledged, JobStatus.Downloading, JobStatus.Installing, JobStatus.Succeeded], history);
     }
 
+    [Fact]
+    public async Task ScriptJob_IsDeliveredWithItsContent_AndRunByTheExecutor()
+    {
+        UseStubPrograms();
+        using var server = new ServerFactory();
+        string token = await server.SetupAsync();
+        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
+        var config = new ConfigProvider(_paths);
+        var tokens = new TokenStore(_paths);
+        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
+        var queue = new JobQueue();
+        var checkin = Checkin(config, tokens, api, queue, new InventoryTrigger());
+        Assert.True(await checkin.RunOnceAsync(default));
+        using (var scope = server.Services.CreateScope())
+        {
+            var services = scope.ServiceProvider;
+            var deviceId = config.GetDeviceId()!.Value;
+            await services.GetRequiredService<Server.Services.DeviceService>().ApproveDeviceAsync(deviceId);
+            var script = await services.GetRequiredService<Server.Services.ScriptService>().CreateAsync(
+                new Server.Services.ScriptRequest { Name = "Aufräumen", Kind = ScriptKind.Cmd, Content = "echo aufgeraeumt\r\nexit 0" });
+            await services.GetRequiredService<Server.Services.JobService>().CreateScriptJobsAsync([deviceId], script.Id);
+        }
+
+        Assert.True(await checkin.RunOnceAsync(default));
+        Assert.True(queue.Reader.TryRead(out var job));
+        Assert.Equal(JobAction.RunScript, job.Action);
+        await Executor(new InstallerRunner(_paths, NullLogger<InstallerRunner>.Instance), api).ExecuteAsync(job, default);
+
+        using var check = server.Services.CreateScope();
+        var stored = await check.ServiceProvider.GetRequiredService<AlleNoDbContext>().DeploymentJobs.SingleAsync();
+        Assert.Equal((JobStatus.Succeeded, 0), (stored.Status, stored.ExitCode));
+        Assert.Contains("echo aufgeraeumt", stored.LogExcerpt);
+        Assert.Contains("cmd.exe /c", File.ReadAllText(Path.Combine(_root, "stub.log")));
+    }
+
+    [Fact]
+    public async Task RestartJob_CallsShutdownWithDelayAndMessage_AndWindowsUpdateFailsWithoutWua()
+    {
+        UseStubPrograms();
+        var executor = Executor(new FakeRunner(0, false));
+        await executor.ExecuteAsync(new JobDto
+        {
+            JobId = Guid.NewGuid(), Action = JobAction.Restart, PackageName = "Neustart", Version = "in 5 min",
+            RestartDelayMinutes = 5, MessageBody = "Bitte speichern", SuccessExitCodes = [0],
+        }, default);
+        Assert.EndsWith("shutdown.exe /r /t 300 /c Bitte speichern", File.ReadAllLines(Path.Combine(_root, "stub.log")).Single());
+        Assert.Equal(JobStatus.Succeeded, _api.Reports[^1].Status);
+
+        await executor.ExecuteAsync(new JobDto
+        {
+            JobId = Guid.NewGuid(), Action = JobAction.InstallWindowsUpdates, PackageName = "Windows-Updates", Version = "alle",
+            WuSelection = WuUpdateSelection.All, SuccessExitCodes = [0],
+        }, default);
+        Assert.Equal(JobStatus.Failed, _api.Reports[^1].Status);
+        Assert.Contains("nicht verfügbar", _api.Reports[^1].ErrorMessage);
+    }
+
+    /// <summary>Puts the stand-in programs of stubs/bin first on PATH; they log their calls to stub.log.</summary>
+    private void UseStubPrograms()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "AlleNo.sln")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("ALLENO_STUB_LOG", Path.Combine(_root, "stub.log"));
+    }
+
     private JobExecutor Executor(IInstallerRunner runner, IServerApiClient? api = null) => new(_paths, api ?? _api,
         new DownloadService(_paths, api ?? _api, NullLogger<DownloadService>.Instance), runner,
         new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);

@@ -50,14 +50,7 @@ public sealed partial class AgentTests
     [Fact]
     public async Task AgentUpdate_WaitsWhileAJobIsQueuedOrRunning_ThenInstallsTheMsi()
     {
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "AlleNo.sln")))
-        {
-            root = Path.GetDirectoryName(root)!;
-        }
-
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        Environment.SetEnvironmentVariable("ALLENO_STUB_LOG", Path.Combine(_root, "stub.log"));
+        UseStubPrograms();
         File.WriteAllText(_paths.DevConfigFile, """{ "serverUrl": "https://127.0.0.1:9501/", "enrollmentToken": "setup-token" }""");
         var queue = new JobQueue();
         var job = UninstallJob();

@@ -58,6 +58,22 @@ public class PackageExchangeTests : IDisposable
     }
 
     [Fact]
+    public async Task ScriptExportThenImport_CreatesACopyWithItsContent()
+    {
+        var scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
+        var script = await scripts.CreateAsync(new ScriptRequest { Name = "Aufräumen", Kind = AlleNo.Shared.Enums.ScriptKind.PowerShell, Content = "Remove-Item $env:TEMP\\* -Recurse" });
+        var path = Path.Combine(_t.DataDir, "s.dcx");
+        await using (var file = File.Create(path))
+            await _exchange.WriteScriptArchiveAsync(script.Id, file, CancellationToken.None);
+
+        var result = await _exchange.ImportAsync(path, CancellationToken.None);
+
+        Assert.True(result.Success, result.Error);
+        var copy = (await scripts.GetScriptsAsync()).Single(s => s.Id != script.Id);
+        Assert.Equal((result.Name, script.Kind, script.Content), (copy.Name, copy.Kind, copy.Content));
+    }
+
+    [Fact]
     public async Task Import_SkipsAFileWhoseChecksumDiffers_AndLeavesNoEmptyPackage()
     {
         var version = await _packages.CreatePackageWithVersionAsync("TestTool", null, null,
