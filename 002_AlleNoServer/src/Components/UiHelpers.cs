@@ -159,6 +159,15 @@ public static class UiHelpers
         _ => action.ToString(),
     };
 
+    /// <summary>Beschriftung eines Neustart-Vorlaufs aus <see cref="JobService.AllowedRestartDelays"/>.</summary>
+    public static string RestartDelayLabel(int minutes) => minutes switch
+    {
+        < 60 => $"In {minutes} Minuten",
+        60 => "In 1 Stunde",
+        < 1440 => $"In {minutes / 60} Stunden",
+        _ => $"In {minutes / 1440} Tagen",
+    };
+
     public static string DeviceKindLabel(DeviceKind kind) => kind switch
     {
         DeviceKind.Desktop => "PC",

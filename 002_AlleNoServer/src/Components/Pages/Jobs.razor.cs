@@ -116,15 +116,6 @@ public partial class Jobs : LiveComponentBase
     private static string IntervalLabel(int hours) =>
         ScheduleService.IntervalPresets.FirstOrDefault(p => p.Hours == hours).Label ?? $"Alle {hours} h";
 
-    /// <summary>Beschriftung eines Neustart-Vorlaufs aus <see cref="JobService.AllowedRestartDelays"/>.</summary>
-    private static string RestartDelayLabel(int minutes) => minutes switch
-    {
-        < 60 => $"In {minutes} Minuten",
-        60 => "In 1 Stunde",
-        < 1440 => $"In {minutes / 60} Stunden",
-        _ => $"In {minutes / 1440} Tagen"
-    };
-
     private Task OpenScheduleDialog() => RunExclusiveAsync(async () =>
     {
         var packages = await PackageSvc.GetPackagesAsync();
