@@ -131,13 +131,7 @@ public sealed partial class AgentTests : IDisposable
     public async Task Agent_EnrolsChecksInAndUploadsItsInventory_ToTheRealServer()
     {
         using var server = new ServerFactory();
-        string token = await server.SetupAsync();
-        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
-        var config = new ConfigProvider(_paths);
-        var tokens = new TokenStore(_paths);
-        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
-
-        Assert.True(await Checkin(config, tokens, api, new JobQueue(), new InventoryTrigger()).RunOnceAsync(default));
+        var (config, api, _, _) = await EnrolledAgentAsync(server.Server.CreateHandler(), await server.SetupAsync());
         await Inventory(api).RunOnceAsync(forceUpload: false, default);
 
         using var scope = server.Services.CreateScope();
@@ -154,14 +148,7 @@ public sealed partial class AgentTests : IDisposable
     public async Task InstallJob_TravelsFromCreationToSucceeded_ThroughServerAndAgent()
     {
         using var server = new ServerFactory();
-        string token = await server.SetupAsync();
-        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
-        var config = new ConfigProvider(_paths);
-        var tokens = new TokenStore(_paths);
-        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
-        var queue = new JobQueue();
-        var checkin = Checkin(config, tokens, api, queue, new InventoryTrigger());
-        Assert.True(await checkin.RunOnceAsync(default));
+        var (config, api, checkin, queue) = await EnrolledAgentAsync(server.Server.CreateHandler(), await server.SetupAsync());
 
         Guid jobId;
         using (var scope = server.Services.CreateScope())
@@ -195,14 +182,7 @@ public sealed partial class AgentTests : IDisposable
     {
         UseStubPrograms();
         using var server = new ServerFactory();
-        string token = await server.SetupAsync();
-        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{token}}" }""");
-        var config = new ConfigProvider(_paths);
-        var tokens = new TokenStore(_paths);
-        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server.Server.CreateHandler());
-        var queue = new JobQueue();
-        var checkin = Checkin(config, tokens, api, queue, new InventoryTrigger());
-        Assert.True(await checkin.RunOnceAsync(default));
+        var (config, api, checkin, queue) = await EnrolledAgentAsync(server.Server.CreateHandler(), await server.SetupAsync());
         using (var scope = server.Services.CreateScope())
         {
             var services = scope.ServiceProvider;
@@ -260,6 +240,20 @@ public sealed partial class AgentTests : IDisposable
         Environment.SetEnvironmentVariable("ALLENO_STUB_LOG", Path.Combine(_root, "stub.log"));
     }
 
+    /// <summary>An agent on this data root against the in-process server (its handler), enrolled by its first check-in.</summary>
+    private async Task<(ConfigProvider Config, ServerApiClient Api, CheckinWorker Checkin, JobQueue Queue)> EnrolledAgentAsync(
+        HttpMessageHandler server, string enrollmentToken)
+    {
+        File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{enrollmentToken}}" }""");
+        var config = new ConfigProvider(_paths);
+        var tokens = new TokenStore(_paths);
+        var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, server);
+        var queue = new JobQueue();
+        var checkin = Checkin(config, tokens, api, queue, new InventoryTrigger());
+        Assert.True(await checkin.RunOnceAsync(default));
+        return (config, api, checkin, queue);
+    }
+
     private JobExecutor Executor(IInstallerRunner runner, IServerApiClient? api = null) => new(_paths, api ?? _api,
         new DownloadService(_paths, api ?? _api, NullLogger<DownloadService>.Instance), runner,
         new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
@@ -292,7 +286,7 @@ public sealed partial class AgentTests : IDisposable
     }
 
     /// <summary>Accepts everything; Offline makes job reports fail; a null Checkin answers 401.</summary>
-    private sealed class FakeServer : IServerApiClient
+    internal sealed class FakeServer : IServerApiClient
     {
         public static readonly Guid DeviceId = Guid.NewGuid();
 

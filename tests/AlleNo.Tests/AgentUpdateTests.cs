@@ -9,7 +9,6 @@ using AlleNo.Server.Infrastructure;
 using AlleNo.Shared.Dtos;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AlleNo.Tests;
 
@@ -24,18 +23,11 @@ public sealed partial class AgentTests
         File.WriteAllText(msi, "MSI");
         using var app = server.WithWebHostBuilder(b => b.ConfigureTestServices(s
             => s.AddSingleton<IAgentPackageInfo>(new FixedAgentPackage(new("9.0.0", "00ff", msi, 3)))));
-        using (var scope = app.Services.CreateScope())
-        {
-            var setup = await scope.ServiceProvider.GetRequiredService<SetupService>()
-                .CompleteSetupAsync("Testfirma", "", "admin", "correct horse battery", "correct horse battery");
-            File.WriteAllText(_paths.DevConfigFile, $$"""{ "serverUrl": "http://localhost/", "allowHttp": true, "enrollmentToken": "{{setup.EnrollmentToken}}" }""");
-        }
-
-        var config = new ConfigProvider(_paths);
-        var tokens = new TokenStore(_paths);
-        using var api = new ServerApiClient(config, tokens, NullLogger<ServerApiClient>.Instance, app.Server.CreateHandler());
-        var worker = Checkin(config, tokens, api, new JobQueue(), new InventoryTrigger());
-        for (int i = 0; i < 4; i++)
+        using var scope = app.Services.CreateScope();
+        var setup = await scope.ServiceProvider.GetRequiredService<SetupService>()
+            .CompleteSetupAsync("Testfirma", "", "admin", "correct horse battery", "correct horse battery");
+        var (_, _, worker, _) = await EnrolledAgentAsync(app.Server.CreateHandler(), setup.EnrollmentToken!);
+        for (int i = 0; i < 3; i++)
         {
             Assert.True(await worker.RunOnceAsync(default));
         }

@@ -29,7 +29,7 @@ public sealed class CompanionTests : IDisposable
     [Fact]
     public async Task ShowMessageJob_IsHandedToTheTray_AndSucceedsOnceTheTrayTookIt()
     {
-        var api = new ReportingServer();
+        var api = new AgentTests.FakeServer();
         var executor = new JobExecutor(_service, api, new DownloadService(_service, api, NullLogger<DownloadService>.Instance), null!,
             new WindowsUpdateCollector(NullLogger<WindowsUpdateCollector>.Instance), NullLogger<JobExecutor>.Instance);
         var job = new JobDto { JobId = Guid.NewGuid(), Action = JobAction.ShowMessage, PackageName = "Nachricht", Version = "",
@@ -77,27 +77,5 @@ public sealed class CompanionTests : IDisposable
         }
 
         throw new TimeoutException("Keine Anfrage im Kanal.");
-    }
-
-    /// <summary>Takes the job reports; nothing else is called for a message job.</summary>
-    private sealed class ReportingServer : IServerApiClient
-    {
-        public List<JobStatusReport> Reports { get; } = [];
-
-        public Task<JobApiOutcome> ReportJobStatusAsync(Guid jobId, JobStatusReport report, CancellationToken ct)
-        {
-            Reports.Add(report);
-            return Task.FromResult(JobApiOutcome.Ok);
-        }
-
-        public Task<EnrollApiResult> TryEnrollOnceAsync(EnrollRequest body, CancellationToken ct) => throw new NotSupportedException();
-        public Task<CheckinApiResult> TryCheckinOnceAsync(CheckinRequest body, CancellationToken ct) => throw new NotSupportedException();
-        public Task<DownloadApiOutcome> DownloadPackageAsync(Guid packageVersionId, string destinationPath, long expectedSizeBytes,
-            Func<long, long, Task>? progress, CancellationToken ct) => throw new NotSupportedException();
-        public Task<bool> DownloadAgentMsiAsync(string destinationPath, CancellationToken ct) => throw new NotSupportedException();
-        public Task<bool> UploadInventoryAsync(InventoryReport report, CancellationToken ct) => throw new NotSupportedException();
-        public Task<bool> UploadWindowsUpdateAsync(WindowsUpdateReport report, CancellationToken ct) => throw new NotSupportedException();
-        public Task<bool> UploadBitLockerAsync(BitLockerReport report, CancellationToken ct) => throw new NotSupportedException();
-        public Task<System.Net.WebSockets.WebSocket> ConnectRemoteAsync(Guid sessionId, string secret, CancellationToken ct) => throw new NotSupportedException();
     }
 }

@@ -8,8 +8,11 @@ namespace AlleNo.Tests;
 public class SharedContractTests
 {
     [Fact]
-    public void TolerantEnums_ReadByNameIgnoringCase_AndUnknownNamesFallBack()
+    public void TolerantEnums_RoundTripAsNames_ReadIgnoringCase_AndUnknownNamesFallBack()
     {
+        var json = JsonSerializer.Serialize(BitLockerConversion.EncryptionInProgress, JsonDefaults.Web);
+        Assert.Equal("\"EncryptionInProgress\"", json);
+        Assert.Equal(BitLockerConversion.EncryptionInProgress, JsonSerializer.Deserialize<BitLockerConversion>(json, JsonDefaults.Web));
         Assert.Equal(JobAction.RunScript, JsonSerializer.Deserialize<JobAction>("\"runscript\"", JsonDefaults.Web));
         Assert.Equal(JobAction.Unknown, JsonSerializer.Deserialize<JobAction>("\"FormatDisk\"", JsonDefaults.Web));
         Assert.Equal(RemoteConsentOutcome.Unknown, JsonSerializer.Deserialize<RemoteConsentOutcome>("\"Maybe\"", JsonDefaults.Web));
@@ -17,14 +20,6 @@ public class SharedContractTests
         Assert.Equal(RebootBehavior.Never, JsonSerializer.Deserialize<RebootBehavior>("\"Explode\"", JsonDefaults.Web));
         // A number is not a name.
         Assert.Equal(JobAction.Unknown, JsonSerializer.Deserialize<JobAction>("2", JsonDefaults.Web));
-    }
-
-    [Fact]
-    public void TolerantEnums_RoundTripAsNames()
-    {
-        var json = JsonSerializer.Serialize(BitLockerConversion.EncryptionInProgress, JsonDefaults.Web);
-        Assert.Equal("\"EncryptionInProgress\"", json);
-        Assert.Equal(BitLockerConversion.EncryptionInProgress, JsonSerializer.Deserialize<BitLockerConversion>(json, JsonDefaults.Web));
     }
 
     [Fact]

@@ -21,8 +21,6 @@ public static class CompanionChannel
     /// <summary>So lange hat das Begleitprogramm nach Ablauf der Einwilligungsfrist noch für seine Antwort.</summary>
     private static readonly TimeSpan ConsentGrace = TimeSpan.FromSeconds(10);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     public static void EnsureDirectory(AgentPaths paths) => Directory.CreateDirectory(paths.CompanionDir);
 
     /// <summary>Dienstseite: true, sobald das Begleitprogramm die Nachricht anzeigt; false, wenn keines sie in der Frist übernimmt.</summary>
@@ -44,7 +42,7 @@ public static class CompanionChannel
         File.Delete(BannerFile(paths));
         if (adminName != null)
         {
-            WriteAtomic(BannerFile(paths), adminName);
+            AtomicFile.WriteAllText(BannerFile(paths), adminName);
         }
     }
 
@@ -70,7 +68,7 @@ public static class CompanionChannel
 
     /// <summary>Begleitprogramm: Antwort auf eine Anfrage (Outcome nur bei der Einwilligung).</summary>
     public static void Answer(AgentPaths paths, CompanionRequest request, RemoteConsentOutcome? outcome)
-        => WriteAtomic(AnswerFile(paths, request.Id), JsonSerializer.Serialize(new CompanionAnswer { Outcome = outcome }, Json));
+        => AtomicFile.WriteAllText(AnswerFile(paths, request.Id), JsonSerializer.Serialize(new CompanionAnswer { Outcome = outcome }, JsonDefaults.Web));
 
     /// <summary>Begleitprogramm: der Admin der laufenden Fernwartung, sonst null.</summary>
     public static string? ReadBanner(AgentPaths paths)
@@ -90,7 +88,7 @@ public static class CompanionChannel
         EnsureDirectory(paths);
         string requestFile = Path.Combine(paths.CompanionDir, request.Id.ToString("N") + RequestSuffix);
         string answerFile = AnswerFile(paths, request.Id);
-        WriteAtomic(requestFile, JsonSerializer.Serialize(request, Json));
+        AtomicFile.WriteAllText(requestFile, JsonSerializer.Serialize(request, JsonDefaults.Web));
         try
         {
             DateTime deadline = DateTime.UtcNow + timeout;
@@ -121,19 +119,12 @@ public static class CompanionChannel
     {
         try
         {
-            return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json);
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonDefaults.Web);
         }
         catch (IOException)
         {
             return null;
         }
-    }
-
-    /// <summary>Erst .tmp, dann umbenennen: die Gegenseite liest nie eine halbe Datei.</summary>
-    private static void WriteAtomic(string path, string content)
-    {
-        File.WriteAllText(path + ".tmp", content);
-        File.Move(path + ".tmp", path);
     }
 
     private static string AnswerFile(AgentPaths paths, Guid id) => Path.Combine(paths.CompanionDir, id.ToString("N") + AnswerSuffix);

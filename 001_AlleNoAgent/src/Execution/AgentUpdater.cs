@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using AlleNo.Agent.Infrastructure;
 using Microsoft.Extensions.Logging;
@@ -90,12 +89,7 @@ public sealed class AgentUpdater
             return "Der Server liefert kein Agent-Paket.";
         }
 
-        string actual;
-        await using (FileStream stream = File.OpenRead(msiPath))
-        {
-            actual = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
-        }
-
+        string actual = DownloadService.ComputeSha256Hex(msiPath);
         if (!actual.Equals(sha256, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(msiPath);

@@ -152,7 +152,7 @@ public sealed class JobExecutor
         JobAction.Install when job.InstallerType == InstallerType.Unknown => "Unbekannter Installer-Typ",
         JobAction.RunScript when job.ScriptKind is not (ScriptKind.PowerShell or ScriptKind.Cmd) => "Unbekannte Skriptart",
         JobAction.InstallWindowsUpdates when job.WuSelection == WuUpdateSelection.Unknown => "Unbekannte Update-Auswahl",
-        JobAction.Install or JobAction.Uninstall or JobAction.RunScript or JobAction.Restart or JobAction.InstallWindowsUpdates or JobAction.ShowMessage => null,
+        _ when SupportedActions.Contains(job.Action.ToString()) => null,
         _ => $"Auftragsart {job.Action} wird von diesem Agent nicht unterstützt",
     };
 
