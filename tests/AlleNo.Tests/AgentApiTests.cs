@@ -17,11 +17,8 @@ public class AgentApiTests : IDisposable
 
     public void Dispose() => _server.Dispose();
 
-    private async Task<T> WithDbAsync<T>(Func<AlleNoDbContext, Task<T>> action)
-    {
-        using var scope = _server.Services.CreateScope();
-        return await action(scope.ServiceProvider.GetRequiredService<AlleNoDbContext>());
-    }
+    private Task<T> WithDbAsync<T>(Func<AlleNoDbContext, Task<T>> action)
+        => _server.WithAsync(sp => action(sp.GetRequiredService<AlleNoDbContext>()));
 
     private static CheckinRequest Checkin(string? hash = null) => new()
     {
@@ -96,8 +93,7 @@ public class AgentApiTests : IDisposable
         var again = await _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
             new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M1", AgentVersion = "1.19.0" }, JsonDefaults.Web);
         Assert.Equal(HttpStatusCode.TooManyRequests, again.StatusCode);
-        using (var scope = _server.Services.CreateScope())
-            Assert.True(await scope.ServiceProvider.GetRequiredService<DeviceService>().ApproveReEnrollAsync(first));
+        Assert.True(await _server.WithAsync(sp => sp.GetRequiredService<DeviceService>().ApproveReEnrollAsync(first)));
         var (_, second) = await _server.EnrollAgentAsync(token, "M1");
         Assert.Equal(first, second);
 
@@ -108,8 +104,7 @@ public class AgentApiTests : IDisposable
         Assert.Equal(DeviceStatus.Active, await WithDbAsync(db => db.Devices.Where(d => d.Id == other).Select(d => d.Status).SingleAsync()));
 
         // A retired PC gets no token.
-        using (var scope = _server.Services.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<DeviceService>().RetireDeviceAsync(other);
+        await _server.WithAsync(sp => sp.GetRequiredService<DeviceService>().RetireDeviceAsync(other));
         var retired = await _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
             new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M2", AgentVersion = "1.19.0" }, JsonDefaults.Web);
         Assert.Equal(HttpStatusCode.Forbidden, retired.StatusCode);

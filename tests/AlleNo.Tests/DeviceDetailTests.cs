@@ -17,20 +17,12 @@ public class DeviceDetailTests : IDisposable
 
     public void Dispose() => _t.Dispose();
 
-    private async Task<Guid> AddDeviceAsync()
-    {
-        var device = new Device { Id = Guid.NewGuid(), Hostname = "PC-01", MachineUuid = "U1", Status = DeviceStatus.Active };
-        _t.Db.Devices.Add(device);
-        await _t.Db.SaveChangesAsync();
-        return device.Id;
-    }
-
     private BitLockerService BitLocker(SecretProtector secrets) => new(_t.Db, secrets, _t.Events, NullLogger<BitLockerService>.Instance);
 
     [Fact]
     public async Task RevealingARecoveryKey_ReturnsIt_AndLogsTheAccess_UnreadableKeysAreNotLogged()
     {
-        var deviceId = await AddDeviceAsync();
+        var deviceId = JobTestData.Device(_t.Db).Id;
         var service = BitLocker(_t.Secrets);
         await service.ApplyReportAsync(deviceId, new BitLockerReport
         {
@@ -61,7 +53,7 @@ public class DeviceDetailTests : IDisposable
     [Fact]
     public async Task AScript_WithAnOpenJob_CannotBeDeleted_OnceTheJobEnded_ItCan()
     {
-        var deviceId = await AddDeviceAsync();
+        var deviceId = JobTestData.Device(_t.Db).Id;
         var scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
         var script = await scripts.CreateAsync(new ScriptRequest { Name = "Aufräumen", Content = "echo 1", Kind = ScriptKind.Cmd });
         var job = new DeploymentJob { Id = Guid.NewGuid(), DeviceId = deviceId, ScriptId = script.Id, Action = JobAction.RunScript, Status = JobStatus.Installing };

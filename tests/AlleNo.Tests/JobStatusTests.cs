@@ -18,12 +18,6 @@ public class JobStatusTests : IDisposable
 
     public void Dispose() => _server.Dispose();
 
-    private async Task<T> WithAsync<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        using var scope = _server.Services.CreateScope();
-        return await action(scope.ServiceProvider);
-    }
-
     private static Task<HttpResponseMessage> Report(HttpClient agent, Guid jobId, JobStatus status, int? exitCode = null, int? progress = null)
         => agent.PostAsJsonAsync(ApiRoutes.JobStatus(jobId),
             new JobStatusReport { Status = status, ExitCode = exitCode, ProgressPercent = progress, ErrorMessage = exitCode is null ? null : "Fehler" },
@@ -32,7 +26,7 @@ public class JobStatusTests : IDisposable
     private async Task<(HttpClient Agent, Guid DeviceId, Guid VersionId)> AgentWithVersionAsync()
     {
         var (agent, deviceId) = await _server.EnrollAgentAsync(await _server.SetupAsync());
-        var versionId = await WithAsync(async sp =>
+        var versionId = await _server.WithAsync(async sp =>
         {
             await sp.GetRequiredService<DeviceService>().ApproveDeviceAsync(deviceId);
             var db = sp.GetRequiredService<AlleNoDbContext>();
@@ -45,7 +39,7 @@ public class JobStatusTests : IDisposable
         return (agent, deviceId, versionId);
     }
 
-    private Task<Guid> CreateJobAsync(Guid deviceId, Guid versionId) => WithAsync(async sp =>
+    private Task<Guid> CreateJobAsync(Guid deviceId, Guid versionId) => _server.WithAsync(async sp =>
     {
         await sp.GetRequiredService<JobService>().CreateJobsAsync([deviceId], versionId, JobAction.Install);
         return await sp.GetRequiredService<AlleNoDbContext>().DeploymentJobs
@@ -53,7 +47,7 @@ public class JobStatusTests : IDisposable
     });
 
     private Task<Server.Data.Entities.DeploymentJob> JobAsync(Guid jobId)
-        => WithAsync(sp => sp.GetRequiredService<AlleNoDbContext>().DeploymentJobs.AsNoTracking().SingleAsync(j => j.Id == jobId));
+        => _server.WithAsync(sp => sp.GetRequiredService<AlleNoDbContext>().DeploymentJobs.AsNoTracking().SingleAsync(j => j.Id == jobId));
 
     [Fact]
     public async Task Reports_MoveForwardOnly_AndFailureRequeuesWithBackOff()
@@ -88,7 +82,7 @@ public class JobStatusTests : IDisposable
         Assert.NotNull(job.FinishedAtUtc);
 
         // Retry starts over; a repeated terminal report is accepted and ignored.
-        Assert.True(await WithAsync(sp => sp.GetRequiredService<JobService>().RetryAsync(jobId)));
+        Assert.True(await _server.WithAsync(sp => sp.GetRequiredService<JobService>().RetryAsync(jobId)));
         await Report(agent, jobId, JobStatus.SucceededRebootRequired, exitCode: 3010);
         Assert.Equal(HttpStatusCode.OK, (await Report(agent, jobId, JobStatus.Failed, exitCode: 1)).StatusCode);
         job = await JobAsync(jobId);
@@ -102,7 +96,7 @@ public class JobStatusTests : IDisposable
         var (agent, deviceId, versionId) = await AgentWithVersionAsync();
         var jobId = await CreateJobAsync(deviceId, versionId);
         Assert.Equal(HttpStatusCode.OK, (await Report(agent, jobId, JobStatus.Acknowledged)).StatusCode);
-        Assert.True(await WithAsync(sp => sp.GetRequiredService<JobService>().CancelAsync(jobId)));
+        Assert.True(await _server.WithAsync(sp => sp.GetRequiredService<JobService>().CancelAsync(jobId)));
 
         Assert.Equal(HttpStatusCode.Conflict, (await Report(agent, jobId, JobStatus.Downloading)).StatusCode);
         Assert.Equal(JobStatus.Cancelled, (await JobAsync(jobId)).Status);

@@ -15,14 +15,15 @@ public class PackageExchangeTests : IDisposable
     private readonly TestDb _t = new();
     private readonly PackageStore _store;
     private readonly PackageService _packages;
+    private readonly ScriptService _scripts;
     private readonly ImportExportService _exchange;
 
     public PackageExchangeTests()
     {
         _store = new PackageStore(_t.Paths);
         _packages = new PackageService(_t.Db, _store, _t.Secrets, _t.Events);
-        var scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
-        _exchange = new ImportExportService(_t.Db, _packages, scripts, _store, _t.Settings, _t.Events,
+        _scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
+        _exchange = new ImportExportService(_t.Db, _packages, _scripts, _store, _t.Settings, _t.Events,
             NullLogger<ImportExportService>.Instance);
     }
 
@@ -60,8 +61,7 @@ public class PackageExchangeTests : IDisposable
     [Fact]
     public async Task ScriptExportThenImport_CreatesACopyWithItsContent()
     {
-        var scripts = new ScriptService(_t.Db, _t.Events, _t.Secrets, NullLogger<ScriptService>.Instance);
-        var script = await scripts.CreateAsync(new ScriptRequest { Name = "Aufräumen", Kind = AlleNo.Shared.Enums.ScriptKind.PowerShell, Content = "Remove-Item $env:TEMP\\* -Recurse" });
+        var script = await _scripts.CreateAsync(new ScriptRequest { Name = "Aufräumen", Kind = AlleNo.Shared.Enums.ScriptKind.PowerShell, Content = "Remove-Item $env:TEMP\\* -Recurse" });
         var path = Path.Combine(_t.DataDir, "s.dcx");
         await using (var file = File.Create(path))
             await _exchange.WriteScriptArchiveAsync(script.Id, file, CancellationToken.None);
@@ -69,7 +69,7 @@ public class PackageExchangeTests : IDisposable
         var result = await _exchange.ImportAsync(path, CancellationToken.None);
 
         Assert.True(result.Success, result.Error);
-        var copy = (await scripts.GetScriptsAsync()).Single(s => s.Id != script.Id);
+        var copy = (await _scripts.GetScriptsAsync()).Single(s => s.Id != script.Id);
         Assert.Equal((result.Name, script.Kind, script.Content), (copy.Name, copy.Kind, copy.Content));
     }
 

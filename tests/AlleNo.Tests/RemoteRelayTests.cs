@@ -119,8 +119,7 @@ public class RemoteRelayTests : IDisposable
 
     private async Task<Guid> StartAsync(Guid deviceId, RemoteSessionMode mode)
     {
-        using var scope = _server.Services.CreateScope();
-        var result = await scope.ServiceProvider.GetRequiredService<RemoteAssistService>().StartAsync(deviceId, "admin", "10.0.0.1", mode);
+        var result = await _server.WithAsync(sp => sp.GetRequiredService<RemoteAssistService>().StartAsync(deviceId, "admin", "10.0.0.1", mode));
         Assert.True(result.Ok, result.Error);
         return result.SessionId;
     }
@@ -131,11 +130,8 @@ public class RemoteRelayTests : IDisposable
         await scope.ServiceProvider.GetRequiredService<RemoteAssistService>().EndAsync(sessionId, reason);
     }
 
-    private async Task<Server.Data.Entities.RemoteSessionLog> LogAsync(Guid deviceId)
-    {
-        using var scope = _server.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<AlleNoDbContext>().RemoteSessionLogs.SingleAsync(l => l.DeviceId == deviceId);
-    }
+    private Task<Server.Data.Entities.RemoteSessionLog> LogAsync(Guid deviceId)
+        => _server.WithAsync(sp => sp.GetRequiredService<AlleNoDbContext>().RemoteSessionLogs.SingleAsync(l => l.DeviceId == deviceId));
 
     private static async Task<CheckinResponse> CheckinAsync(HttpClient agent)
     {

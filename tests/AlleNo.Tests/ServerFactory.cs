@@ -26,6 +26,13 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
         return result.EnrollmentToken!;
     }
 
+    /// <summary>Runs an action with the services of one request scope.</summary>
+    public async Task<T> WithAsync<T>(Func<IServiceProvider, Task<T>> action)
+    {
+        using var scope = Services.CreateScope();
+        return await action(scope.ServiceProvider);
+    }
+
     /// <summary>Enrols a machine as an agent would and returns a client carrying its API token.</summary>
     public async Task<(HttpClient Client, Guid DeviceId)> EnrollAgentAsync(string enrollmentToken, string machineUuid = "UUID-1")
     {

@@ -11,7 +11,6 @@ using AlleNo.Shared.Enums;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AlleNo.Tests;
@@ -173,9 +172,6 @@ public class SettingsTests : IDisposable
         return dialog.ToString();
     }
 
-    private static ServerPaths NewPaths() => new(new ConfigurationBuilder().AddInMemoryCollection(
-        new Dictionary<string, string?> { ["DataDir"] = Directory.CreateTempSubdirectory("alleno-backup-").FullName }).Build());
-
     private static async Task AddUserAsync(ServerPaths paths, string name)
     {
         await using var db = new AlleNoDbContext(new DbContextOptionsBuilder<AlleNoDbContext>().UseSqlite($"Data Source={paths.DatabasePath}").Options);
@@ -187,8 +183,8 @@ public class SettingsTests : IDisposable
     [Fact]
     public async Task Backup_ThenRestoreIntoAnotherDataFolder_AtTheNextStart()
     {
-        var source = NewPaths();
-        var target = NewPaths();
+        using var other = new TestDb();
+        var (source, target) = (_t.Paths, other.Paths);
         await AddUserAsync(source, "admin");
         var thumbprint = new CertificateManager(source).Thumbprint;
         Directory.CreateDirectory(Path.Combine(source.PackagesDir, "a"));

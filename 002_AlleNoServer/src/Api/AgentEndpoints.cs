@@ -6,7 +6,6 @@ using AlleNo.Server.Services;
 using AlleNo.Shared;
 using AlleNo.Shared.Dtos;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace AlleNo.Server.Api;
@@ -94,7 +93,7 @@ public static class AgentEndpoints
         });
     }
 
-    private static Guid DeviceId(HttpContext http) => Guid.Parse(http.User.FindFirstValue(ClaimTypes.NameIdentifier)!);
+    internal static Guid DeviceId(HttpContext http) => Guid.Parse(http.User.FindFirstValue(ClaimTypes.NameIdentifier)!);
 
     private static string? PeerAddress(HttpContext http)
     {

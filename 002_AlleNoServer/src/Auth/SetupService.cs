@@ -47,6 +47,14 @@ public sealed class SetupService
     public static bool VerifyPassword(AppUser user, string password)
         => Hasher.VerifyHashedPassword(user, user.PasswordHash, password) != PasswordVerificationResult.Failed;
 
+    /// <summary>Anmeldenamen werden ohne Leerraum und klein geschrieben verglichen und gespeichert.</summary>
+    internal static string NormalizeUsername(string username) => username.Trim().ToLowerInvariant();
+
+    /// <summary>Der Fehlertext für ein zu kurzes Passwort, sonst null.</summary>
+    internal static string? CheckPassword(string password) => password.Length < MinPasswordLength
+        ? $"Das Passwort muss mindestens {MinPasswordLength} Zeichen lang sein."
+        : null;
+
     public Task<bool> IsSetupCompletedAsync() => _db.Users.AnyAsync();
 
     public async Task<(LoginResult Result, AppUser? User)> VerifyLoginAsync(string username, string password)
@@ -54,7 +62,7 @@ public sealed class SetupService
         if (!await IsSetupCompletedAsync())
             return (LoginResult.NotConfigured, null);
 
-        var name = username.Trim().ToLowerInvariant();
+        var name = NormalizeUsername(username);
         var user = await _db.Users.FirstOrDefaultAsync(u => u.Username == name);
         if (user is null)
             return (LoginResult.InvalidCredentials, null);
@@ -90,11 +98,11 @@ public sealed class SetupService
             return new(false, "Die Ersteinrichtung wurde bereits abgeschlossen.");
         if (string.IsNullOrWhiteSpace(installationName))
             return new(false, "Bitte einen Kundennamen angeben.");
-        var name = username.Trim().ToLowerInvariant();
+        var name = NormalizeUsername(username);
         if (name.Length == 0)
             return new(false, "Bitte einen Benutzernamen angeben.");
-        if (password.Length < MinPasswordLength)
-            return new(false, $"Das Passwort muss mindestens {MinPasswordLength} Zeichen lang sein.");
+        if (CheckPassword(password) is { } error)
+            return new(false, error);
         if (password != passwordRepeat)
             return new(false, "Die beiden Passwörter stimmen nicht überein.");
 

@@ -14,12 +14,6 @@ public sealed class UserService
 
     public UserService(AlleNoDbContext db) => _db = db;
 
-    private static string Normalize(string username) => username.Trim().ToLowerInvariant();
-
-    private static string? CheckPassword(string password) => password.Length < SetupService.MinPasswordLength
-        ? $"Das Passwort muss mindestens {SetupService.MinPasswordLength} Zeichen lang sein."
-        : null;
-
     public async Task<IReadOnlyList<UserListItem>> GetUsersAsync()
         => await _db.Users.OrderBy(u => u.Username)
             .Select(u => new UserListItem(u.Id, u.Username, u.DisplayName, u.CreatedAtUtc, u.LastLoginAtUtc))
@@ -27,13 +21,13 @@ public sealed class UserService
 
     public async Task<string?> ChangeOwnPasswordAsync(string username, string currentPassword, string newPassword)
     {
-        var name = Normalize(username);
+        var name = SetupService.NormalizeUsername(username);
         var user = await _db.Users.FirstOrDefaultAsync(u => u.Username == name);
         if (user is null)
             return "Das Konto wurde nicht gefunden.";
         if (!SetupService.VerifyPassword(user, currentPassword))
             return "Das aktuelle Passwort ist falsch.";
-        if (CheckPassword(newPassword) is { } error)
+        if (SetupService.CheckPassword(newPassword) is { } error)
             return error;
         user.PasswordHash = SetupService.HashPassword(user, newPassword);
         await _db.SaveChangesAsync();
@@ -42,12 +36,12 @@ public sealed class UserService
 
     public async Task<string?> CreateUserAsync(string username, string? displayName, string password)
     {
-        var name = Normalize(username);
+        var name = SetupService.NormalizeUsername(username);
         if (name.Length == 0 || !name.All(c => char.IsLetterOrDigit(c) || c is '.' or '-' or '_'))
             return "Der Anmeldename darf nur Buchstaben, Ziffern und . - _ enthalten.";
         if (await _db.Users.AnyAsync(u => u.Username == name))
             return $"Den Anmeldenamen „{name}“ gibt es bereits.";
-        if (CheckPassword(password) is { } error)
+        if (SetupService.CheckPassword(password) is { } error)
             return error;
         var user = new AppUser
         {
@@ -66,7 +60,7 @@ public sealed class UserService
         var user = await _db.Users.FindAsync(userId);
         if (user is null)
             return "Das Konto wurde nicht gefunden.";
-        if (CheckPassword(newPassword) is { } error)
+        if (SetupService.CheckPassword(newPassword) is { } error)
             return error;
         user.PasswordHash = SetupService.HashPassword(user, newPassword);
         await _db.SaveChangesAsync();
@@ -78,7 +72,7 @@ public sealed class UserService
         var user = await _db.Users.FindAsync(userId);
         if (user is null)
             return "Das Konto wurde nicht gefunden.";
-        if (user.Username == Normalize(currentUsername))
+        if (user.Username == SetupService.NormalizeUsername(currentUsername))
             return "Das eigene Konto kann nicht gelöscht werden.";
         if (await _db.Users.CountAsync() <= 1)
             return "Das letzte Konto kann nicht gelöscht werden.";

@@ -24,7 +24,7 @@ public sealed class SmtpMailService
 
     public async Task SaveConfigAsync(SmtpFormInput input)
     {
-        await _settings.SetAsync(SettingsService.SmtpEnabledKey, input.Enabled ? "true" : "false");
+        await _settings.SetBoolAsync(SettingsService.SmtpEnabledKey, input.Enabled);
         await _settings.SetAsync(SettingsService.SmtpHostKey, input.Host?.Trim());
         await _settings.SetAsync(SettingsService.SmtpPortKey, input.Port.ToString(CultureInfo.InvariantCulture));
         await _settings.SetAsync(SettingsService.SmtpEncryptionKey, input.Encryption.ToString());

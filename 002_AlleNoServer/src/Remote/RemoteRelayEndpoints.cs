@@ -1,5 +1,5 @@
 using System.Net.WebSockets;
-using System.Security.Claims;
+using AlleNo.Server.Api;
 using AlleNo.Server.Services;
 using AlleNo.Shared;
 using AlleNo.Shared.Dtos;
@@ -21,8 +21,7 @@ public static class RemoteRelayEndpoints
         {
             if (!http.WebSockets.IsWebSocketRequest)
                 return Results.BadRequest();
-            var deviceId = Guid.Parse(http.User.FindFirstValue(ClaimTypes.NameIdentifier)!);
-            var session = registry.Authorize(sessionId, deviceId, http.Request.Headers[RemoteProtocol.SecretHeader].ToString());
+            var session = registry.Authorize(sessionId, AgentEndpoints.DeviceId(http), http.Request.Headers[RemoteProtocol.SecretHeader].ToString());
             if (session is null)
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 
 using AlleNo.Server.Data.Entities;
-using AlleNo.Shared.Enums;
 
 namespace AlleNo.Server.Services;
 

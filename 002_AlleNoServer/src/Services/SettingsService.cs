@@ -61,9 +61,7 @@ public sealed class SettingsService
     private async Task<int> GetIntAsync(string key, int fallback)
         => int.TryParse(await GetAsync(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : fallback;
 
-    private Task SetBoolAsync(string key, bool value) => SetAsync(key, value ? "true" : "false");
-
-    private static string? Trimmed(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    public Task SetBoolAsync(string key, bool value) => SetAsync(key, value ? "true" : "false");
 
     public Task<string?> GetInstallationNameAsync() => GetAsync(InstallationNameKey);
     public Task<string?> GetServerUrlAsync() => GetAsync(ServerUrlKey);
@@ -75,10 +73,10 @@ public sealed class SettingsService
     public Task SetRequireDeviceApprovalAsync(bool value) => SetBoolAsync(RequireDeviceApprovalKey, value);
 
     public Task<string?> GetMessageSenderNameAsync() => GetAsync(MessageSenderNameKey);
-    public Task SetMessageSenderNameAsync(string? value) => SetAsync(MessageSenderNameKey, Trimmed(value));
+    public Task SetMessageSenderNameAsync(string? value) => SetAsync(MessageSenderNameKey, value?.Trim());
 
     public Task<string?> GetRemoteOperatorNameAsync() => GetAsync(RemoteOperatorNameKey);
-    public Task SetRemoteOperatorNameAsync(string? value) => SetAsync(RemoteOperatorNameKey, Trimmed(value));
+    public Task SetRemoteOperatorNameAsync(string? value) => SetAsync(RemoteOperatorNameKey, value?.Trim());
 
     public Task<bool> GetSmtpEnabledAsync() => GetBoolAsync(SmtpEnabledKey, false);
     public Task<string?> GetSmtpHostAsync() => GetAsync(SmtpHostKey);
