@@ -95,7 +95,7 @@ public static class AgentEndpoints
 
     internal static Guid DeviceId(HttpContext http) => Guid.Parse(http.User.FindFirstValue(ClaimTypes.NameIdentifier)!);
 
-    private static string? PeerAddress(HttpContext http)
+    internal static string? PeerAddress(HttpContext http)
     {
         var address = http.Connection.RemoteIpAddress;
         return address is null ? null : (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();

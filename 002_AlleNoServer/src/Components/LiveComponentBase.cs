@@ -104,10 +104,9 @@ public abstract class LiveComponentBase : ComponentBase, IDisposable
         });
     }
 
-    public virtual void Dispose()
+    public void Dispose()
     {
         _disposed = true;
         _subscription?.Dispose();
-        GC.SuppressFinalize(this);
     }
 }

@@ -23,8 +23,8 @@ public class Routes : ComponentBase
 
     protected override void OnInitialized()
     {
-        if (HttpContext?.Connection.RemoteIpAddress is { } address)
-            AdminIp ??= (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();
+        if (HttpContext is not null)
+            AdminIp ??= AlleNo.Server.Api.AgentEndpoints.PeerAddress(HttpContext);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
