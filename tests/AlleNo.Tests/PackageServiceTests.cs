@@ -71,6 +71,43 @@ public class PackageServiceTests : IDisposable
         Assert.Equal(["1.9"], (await _packages.GetPackageAsync(first.PackageId))!.Versions.Select(v => v.Version));
     }
 
+    [Fact]
+    public async Task VersionParameters_AreRefusedWhileAJobIsOpen_AndChangeOnceNoneIs()
+    {
+        var version = await _packages.CreatePackageWithVersionAsync("TestTool", null, null, Upload(_store, "setup.exe", "1.0", [1]), null);
+        var device = AddDevice("PC-1");
+        var job = new DeploymentJob { DeviceId = device.Id, PackageVersionId = version.Id, Action = JobAction.Install, Status = JobStatus.Pending };
+        _t.Db.DeploymentJobs.Add(job);
+        await _t.Db.SaveChangesAsync();
+        var timeout = version.TimeoutMinutes;
+
+        var (ok, error) = await _packages.UpdateVersionAsync(version.Id, "/S", null, null, 90, "neu");
+        Assert.False(ok);
+        Assert.Contains("Aufträge offen", error);
+        await _t.Db.Entry(version).ReloadAsync();
+        Assert.Equal((timeout, null), (version.TimeoutMinutes, version.Notes));
+
+        job.Status = JobStatus.Failed;
+        await _t.Db.SaveChangesAsync();
+        Assert.True((await _packages.UpdateVersionAsync(version.Id, "/S", null, null, 90, "neu")).Ok);
+        await _t.Db.Entry(version).ReloadAsync();
+        Assert.Equal((90, "neu"), (version.TimeoutMinutes, version.Notes));
+    }
+
+    [Fact]
+    public async Task UninstallPlan_ForAVersionWithoutUninstallCommandOrProductCode_HasNoTrustedCommand()
+    {
+        var version = await _packages.CreatePackageWithVersionAsync("TestTool", null, null, Upload(_store, "setup.exe", "1.0", [1]), null);
+        await _packages.SetDetectionPatternAsync(version.PackageId, "TestTool");
+        var device = AddDevice("PC-1", software: ("TestTool", "1.0", null));
+        await _t.Db.SaveChangesAsync();
+
+        var plan = await JobTestData.Jobs(_t).GetUninstallPlanAsync(device.Id, version.PackageId);
+        Assert.True(plan.IsInstalled);
+        Assert.Null(plan.TrustedCommand);
+        Assert.Equal(version.Id, plan.VersionId);
+    }
+
     [Theory]
     [InlineData("24.09", "24.09.0.0", 0)]
     [InlineData("24.9", "24.09", 0)]

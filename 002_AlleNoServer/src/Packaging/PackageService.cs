@@ -222,6 +222,8 @@ public sealed partial class PackageService
         var version = await _db.PackageVersions.FirstOrDefaultAsync(v => v.Id == versionId && !v.IsDeleted);
         if (version is null)
             return (false, "Die Version existiert nicht (mehr).");
+        if (await HasOpenJobsAsync(j => j.PackageVersionId == versionId))
+            return (false, "Für diese Version sind noch Aufträge offen. Bitte erst abwarten oder abbrechen.");
         if (timeoutMinutes is < 1 or > 1440)
             return (false, "Die Zeitbegrenzung muss zwischen 1 und 1440 Minuten liegen.");
         if (!string.IsNullOrWhiteSpace(successExitCodes)

@@ -38,9 +38,10 @@ public sealed partial class JobService
         if (installed != null)
         {
             // A package version's own uninstall command wins, and the msiexec line built from its
-            // MSI product code is only the fallback when that command is empty or whitespace.
-            string command = !string.IsNullOrWhiteSpace(installed.UninstallCommand) ? installed.UninstallCommand : $"msiexec /x {ToBracedProductCode(installed.MsiProductCode)} /qn /norestart";
-            trustedCommand = command;
+            // MSI product code is only the fallback when that command is empty or whitespace; with
+            // neither there is no trusted command.
+            trustedCommand = !string.IsNullOrWhiteSpace(installed.UninstallCommand) ? installed.UninstallCommand
+                : string.IsNullOrWhiteSpace(installed.MsiProductCode) ? null : $"msiexec /x {ToBracedProductCode(installed.MsiProductCode)} /qn /norestart";
             trustedVersionLabel = installed.Version;
         }
         // When the installed version isn't among the non-deleted versions, the highest version by
