@@ -46,6 +46,7 @@ builder.Services.AddDataProtection()
     .PersistKeysToFileSystem(new DirectoryInfo(paths.KeysDir));
 
 builder.Services.AddDbContext<AlleNoDbContext>(options => options.UseSqlite($"Data Source={paths.DatabasePath}"));
+builder.Services.AddScoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, FreshDbContextCircuitHandler>();
 
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>

@@ -5,6 +5,7 @@ using AlleNo.Server.Services;
 using AlleNo.Shared;
 using AlleNo.Shared.Dtos;
 using AlleNo.Shared.Enums;
+using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -108,5 +109,32 @@ public class AgentApiTests : IDisposable
         var retired = await _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
             new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M2", AgentVersion = "1.19.0" }, JsonDefaults.Web);
         Assert.Equal(HttpStatusCode.Forbidden, retired.StatusCode);
+    }
+
+    [Fact]
+    public async Task ConsoleActions_DecideOnTheDatabase_NotOnRowsTheTabLoadedBefore()
+    {
+        var token = await _server.SetupAsync();
+        var (_, deviceId) = await _server.EnrollAgentAsync(token, "M1");
+        var enrolAgain = () => _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
+            new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M1", AgentVersion = "1.19.0" }, JsonDefaults.Web);
+
+        // One scope is one browser tab; every click passes the program's circuit handlers.
+        using var tab = _server.Services.CreateScope();
+        var devices = tab.ServiceProvider.GetRequiredService<DeviceService>();
+        async Task<bool> ClickAsync(Func<Task<bool>> action)
+        {
+            var result = false;
+            Func<CircuitInboundActivityContext, Task> click = async _ => result = await action();
+            foreach (var handler in tab.ServiceProvider.GetServices<CircuitHandler>())
+                click = handler.CreateInboundActivityHandler(click);
+            await click(null!);
+            return result;
+        }
+
+        await enrolAgain();
+        Assert.True(await ClickAsync(() => devices.RejectReEnrollAsync(deviceId)));
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await enrolAgain()).StatusCode);
+        Assert.True(await ClickAsync(() => devices.ApproveReEnrollAsync(deviceId)));
     }
 }
