@@ -508,11 +508,11 @@ public partial class Settings : ComponentBase
             // The form is saved before the test, so the test mail uses exactly the values on
             // screen. A failure to save throws before any mail is attempted.
             await SmtpMail.SaveConfigAsync(BuildSmtpInput());
-            // The reload clears the typed new password after it has been stored, and shows the
-            // stored error state.
-            await LoadAsync();
             // A failed send is reported through the returned error text rather than an exception.
             var (ok, error) = await SmtpMail.SendTestAsync();
+            // The reload clears the typed new password after it has been stored, and shows the
+            // error state this send has stored.
+            await LoadAsync();
             Snackbar.Add(ok
                 ? "Testmail versendet — bitte im Postfach prüfen."
                 : $"Testmail fehlgeschlagen: {error}",
