@@ -21,6 +21,11 @@ public class AgentApiTests : IDisposable
     private Task<T> WithDbAsync<T>(Func<AlleNoDbContext, Task<T>> action)
         => _server.WithAsync(sp => action(sp.GetRequiredService<AlleNoDbContext>()));
 
+    /// <summary>An enrolment without a stored token, as a machine that is already known sends it.</summary>
+    private Task<HttpResponseMessage> EnrolAgainAsync(string token, string machineUuid)
+        => _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
+            new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = machineUuid, AgentVersion = "1.19.0" }, JsonDefaults.Web);
+
     private static CheckinRequest Checkin(string? hash = null) => new()
     {
         Hostname = "PC-UUID-1", AgentVersion = "1.19.0", InventoryHash = hash, SupportedActions = ["Install", "RunScript"],
@@ -91,8 +96,7 @@ public class AgentApiTests : IDisposable
         var (_, first) = await _server.EnrollAgentAsync(token, "M1");
 
         // Known machine: the new token waits for the admin's approval (429 = try again later).
-        var again = await _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
-            new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M1", AgentVersion = "1.19.0" }, JsonDefaults.Web);
+        var again = await EnrolAgainAsync(token, "M1");
         Assert.Equal(HttpStatusCode.TooManyRequests, again.StatusCode);
         Assert.True(await _server.WithAsync(sp => sp.GetRequiredService<DeviceService>().ApproveReEnrollAsync(first)));
         var (_, second) = await _server.EnrollAgentAsync(token, "M1");
@@ -106,8 +110,7 @@ public class AgentApiTests : IDisposable
 
         // A retired PC gets no token.
         await _server.WithAsync(sp => sp.GetRequiredService<DeviceService>().RetireDeviceAsync(other));
-        var retired = await _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
-            new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M2", AgentVersion = "1.19.0" }, JsonDefaults.Web);
+        var retired = await EnrolAgainAsync(token, "M2");
         Assert.Equal(HttpStatusCode.Forbidden, retired.StatusCode);
     }
 
@@ -116,8 +119,6 @@ public class AgentApiTests : IDisposable
     {
         var token = await _server.SetupAsync();
         var (_, deviceId) = await _server.EnrollAgentAsync(token, "M1");
-        var enrolAgain = () => _server.CreateClient().PostAsJsonAsync(ApiRoutes.Enroll,
-            new EnrollRequest { EnrollmentToken = token, Hostname = "PC", MachineUuid = "M1", AgentVersion = "1.19.0" }, JsonDefaults.Web);
 
         // One scope is one browser tab; every click passes the program's circuit handlers.
         using var tab = _server.Services.CreateScope();
@@ -132,9 +133,9 @@ public class AgentApiTests : IDisposable
             return result;
         }
 
-        await enrolAgain();
+        await EnrolAgainAsync(token, "M1");
         Assert.True(await ClickAsync(() => devices.RejectReEnrollAsync(deviceId)));
-        Assert.Equal(HttpStatusCode.TooManyRequests, (await enrolAgain()).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await EnrolAgainAsync(token, "M1")).StatusCode);
         Assert.True(await ClickAsync(() => devices.ApproveReEnrollAsync(deviceId)));
     }
 }
