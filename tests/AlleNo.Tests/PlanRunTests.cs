@@ -52,6 +52,16 @@ public class PlanRunTests : IDisposable
     }
 
     [Fact]
+    public async Task SavingAPlanThatFails_KeepsItsOldSteps()
+    {
+        var version = JobTestData.Version(_t.Db);
+        var plan = await _plans.SavePlanAsync(null, "Drucker", null, [new PlanStepDraft(version.PackageId, null, false)]);
+        await Assert.ThrowsAsync<DbUpdateException>(() => _plans.SavePlanAsync(plan.Id, "Drucker", null,
+            [new PlanStepDraft(Guid.NewGuid(), null, false)]));
+        Assert.Equal(version.PackageId, (await _t.NewContext().PlanSteps.SingleAsync(s => s.PlanId == plan.Id)).PackageId);
+    }
+
+    [Fact]
     public async Task Success_ReleasesTheNextStep_UntilCompleted()
     {
         await StartAsync(continueOnError: false);

@@ -245,19 +245,21 @@ public static class UiHelpers
 
         // Hier immer den Port explizit machen; fehlt er in der Eingabe, gilt der Ersatzport.
         var afterScheme = trimmed[(trimmed.IndexOf("://", StringComparison.Ordinal) + 3)..];
-        var hasExplicitPort = afterScheme.Contains(':', StringComparison.Ordinal);
+        // Die Doppelpunkte einer IPv6-Adresse in [] zählen nicht als Port; Host behält die Klammern.
+        var hasExplicitPort = afterScheme[(afterScheme.LastIndexOf(']') + 1)..].Contains(':', StringComparison.Ordinal);
         return hasExplicitPort
-            ? $"{uri.Scheme}://{uri.DnsSafeHost}:{uri.Port}"
-            : $"{uri.Scheme}://{uri.DnsSafeHost}:{fallbackPort}";
+            ? $"{uri.Scheme}://{uri.Host}:{uri.Port}"
+            : $"{uri.Scheme}://{uri.Host}:{fallbackPort}";
     }
 
     // Ein-Zeilen-Installationsbefehl: holt den Agenten über den Server-Pfad
     // /downloads/agent.msi und übergibt Server-URL, Token und Fingerabdruck als MSI-Properties.
-    public static string BuildInstallCommand(string baseUrl, string enrollmentToken, string certThumbprint)
+    public static string BuildInstallCommand(string baseUrl, string enrollmentToken, string certThumbprint, string publicKeyPin)
     {
         var downloadUrl = $"{baseUrl}/downloads/agent.msi";
-        // curl.exe -k, weil der Server ein selbstsigniertes Zertifikat nutzen kann.
-        return $"curl.exe -k -o %TEMP%\\agent.msi {downloadUrl} && " +
+        // curl.exe -k, weil der Server ein selbstsigniertes Zertifikat nutzen kann; --pinnedpubkey
+        // bricht ab, wenn der Server nicht den Schlüssel dieses Zertifikats vorzeigt.
+        return $"curl.exe -k --pinnedpubkey {publicKeyPin} -o %TEMP%\\agent.msi {downloadUrl} && " +
                $"msiexec /i %TEMP%\\agent.msi SERVERURL={baseUrl} ENROLLTOKEN={enrollmentToken} " +
                $"CERTTHUMBPRINT={certThumbprint} /qn";
     }

@@ -22,6 +22,9 @@ public sealed class CertificateManager
     /// <summary>SHA-1-Fingerabdruck in Großbuchstaben, wie ihn Windows anzeigt.</summary>
     public string Thumbprint => Certificate.Thumbprint;
 
+    /// <summary>SHA-256 des öffentlichen Schlüssels in der Form, die curl --pinnedpubkey erwartet.</summary>
+    public string PublicKeyPin => "sha256//" + Convert.ToBase64String(SHA256.HashData(Certificate.PublicKey.ExportSubjectPublicKeyInfo()));
+
     private static X509Certificate2 CreateSelfSigned()
     {
         using var key = RSA.Create(2048);

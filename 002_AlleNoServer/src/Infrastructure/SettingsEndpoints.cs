@@ -16,7 +16,7 @@ public static class SettingsEndpoints
         {
             var serverUrl = UiHelpers.NormalizeServerBaseUrl(await settings.GetServerUrlAsync(),
                 http.Request.Host.Host, http.Request.Host.Port ?? 443);
-            var command = UiHelpers.BuildInstallCommand(serverUrl, await enrollment.GetOrCreateRolloutSecretAsync(), certificates.Thumbprint);
+            var command = UiHelpers.BuildInstallCommand(serverUrl, await enrollment.GetOrCreateRolloutSecretAsync(), certificates.Thumbprint, certificates.PublicKeyPin);
             var script = $"@echo off\r\nrem AlleNo-Agent installieren (als Administrator ausfuehren)\r\n{command}\r\n";
             return Results.File(Encoding.ASCII.GetBytes(script), "application/octet-stream", "AlleNo-Agent-installieren.cmd");
         }).RequireAuthorization();

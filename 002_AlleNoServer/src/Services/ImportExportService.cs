@@ -290,6 +290,8 @@ public sealed class ImportExportService
             }
             catch (Exception ex)
             {
+                // A cancelled import stops here; the package is removed below if it got no version.
+                if (ct.IsCancellationRequested) break;
                 skipped++;
                 warnings.Add($"Version {v.Version}: {ex.Message}");
             }
@@ -310,9 +312,9 @@ public sealed class ImportExportService
         // returned warnings.
         if (imported == 0)
         {
-            // Leeres Paket wieder entfernen.
+            // Leeres Paket wieder entfernen — auch nach einem Abbruch, daher ohne ct.
             _db.Packages.Remove(package);
-            await _db.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync();
             return new ImportResultDto
             {
                 Success = false, Type = "package", Name = uniqueName,

@@ -38,8 +38,8 @@ public sealed partial class JobService
             .OrderBy(j => j.CreatedAtUtc)
             .ToListAsync();
 
-        // Copies the list without dropping any job, so every due pending job is returned.
-        var filtered = jobs.Where(j => true).ToList();
+        // Jobs whose action the device's agent cannot run wait for its update.
+        var filtered = jobs.Where(j => DeviceSupportsAction(device.SupportedActionsCsv, j.Action)).ToList();
 
         var addUpdatePending = filtered.Any(j => j.Action == JobAction.AddUpdate);
         string? messageSender = null;
@@ -62,17 +62,17 @@ public sealed partial class JobService
             j.DeviceId,
             j.Action,
             j.PackageVersionId,
-            j.PackageVersion!.Package!.PackageId,
-            j.PackageVersion!.Package!.Name,
-            j.PackageVersion!.Version,
-            j.PackageVersion!.FileName,
-            j.PackageVersion!.Sha256,
-            j.PackageVersion!.FileSizeBytes,
-            j.Script!.Language,
-            j.Script!.Timeout,
-            j.Script!.ExecuteAsSystem,
+            j.PackageVersion?.Package?.PackageId,
+            j.PackageVersion?.Package?.Name,
+            j.PackageVersion?.Version,
+            j.PackageVersion?.FileName,
+            j.PackageVersion?.Sha256,
+            j.PackageVersion?.FileSizeBytes,
+            j.Script?.Language,
+            j.Script?.Timeout,
+            j.Script?.ExecuteAsSystem,
             j.RunAsLoggedInUser,
-            j.Script!.FileUrl,
+            j.Script?.FileUrl,
             j.ScriptId,
             messageSender,
             notifyItOnFailure

@@ -153,6 +153,7 @@ public sealed class PlanService
             throw new ArgumentException($"Es gibt bereits einen Ablaufplan mit dem Namen „{name}“.");
 
         var now = DateTime.UtcNow;
+        await using var transaction = await db.Database.BeginTransactionAsync();
         Plan plan;
         // A given id that matches no plan, or only a deleted one, throws instead of creating a new
         // plan.
@@ -161,7 +162,8 @@ public sealed class PlanService
             plan = await db.Plans.FirstOrDefaultAsync(p => p.Id == existingId && !p.IsDeleted)
                 ?? throw new ArgumentException("Dieser Ablaufplan existiert nicht (mehr).");
             // The old steps are deleted directly in the database at this point, before
-            // SaveChangesAsync runs. The new steps added below are stored only by that later save.
+            // SaveChangesAsync runs. The new steps added below are stored only by that later save;
+            // both run in the transaction above, so a failed save keeps the old steps.
             await db.PlanSteps.Where(s => s.PlanId == existingId).ExecuteDeleteAsync();
             plan.Name = name;
             plan.Description = Trimmed(description);
@@ -194,6 +196,7 @@ public sealed class PlanService
         db.PlanSteps.AddRange(stepEntities);
 
         await db.SaveChangesAsync();
+        await transaction.CommitAsync();
         events.Publish(new UiEvent(UiEventType.PlanChanged));
         logger.LogInformation(
             "Ablaufplan {Name} mit {Steps} Schritt(en) gespeichert.", plan.Name, stepEntities.Count);

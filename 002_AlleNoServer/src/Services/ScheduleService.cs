@@ -91,7 +91,7 @@ public sealed partial class ScheduleService(
         }
         await db.SaveChangesAsync();
 
-        events.Publish(new UiEvent(UiEventType.JobUpdated));
+        events.Publish(new UiEvent(UiEventType.SchedulesChanged));
         return true;
     }
 
@@ -106,7 +106,7 @@ public sealed partial class ScheduleService(
         db.ScheduledJobs.Remove(schedule);
         await db.SaveChangesAsync();
 
-        events.Publish(new UiEvent(UiEventType.JobUpdated));
+        events.Publish(new UiEvent(UiEventType.SchedulesChanged));
         logger.LogInformation("Wiederkehrender Auftrag „{Name}“ gelöscht.", schedule.Name);
         return true;
     }

@@ -95,10 +95,9 @@ public partial class Jobs : LiveComponentBase
     };
 
     /// <summary>
-    /// Only job events trigger a reload; schedule changes made elsewhere show up at the next reload
-    /// this page triggers itself.
+    /// Job and schedule events trigger a reload, so schedules changed elsewhere show up here too.
     /// </summary>
-    protected override bool ShouldReload(UiEvent uiEvent) => uiEvent.Type == UiEventType.JobUpdated;
+    protected override bool ShouldReload(UiEvent uiEvent) => uiEvent.Type is UiEventType.JobUpdated or UiEventType.SchedulesChanged;
 
     protected override async Task LoadDataAsync()
     {

@@ -134,7 +134,7 @@ public class Logs : global::Microsoft.AspNetCore.Components.ComponentBase, globa
             __builder2.AddComponentParameter(59, "Immediate", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
             __builder2.AddComponentParameter(60, "Label", "Suchen");
             __builder2.AddComponentParameter(61, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Variant>(global::MudBlazor.Variant.Outlined));
-            __builder2.AddComponentParameter(62, "Dense", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("true"));
+            __builder2.AddComponentParameter(62, "Dense", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
             __builder2.AddComponentParameter(63, "Clearable", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
             __builder2.AddComponentParameter(64, "Style", "min-width:260px;");
             __builder2.AddComponentParameter(65, "Placeholder", "z. B. Hostname, Paketname, Exit-Code");

@@ -131,7 +131,7 @@ public partial class Settings : ComponentBase
         _serverBaseUrl = UiHelpers.NormalizeServerBaseUrl(configured, uri.Host, uri.Port);
 
         // Vorlage des Installationsbefehls mit Platzhalter statt Schlüssel.
-        _installCommandTemplate = UiHelpers.BuildInstallCommand(_serverBaseUrl, "HIER-TOKEN-EINFUEGEN", _thumbprint);
+        _installCommandTemplate = UiHelpers.BuildInstallCommand(_serverBaseUrl, "HIER-TOKEN-EINFUEGEN", _thumbprint, Certificates.PublicKeyPin);
     }
 
     private async Task StageRestoreAsync()
@@ -287,7 +287,7 @@ public partial class Settings : ComponentBase
             // from LoadAsync does not contain it.
             var (_, secret) = await Enrollment.CreateEnrollmentTokenAsync(_newTokenNote);
             _createdToken = secret;
-            _createdTokenInstallCommand = UiHelpers.BuildInstallCommand(_serverBaseUrl, secret, _thumbprint);
+            _createdTokenInstallCommand = UiHelpers.BuildInstallCommand(_serverBaseUrl, secret, _thumbprint, Certificates.PublicKeyPin);
             // LoadAsync does not touch _createdToken or _createdTokenInstallCommand, so the dialog
             // keeps showing the new key after the list refresh.
             await LoadAsync();

@@ -127,7 +127,7 @@ public partial class Setup
         // The request's host and the configured port are supplied alongside the entered address.
         var serverBaseUrl = UiHelpers.NormalizeServerBaseUrl(Model.ServerUrl, HttpContext.Request.Host.Host, serverPort);
         _installCommand = UiHelpers.BuildInstallCommand(
-            serverBaseUrl, result.EnrollmentToken ?? "", result.CertThumbprint ?? "");
+            serverBaseUrl, result.EnrollmentToken ?? "", result.CertThumbprint ?? "", Certificates.PublicKeyPin);
         // Set last, so the success view only appears once the install command has been built.
         _completion = result;
     }
