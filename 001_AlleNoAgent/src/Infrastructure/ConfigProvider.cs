@@ -154,14 +154,14 @@ public sealed class ConfigProvider
         lock (_lock)
         {
             // A missing or unparsable file starts from an empty model, so the next write replaces
-            // the file's earlier contents.
-            DevConfigFileModel config = LoadDevConfig() ?? new DevConfigFileModel();
+            // the file's earlier contents. A file that cannot be read throws, so its settings stay.
+            DevConfigFileModel config = LoadDevConfig(rethrowReadErrors: true) ?? new DevConfigFileModel();
             devSetter(config, value);
             AtomicFile.WriteAllText(_paths.DevConfigFile, JsonSerializer.Serialize(config, JsonOpts));
         }
     }
 
-    private DevConfigFileModel? LoadDevConfig()
+    private DevConfigFileModel? LoadDevConfig(bool rethrowReadErrors = false)
     {
         try
         {
@@ -173,7 +173,7 @@ public sealed class ConfigProvider
             string json = File.ReadAllText(_paths.DevConfigFile);
             return JsonSerializer.Deserialize<DevConfigFileModel>(json, JsonOpts);
         }
-        catch
+        catch (Exception ex) when (!(rethrowReadErrors && ex is IOException or UnauthorizedAccessException))
         {
             return null;
         }

@@ -64,6 +64,8 @@ public sealed class ServerApiClient : IServerApiClient, IDisposable
             return new EnrollApiResult(EnrollApiOutcome.NetworkTransient, null);
         }
 
+        // Disposed on every path below, also when an error reply's body is never read.
+        using var _ = resp;
         if (resp.IsSuccessStatusCode)
         {
             // Sits outside the try, so a malformed body throws to the caller instead of becoming
@@ -109,6 +111,8 @@ public sealed class ServerApiClient : IServerApiClient, IDisposable
             return new CheckinApiResult(CheckinApiOutcome.Transient, null);
         }
 
+        // Disposed on every path below, also when an error reply's body is never read.
+        using var _ = resp;
         if (resp.IsSuccessStatusCode)
         {
             var payload = await resp.Content.ReadFromJsonAsync<CheckinResponse>(JsonDefaults.Web, ct).ConfigureAwait(false);
