@@ -2,7 +2,7 @@ namespace AlleNo.Agent.Infrastructure;
 
 /// <summary>
 /// Alle Daten-Pfade des Agent-Dienstes an einer Stelle. Im Dienst-Modus liegen
-/// Zustand, Cache und Logs unter ProgramData (A2.1).
+/// Zustand, Cache und Logs unter ProgramData.
 ///
 /// Override: Umgebungsvariable <c>ALLENO_AGENT_DATA</c> ersetzt die
 /// Root-Wurzel (Verzeichnis-Override fuer Dev).
@@ -97,7 +97,7 @@ public sealed class AgentPaths
 
     /// <summary>
     /// Entwicklungs-Fallback: Datei-Konfiguration im Root-Verzeichnis.
-    /// Wird nur gelesen, wenn weder ein HKLM-Wert noch eine Umgebungsvariable greift (ADR 012).
+    /// Wird nur gelesen, wenn weder ein HKLM-Wert noch eine Umgebungsvariable greift.
     /// </summary>
     public string DevConfigFile => Path.Combine(Root, "config.json");
     /// <summary>Pfad des verschluesselten API-Tokens.</summary>

@@ -1,7 +1,7 @@
 namespace AlleNo.Agent.Infrastructure;
 
 /// <summary>
-/// Atomares Schreiben (ARCHITECTURE.md §13.9): in .tmp schreiben, dann ersetzen,
+/// Atomares Schreiben: in .tmp schreiben, dann ersetzen,
 /// sodass ein Stromausfall oder Dienst-Stop mitten im Schreiben eine konsistente
 /// (entweder alte oder neue) Datei hinterlaesst.
 /// </summary>

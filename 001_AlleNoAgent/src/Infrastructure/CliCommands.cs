@@ -1,7 +1,7 @@
 namespace AlleNo.Agent.Infrastructure;
 
 /// <summary>
-/// CLI-Modi des Agent-EXE (A2.2, ADR 012): Version und Abmeldung am Server.
+/// CLI-Modi des Agent-EXE: Version und Abmeldung am Server.
 /// Reine Konsolenbefehle mit kurzer Textausgabe. Der Server-Abmelde-Aufruf wird
 /// best-effort ausgefuehrt und schlaegt nie hart fehl.
 /// </summary>

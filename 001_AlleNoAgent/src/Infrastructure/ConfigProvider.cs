@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace AlleNo.Agent.Infrastructure;
 
 /// <summary>
-/// Liest/schreibt Geraete-Konfiguration (A2.2, ADR 012): HKLM-Registry als
+/// Liest/schreibt Geraete-Konfiguration: HKLM-Registry als
 /// primaerer Store, danach Umgebungsvariablen (Seams), zuletzt die
 /// Entwicklungs-Fallback-Datei (DevConfigFile). Schreiben: HKLM zuerst
 /// (Admin erforderlich), sonst Fallback-Datei (atomar).
