@@ -135,7 +135,7 @@ public sealed class WindowsUpdateCollector
                 if (kbs != null && kbs.Count > 0)
                 {
                     // Only the first KB article ID is kept, prefixed with "KB".
-                    kb = (string)("KB" + kbs[0]);
+                    kb = "KB" + kbs[0];
                 }
             }
             catch
@@ -160,11 +160,11 @@ public sealed class WindowsUpdateCollector
                 int categoryCount = categories.Count;
                 for (int index = 0; index < categoryCount; index++)
                 {
-                    dynamic name = categories[index];
+                    dynamic category = categories[index];
                     string? categoryId = null;
                     try
                     {
-                        categoryId = (string)name.CategoryID;
+                        categoryId = (string)category.CategoryID;
                     }
                     catch
                     {
@@ -185,7 +185,7 @@ public sealed class WindowsUpdateCollector
                         // Fallback nur über den Namen.
                         try
                         {
-                            string? categoryName = (string)name.Name;
+                            string? categoryName = (string)category.Name;
                             if (categoryName != null && categoryName.Contains("Security", StringComparison.OrdinalIgnoreCase))
                             {
                                 security = true;
