@@ -69,12 +69,10 @@ public sealed class InstallerRunner : IInstallerRunner
         // InstallerType is.
         bool isMsi = !isUninstall && !isScript && job.InstallerType == InstallerType.Msi;
 
-        string logsDir = _paths.LogsDir;
-
         // Each retry after 1618 writes the same file name again. Captured output replaces the file
         // (append: false), so only the last attempt's log is kept.
         string logFilePath = Path.Combine(
-            logsDir,
+            _paths.LogsDir,
             $"job-{job.JobId:D}-{(isUninstall ? "uninstall" : isScript ? "script" : isMsi ? "msi" : "exe")}.log");
 
         ProcessStartInfo psi = new()
