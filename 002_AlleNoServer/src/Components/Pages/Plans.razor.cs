@@ -456,7 +456,7 @@ public partial class Plans : LiveComponentBase
             b.AddComponentParameter(244, "Label", "Name");
             b.AddComponentParameter(245, "Immediate", true);
             b.AddComponentParameter(246, "Variant", Variant.Outlined);
-            b.AddComponentParameter(247, "MaxLength", 120);
+            b.AddComponentParameter(247, "MaxLength", PlanService.MaxNameLength);
             b.AddComponentParameter(248, "Class", "mb-3");
             b.AddComponentParameter(249, "Placeholder", "z. B. Neuer Arbeitsplatz");
             b.AddComponentParameter(250, "Value", _editName);

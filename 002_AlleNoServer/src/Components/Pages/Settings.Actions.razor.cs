@@ -131,7 +131,7 @@ public partial class Settings : ComponentBase
         _serverBaseUrl = UiHelpers.NormalizeServerBaseUrl(configured, uri.Host, uri.Port);
 
         // Vorlage des Installationsbefehls mit Platzhalter statt Schlüssel.
-        _installCommandTemplate = UiHelpers.BuildInstallCommand(_serverBaseUrl, "HIER-TOKEN-EINFUEGEN", _thumbprint, Certificates.PublicKeyPin);
+        _installCommandTemplate = UiHelpers.BuildInstallCommand(_serverBaseUrl, UiHelpers.TokenPlaceholder, _thumbprint, Certificates.PublicKeyPin);
     }
 
     private async Task StageRestoreAsync()
