@@ -1759,8 +1759,8 @@ public class ComputerDetail : LiveComponentBase
     private static RenderFragment Chip(Color color, string? text, string? cssClass = null, Variant? variant = null) => builder =>
     {
         builder.OpenComponent<MudChip<string>>(0);
-        builder.AddComponentParameter(1, "Color", (Color?)color);
-        builder.AddComponentParameter(2, "Size", (Size?)Size.Small);
+        builder.AddComponentParameter(1, "Color", color);
+        builder.AddComponentParameter(2, "Size", Size.Small);
         if (cssClass is not null)
         {
             builder.AddComponentParameter(3, "Class", cssClass);
@@ -1837,7 +1837,7 @@ public class ComputerDetail : LiveComponentBase
     private static RenderFragment SelectItem(Guid value, string? text) => builder =>
     {
         builder.OpenComponent<MudSelectItem<Guid?>>(0);
-        builder.AddComponentParameter(1, "Value", (Guid?)value);
+        builder.AddComponentParameter(1, "Value", value);
         builder.AddComponentParameter(2, "ChildContent", Plain(text));
         builder.CloseComponent();
     };

@@ -474,7 +474,7 @@ public class PackageNew : ComponentBase, IDisposable
             // taken as the value and, per the helper text, creates the group.
             b.AddComponentParameter(72, "CoerceValue", true);
             b.AddComponentParameter(73, "CoerceText", false);
-            b.AddComponentParameter(74, "MaxItems", (int?)50);
+            b.AddComponentParameter(74, "MaxItems", 50);
             b.AddComponentParameter(75, "SearchFunc",
                 new Func<string, CancellationToken, Task<IEnumerable<string>>>(SearchGroups));
             b.AddComponentParameter(76, "Class", "mb-3");

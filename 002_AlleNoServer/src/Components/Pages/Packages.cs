@@ -729,7 +729,7 @@ public class Packages : LiveComponentBase
         builder.AddComponentParameter(9, "Clearable", true);
         builder.AddComponentParameter(10, "CoerceValue", true);
         builder.AddComponentParameter(11, "CoerceText", false);
-        builder.AddComponentParameter(12, "MaxItems", (int?)50);
+        builder.AddComponentParameter(12, "MaxItems", 50);
         builder.AddComponentParameter(13, "SearchFunc",
             new System.Func<string, System.Threading.CancellationToken,
                 System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<string>>>(SearchGroups));

@@ -188,7 +188,7 @@ public partial class Plans : LiveComponentBase
         builder.AddAttribute(51, "ChildContent", (RenderFragment)(b =>
         {
             b.OpenComponent<MudTable<PlanListItem>>(52);
-            b.AddComponentParameter(53, "Items", (IEnumerable<PlanListItem>)_plans);
+            b.AddComponentParameter(53, "Items", _plans);
             b.AddComponentParameter(54, "Dense", true);
             b.AddComponentParameter(55, "Hover", true);
             b.AddComponentParameter(56, "Elevation", 0);
@@ -327,7 +327,7 @@ public partial class Plans : LiveComponentBase
             b.CloseComponent();
 
             b.OpenComponent<MudTable<PlanRunListItem>>(147);
-            b.AddComponentParameter(148, "Items", (IEnumerable<PlanRunListItem>)_runs);
+            b.AddComponentParameter(148, "Items", _runs);
             b.AddComponentParameter(149, "Dense", true);
             b.AddComponentParameter(150, "Hover", true);
             b.AddComponentParameter(151, "Elevation", 0);

@@ -148,7 +148,7 @@ public class Updates : LiveComponentBase
                 b.CloseComponent();
 
                 b.OpenComponent<MudTable<PackageUpdateSummary>>(46);
-                b.AddAttribute(47, "Items", (IEnumerable<PackageUpdateSummary>)_summaries);
+                b.AddAttribute(47, "Items", _summaries);
                 b.AddAttribute(48, "Dense", true);
                 b.AddAttribute(49, "Hover", true);
                 b.AddAttribute(50, "Elevation", 0);
@@ -338,8 +338,8 @@ public class Updates : LiveComponentBase
             if (context.OutdatedCount > 0)
             {
                 cell.OpenComponent<MudChip<string>>(116);
-                cell.AddAttribute(117, "Size", (Size?)Size.Small);
-                cell.AddAttribute(118, "Color", (Color?)Color.Warning);
+                cell.AddAttribute(117, "Size", Size.Small);
+                cell.AddAttribute(118, "Color", Color.Warning);
                 cell.AddAttribute(119, "ChildContent", (RenderFragment)(t => t.AddContent(120, context.OutdatedCount)));
                 cell.CloseComponent();
                 return;
@@ -364,8 +364,8 @@ public class Updates : LiveComponentBase
                 cell.AddAttribute(131, "ChildContent", (RenderFragment)(tip =>
                 {
                     tip.OpenComponent<MudChip<string>>(132);
-                    tip.AddAttribute(133, "Size", (Size?)Size.Small);
-                    tip.AddAttribute(134, "Color", (Color?)Color.Error);
+                    tip.AddAttribute(133, "Size", Size.Small);
+                    tip.AddAttribute(134, "Color", Color.Error);
                     tip.AddAttribute(135, "ChildContent", (RenderFragment)(t => t.AddMarkupContent(136, "nicht möglich")));
                     tip.CloseComponent();
                 }));

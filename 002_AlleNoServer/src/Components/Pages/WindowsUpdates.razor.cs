@@ -164,28 +164,28 @@ public class WindowsUpdates : LiveComponentBase
         {
             c.OpenComponent<MudChip<string>>(45);
             c.AddComponentParameter(46, "Value", "security");
-            c.AddComponentParameter(47, "Color", (Color?)Color.Error);
-            c.AddComponentParameter(48, "Variant", (Variant?)Variant.Text);
+            c.AddComponentParameter(47, "Color", Color.Error);
+            c.AddComponentParameter(48, "Variant", Variant.Text);
             c.AddAttribute(49, "ChildContent", (RenderFragment)(t => t.AddContent(50, "nur Sicherheit")));
             c.CloseComponent();
             c.AddMarkupContent(51, "\n                ");
             c.OpenComponent<MudChip<string>>(52);
             c.AddComponentParameter(53, "Value", "reboot");
-            c.AddComponentParameter(54, "Color", (Color?)Color.Warning);
-            c.AddComponentParameter(55, "Variant", (Variant?)Variant.Text);
+            c.AddComponentParameter(54, "Color", Color.Warning);
+            c.AddComponentParameter(55, "Variant", Variant.Text);
             c.AddAttribute(56, "ChildContent", (RenderFragment)(t => t.AddContent(57, "nur Neustart ausstehend")));
             c.CloseComponent();
             c.AddMarkupContent(58, "\n                ");
             c.OpenComponent<MudChip<string>>(59);
             c.AddComponentParameter(60, "Value", "wsus");
-            c.AddComponentParameter(61, "Color", (Color?)Color.Info);
-            c.AddComponentParameter(62, "Variant", (Variant?)Variant.Text);
+            c.AddComponentParameter(61, "Color", Color.Info);
+            c.AddComponentParameter(62, "Variant", Variant.Text);
             c.AddAttribute(63, "ChildContent", (RenderFragment)(t => t.AddContent(64, "nur WSUS-verwaltet")));
             c.CloseComponent();
             c.AddMarkupContent(65, "\n                ");
             c.OpenComponent<MudChip<string>>(66);
             c.AddComponentParameter(67, "Value", "noreport");
-            c.AddComponentParameter(68, "Variant", (Variant?)Variant.Text);
+            c.AddComponentParameter(68, "Variant", Variant.Text);
             c.AddAttribute(69, "ChildContent", (RenderFragment)(t => t.AddContent(70, "nur ohne Meldung")));
             c.CloseComponent();
         }));
@@ -337,8 +337,8 @@ public class WindowsUpdates : LiveComponentBase
             if (row.SecurityCount > 0)
             {
                 t.OpenComponent<MudChip<string>>(163);
-                t.AddComponentParameter(164, "Size", (Size?)Size.Small);
-                t.AddComponentParameter(165, "Color", (Color?)Color.Error);
+                t.AddComponentParameter(164, "Size", Size.Small);
+                t.AddComponentParameter(165, "Color", Color.Error);
                 t.AddAttribute(166, "ChildContent", (RenderFragment)(c => c.AddContent(167, row.SecurityCount)));
                 t.CloseComponent();
                 return;
@@ -366,8 +366,8 @@ public class WindowsUpdates : LiveComponentBase
             if (row.RebootPending)
             {
                 t.OpenComponent<MudChip<string>>(182);
-                t.AddComponentParameter(183, "Size", (Size?)Size.Small);
-                t.AddComponentParameter(184, "Color", (Color?)Color.Warning);
+                t.AddComponentParameter(183, "Size", Size.Small);
+                t.AddComponentParameter(184, "Color", Color.Warning);
                 t.AddAttribute(185, "ChildContent", (RenderFragment)(c => c.AddContent(186, "ausstehend")));
                 t.CloseComponent();
                 return;
@@ -399,24 +399,24 @@ public class WindowsUpdates : LiveComponentBase
             if (string.Equals(row.ServiceStatus, "Disabled", StringComparison.OrdinalIgnoreCase))
             {
                 t.OpenComponent<MudChip<string>>(199);
-                t.AddComponentParameter(200, "Size", (Size?)Size.Small);
-                t.AddComponentParameter(201, "Color", (Color?)Color.Error);
+                t.AddComponentParameter(200, "Size", Size.Small);
+                t.AddComponentParameter(201, "Color", Color.Error);
                 t.AddAttribute(202, "ChildContent", (RenderFragment)(c => c.AddContent(203, "Dienst deaktiviert")));
                 t.CloseComponent();
             }
             else if (!row.ScanSucceeded)
             {
                 t.OpenComponent<MudChip<string>>(204);
-                t.AddComponentParameter(205, "Size", (Size?)Size.Small);
-                t.AddComponentParameter(206, "Color", (Color?)Color.Warning);
+                t.AddComponentParameter(205, "Size", Size.Small);
+                t.AddComponentParameter(206, "Color", Color.Warning);
                 t.AddAttribute(207, "ChildContent", (RenderFragment)(c => c.AddContent(208, "Scan fehlgeschlagen")));
                 t.CloseComponent();
             }
             if (row.ManagedByWsus)
             {
                 t.OpenComponent<MudChip<string>>(209);
-                t.AddComponentParameter(210, "Size", (Size?)Size.Small);
-                t.AddComponentParameter(211, "Color", (Color?)Color.Info);
+                t.AddComponentParameter(210, "Size", Size.Small);
+                t.AddComponentParameter(211, "Color", Color.Info);
                 t.AddAttribute(212, "ChildContent", (RenderFragment)(c => c.AddContent(213, "WSUS")));
                 t.CloseComponent();
             }
