@@ -87,8 +87,7 @@ public class ComputerDetail : LiveComponentBase
     {
         // A device that is null fails the property pattern, so remote control is off until data
         // has loaded.
-        var device = _device;
-        return device is { Status: DeviceStatus.Active, IsOnline: true, SupportsRemote: true };
+        return _device is { Status: DeviceStatus.Active, IsOnline: true, SupportsRemote: true };
     }
 
     private string RemoteHint()
@@ -125,11 +124,9 @@ public class ComputerDetail : LiveComponentBase
     {
         get
         {
-            var list = new List<PackageStateOnDevice>();
             // A new list is built on every access, so the banner, its count and the per-row chips
             // always reflect the current _packageStates, including after a reload.
-            list.AddRange(_packageStates.Where(s => s.NeedsUpdate));
-            return list;
+            return _packageStates.Where(s => s.NeedsUpdate).ToList();
         }
     }
 

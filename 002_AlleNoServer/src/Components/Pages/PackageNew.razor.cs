@@ -683,12 +683,11 @@ public class PackageNew : ComponentBase, IDisposable
         {
             // Upload mit Fortschrittsanzeige via JS-interop
             // Der Progress-Callback ruft wieder den Server auf → [JSInvokable] nötig
-            var uploadUrl = "/api/admin/uploads";
             // The script streams the file to the upload endpoint and calls OnUploadProgress
             // through _selfRef. It returns the server's result, including temp id, hash and
             // analysis.
             var (result, error) = await UploadInterop.UploadAsync<UploadJsResult>(
-                JS, UploadInputId, uploadUrl,
+                JS, UploadInputId, "/api/admin/uploads",
                 _selfRef!);
             if (result is null)
             {

@@ -1492,20 +1492,17 @@ public class Packages : LiveComponentBase
     private System.Collections.Generic.IReadOnlyList<(AlleNo.Server.Services.DeviceListItem Device,
         AlleNo.Server.Services.PackageStateOnDevice State)> DetectedForUninstall {
         get {
-            var list = new System.Collections.Generic.List<(AlleNo.Server.Services.DeviceListItem,
-                AlleNo.Server.Services.PackageStateOnDevice)>();
             // Only Approved devices count here, not OnTrial ones, even though SelectableDevices
             // allows both. Only devices that have a state and are not NotInstalled end up in the
             // list. A device without a state entry (no inventory known) is left out and so cannot
             // be selected for uninstall.
-            list.AddRange(SelectableDevices.Where(d =>
+            return SelectableDevices.Where(d =>
                     d.Status == AlleNo.Shared.Enums.DeviceStatus.Active)
                 .Select(d => (Device: d,
                     State: _statesByDevice.TryGetValue(d.Id, out var s) ? s : null))
                 .Where(x => x.State is not null
                     && x.State.State != AlleNo.Server.Services.InstallState.NotInstalled)
-                .Select(x => (x.Device, x.State!)));
-            return list;
+                .Select(x => (x.Device, x.State!)).ToList();
         }
     }
 

@@ -920,11 +920,9 @@ public partial class Plans : LiveComponentBase
             // The selection is cleared every time the dialog opens, so picks made for a previous
             // plan never carry over.
             _runDeviceIds.Clear();
-            var devices = new List<DeviceListItem>();
             // Only approved devices are offered, whether they are online or offline. The dialog
             // text states that offline PCs start once they report in.
-            devices.AddRange((await DeviceSvc.GetDevicesAsync(false)).Where(d => d.Status == AlleNo.Shared.Enums.DeviceStatus.Active));
-            _devices = devices;
+            _devices = (await DeviceSvc.GetDevicesAsync(false)).Where(d => d.Status == AlleNo.Shared.Enums.DeviceStatus.Active).ToList();
             _runDialogOpen = true;
         }
         catch (Exception ex)
