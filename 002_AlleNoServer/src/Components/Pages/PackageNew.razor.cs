@@ -67,7 +67,7 @@ public class PackageNew : ComponentBase, IDisposable
     private string? _msiProductCode;
     private string? _msiUpgradeCode;
 
-    private bool _isNetworkShare => _sourceType == PackageSourceType.NetworkShare;
+    private bool IsNetworkShare => _sourceType == PackageSourceType.NetworkShare;
 
     private string InstallerTypeLabel => _isBatch ? "Batch-Datei" : _isMsi ? "MSI" : "EXE";
 
@@ -80,10 +80,10 @@ public class PackageNew : ComponentBase, IDisposable
         {
             // For a share the preview uses only the file-name part of the UNC path. For an upload
             // it uses the uploaded name, and before either exists it uses an empty name.
-            var fileName = _isNetworkShare
+            var fileName = IsNetworkShare
                 ? Path.GetFileName(_networkPath ?? "")
                 : _upload?.FileName ?? "";
-            return UiHelpers.BuildCommandPreview(CurrentInstallerType, fileName, _installArgs, _isNetworkShare);
+            return UiHelpers.BuildCommandPreview(CurrentInstallerType, fileName, _installArgs, IsNetworkShare);
         }
     }
 
@@ -160,7 +160,7 @@ public class PackageNew : ComponentBase, IDisposable
             {
                 RenderSourceStep(paper);
             }
-            else if (_upload is not null || _isNetworkShare)
+            else if (_upload is not null || IsNetworkShare)
             {
                 RenderDetailsStep(paper);
             }
@@ -343,7 +343,7 @@ public class PackageNew : ComponentBase, IDisposable
         b.AddAttribute(3, "ChildContent", (RenderFragment)(t => t.AddContent(4, "Schritt 2: Paketdaten festlegen")));
         b.CloseComponent();
 
-        if (_isNetworkShare)
+        if (IsNetworkShare)
         {
             b.OpenComponent<MudAlert>(5);
             b.AddComponentParameter(6, "Severity", Severity.Info);
@@ -619,7 +619,7 @@ public class PackageNew : ComponentBase, IDisposable
         b.AddComponentParameter(165, "Style", "display:block;");
         b.AddAttribute(166, "ChildContent", (RenderFragment)(t =>
         {
-            if (_isNetworkShare)
+            if (IsNetworkShare)
             {
                 t.AddContent(167,
                     "Der Agent verbindet die Freigabe vorher als Laufwerk und trennt sie danach wieder — " +
@@ -837,7 +837,7 @@ public class PackageNew : ComponentBase, IDisposable
     private async Task SaveAsync()
     {
         // Bei Upload muss upload gesetzt sein; bei Netzwerkpfad reicht _networkPath
-        if (_upload is null && !_isNetworkShare) return;
+        if (_upload is null && !IsNetworkShare) return;
 
         _saving = true;
         try
@@ -846,15 +846,15 @@ public class PackageNew : ComponentBase, IDisposable
             {
                 SourceType = _sourceType,
                 TempUploadId = _upload?.TempId ?? Guid.Empty,
-                OriginalFileName = _isNetworkShare
+                OriginalFileName = IsNetworkShare
                     ? Path.GetFileName(_networkPath ?? "")
                     : _upload!.FileName,
-                Sha256 = _isNetworkShare
+                Sha256 = IsNetworkShare
                     ? Trimmed(_networkSha256)
                     : _upload!.Sha256,
-                NetworkPath = _isNetworkShare ? _networkPath : null,
-                NetworkUser = _isNetworkShare ? Trimmed(_networkUser) : null,
-                NetworkPassword = _isNetworkShare ? _networkPassword : null,
+                NetworkPath = IsNetworkShare ? _networkPath : null,
+                NetworkUser = IsNetworkShare ? Trimmed(_networkUser) : null,
+                NetworkPassword = IsNetworkShare ? _networkPassword : null,
                 Version = _version ?? "",
                 InstallArgs = _installArgs,
                 SuccessExitCodes = _successExitCodes,
