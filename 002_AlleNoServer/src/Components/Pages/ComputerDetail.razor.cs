@@ -74,7 +74,7 @@ public class ComputerDetail : LiveComponentBase
     private UninstallPlan? _uninstallPlan;
     private bool _uninstallRegistryConfirmed;
 
-    private readonly DialogOptions _jobDialogOptions = new()
+    private readonly DialogOptions _dialogOptions = new()
     {
         CloseButton = true,
         MaxWidth = MaxWidth.Large,
@@ -1864,7 +1864,7 @@ public class ComputerDetail : LiveComponentBase
     private RenderFragment Dialog(bool visible, Action<bool> visibleChanged, RenderFragment title, RenderFragment content, RenderFragment actions) => builder =>
     {
         builder.OpenComponent<MudDialog>(0);
-        builder.AddComponentParameter(1, "Options", _jobDialogOptions);
+        builder.AddComponentParameter(1, "Options", _dialogOptions);
         builder.AddComponentParameter(2, "Visible", visible);
         // VisibleChanged writes back to the given field, so closing via the X or the backdrop also
         // resets the open flag.

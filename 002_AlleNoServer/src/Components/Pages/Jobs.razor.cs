@@ -63,7 +63,7 @@ public partial class Jobs : LiveComponentBase
     // Beenden erzwingen
     private bool _forceCancelDialogOpen;
     private JobListItem? _forceCancelTarget;
-    private readonly DialogOptions _forceCancelOptions = new()
+    private readonly DialogOptions _smallDialog = new()
     {
         MaxWidth = MaxWidth.Small,
         FullWidth = true,
