@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace AlleNo.Server.Services;
 
 /// <summary>
-/// Zentrale Auftragslogik (US-005). Alle Statuswechsel laufen über ChangeStatus,
+/// Zentrale Auftragslogik. Alle Statuswechsel laufen über ChangeStatus,
 /// damit sie atomar in JobHistoryEntry protokolliert werden.
 /// </summary>
 public sealed partial class JobService
@@ -341,7 +341,7 @@ public sealed partial class JobService
 
     /// <summary>
     /// Aufträge, deren Zeitfenster (NotBeforeUtc/NotAfterUtc) derzeit nicht greift,
-    /// werden dem Agenten nicht angeboten (Agenten-Vertrag v2, US-008).
+    /// werden dem Agenten nicht angeboten.
     /// </summary>
     public async Task<IReadOnlyList<JobDto>> GetDeliverableJobsAsync(Guid deviceId)
     {
@@ -379,7 +379,7 @@ public sealed partial class JobService
 
     /// <summary>
     /// Fehlerbehandlung für Agent-Meldungen: zählt den Versuch und reiht den Auftrag,
-    /// solange Versuche übrig sind, mit Backoff neu ein (Agenten-Vertrag v2).
+    /// solange Versuche übrig sind, mit Backoff neu ein.
     /// </summary>
     private void ApplyFailure(DeploymentJob job, JobStatusReport report, DateTime now)
     {
@@ -420,7 +420,7 @@ public sealed partial class JobService
     }
 
     /// <summary>
-    /// Abbruch (US-007): ein abbrechbarer Auftrag wird sofort auf Cancelled gesetzt.
+    /// Abbruch: ein abbrechbarer Auftrag wird sofort auf Cancelled gesetzt.
     /// </summary>
     public async Task<bool> CancelAsync(Guid jobId)
     {
@@ -483,7 +483,7 @@ public sealed partial class JobService
     }
 
     /// <summary>
-    /// Wiederholung (US-005): zurück auf Pending, Attempt-Zähler auf 0.
+    /// Wiederholung: zurück auf Pending, Attempt-Zähler auf 0.
     /// </summary>
     public async Task<bool> RetryAsync(Guid jobId)
     {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace AlleNo.Server.Services;
 
 /// <summary>
-/// Verarbeitet die vom Agent gemeldeten Windows-Update-Berichte (#20). Pro
+/// Verarbeitet die vom Agent gemeldeten Windows-Update-Berichte. Pro
 /// Gerät gibt es höchstens einen Zustand ("Last report wins") sowie — 1:n —
 /// die Liste der offenen Updates.
 /// </summary>
