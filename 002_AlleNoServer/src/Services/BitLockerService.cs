@@ -42,25 +42,25 @@ public sealed class BitLockerService(AlleNo.Server.Data.AlleNoDbContext db, Secr
         await db.BitLockerVolumes.Where(v => v.DeviceId == deviceId).ExecuteDeleteAsync();
 
         // Gerätezusammenfassung: die Systemfestplatte bestimmt Filter und Status der Übersicht.
-        var orEntity = await db.BitLockerStatuses.FirstOrDefaultAsync(s => s.DeviceId == deviceId);
-        if (orEntity is null)
+        var status = await db.BitLockerStatuses.FirstOrDefaultAsync(s => s.DeviceId == deviceId);
+        if (status is null)
         {
-            orEntity = new BitLockerStatus { DeviceId = deviceId };
-            db.BitLockerStatuses.Add(orEntity);
+            status = new BitLockerStatus { DeviceId = deviceId };
+            db.BitLockerStatuses.Add(status);
         }
         var system = PickSystemDrive(volumes);
-        orEntity.ReportedAtUtc = now;
-        orEntity.Available = report.Available;
-        orEntity.Error = error;
+        status.ReportedAtUtc = now;
+        status.Available = report.Available;
+        status.Error = error;
         // The device state rests on the system drive only; a data drive that is unencrypted does
         // not change it.
-        orEntity.SystemDriveState = ComputeState(report.Available, error, system);
-        orEntity.SystemDrivePercent = system?.EncryptionPercentage ?? 0;
-        orEntity.Summary = Clip(BuildSummary(volumes, system), MaxSummary);
-        orEntity.VolumeCount = volumes.Count;
+        status.SystemDriveState = ComputeState(report.Available, error, system);
+        status.SystemDrivePercent = system?.EncryptionPercentage ?? 0;
+        status.Summary = Clip(BuildSummary(volumes, system), MaxSummary);
+        status.VolumeCount = volumes.Count;
         // Only Protection On counts, so a fully encrypted volume with protection suspended is not
         // counted as protected.
-        orEntity.ProtectedVolumeCount = volumes.Count(v => v.Protection == BitLockerProtection.On);
+        status.ProtectedVolumeCount = volumes.Count(v => v.Protection == BitLockerProtection.On);
 
         foreach (var volume in volumes)
         {
