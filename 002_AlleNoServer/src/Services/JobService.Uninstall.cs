@@ -94,11 +94,10 @@ public sealed partial class JobService
         var versionId = plan.VersionId ?? throw new InvalidOperationException(
             "Für dieses Paket existiert keine Version (mehr) als Bezug für den Auftrag.");
 
-        var command = actualCommand;
         var now = DateTime.UtcNow;
-        var job = AddUninstallJob(Guid.NewGuid(), deviceId, versionId, command, now);
+        var job = AddUninstallJob(Guid.NewGuid(), deviceId, versionId, actualCommand, now);
 
-        AddUninstallHistory(job, package.Name, plan, command, useRegistryCommand, now);
+        AddUninstallHistory(job, package.Name, plan, actualCommand, useRegistryCommand, now);
 
         // The job and the history entry are saved together in one call, so a failed save leaves
         // neither of them behind.

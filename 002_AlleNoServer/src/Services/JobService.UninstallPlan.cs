@@ -49,7 +49,7 @@ public sealed partial class JobService
         // It is null when the package has no live versions.
         Guid? versionId = installed == null
             ? versions.OrderByDescending(v => v.Version, Comparer<string>.Create(VersionComparer.Compare)).FirstOrDefault()?.Id
-            : new Guid?(installed.Id);
+            : installed.Id;
         // These four statuses are the same open set HasActiveJobsAsync uses, so the two views of
         // "open" stay consistent.
         bool hasOpenUninstallJob = await _db.DeploymentJobs.AnyAsync(j => j.DeviceId == deviceId
