@@ -55,7 +55,7 @@ internal sealed class RemoteSession
     /// </summary>
     public bool AgentConnected => AgentSocket?.State == WebSocketState.Open;
 
-    /// <summary>Id des zugehörigen TechSessionLog-Eintrags (null = nicht geloggt).</summary>
+    /// <summary>Id des zugehörigen RemoteSessionLog-Eintrags (null = nicht geloggt).</summary>
     public Guid? LogId { get; set; }
 
     /// <summary>Hat der Helfer sich jemals mit dieser Sitzung verbunden — bleibt true, auch wenn die Verbindung wieder geht.</summary>

@@ -66,7 +66,7 @@ public sealed class RemoteSessionRegistry
         }
     }
 
-    /// <summary>Hinterlegt die Id des zugehörigen TechSessionLog-Eintrags.</summary>
+    /// <summary>Hinterlegt die Id des zugehörigen RemoteSessionLog-Eintrags.</summary>
     internal void AttachLog(Guid sessionId, Guid logId)
     {
         if (_sessions.TryGetValue(sessionId, out var session))

@@ -161,7 +161,7 @@ public sealed class DeviceService
         };
     }
 
-    /// <summary>Gibt ein Gerät frei (Pending → Approved).</summary>
+    /// <summary>Gibt ein Gerät frei (PendingApproval → Active).</summary>
     public async Task<bool> ApproveDeviceAsync(Guid id)
     {
         var device = await db.Devices.FirstOrDefaultAsync(d => d.Id == id);

@@ -340,7 +340,7 @@ public sealed class ImportExportService
     private async Task<(CreatePackageVersionRequest Request, Guid? TempId)?> BuildVersionRequestAsync(
         ExportPackageVersion v, ZipArchive zip, ByteBudget budget, List<string> warnings, CancellationToken ct)
     {
-        // An unknown or missing source type is treated as Managed, so such a version needs a file
+        // An unknown or missing source type is treated as Upload, so such a version needs a file
         // entry in the archive or it is skipped.
         var sourceType = ParseEnum(v.SourceType, PackageSourceType.Upload);
         if (sourceType == PackageSourceType.NetworkShare)
@@ -366,7 +366,7 @@ public sealed class ImportExportService
             }, null);
         }
 
-        // Managed: Datei aus dem ZIP in einen Server-Temp-Upload schreiben und Checksumme prüfen.
+        // Upload: Datei aus dem ZIP in einen Server-Temp-Upload schreiben und Checksumme prüfen.
         if (string.IsNullOrEmpty(v.FileEntry))
         {
             warnings.Add($"Version {v.Version}: keine Datei im Export enthalten — übersprungen.");

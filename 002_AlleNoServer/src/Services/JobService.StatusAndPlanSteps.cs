@@ -154,5 +154,5 @@ public sealed partial class JobService
     }
 }
 
-/// <summary>Eine Schritt-Vorlage für <see cref="PlanService.CreateAsync"/> / <see cref="PlanService.UpdateAsync"/>: entweder ein Paket (inkl. aktueller Version zur Laufzeit) oder ein Skript, plus „Fortfahren bei Fehler“.</summary>
+/// <summary>Eine Schritt-Vorlage für <see cref="PlanService.SavePlanAsync"/>: entweder ein Paket (inkl. aktueller Version zur Laufzeit) oder ein Skript, plus „Fortfahren bei Fehler“.</summary>
 public sealed record PlanStepDraft(Guid? PackageId, Guid? ScriptId, bool ContinueOnError);
