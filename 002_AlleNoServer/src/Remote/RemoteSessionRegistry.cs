@@ -148,11 +148,11 @@ public sealed class RemoteSessionRegistry
 
         // Both sides are hex SHA256 digests, so they always decode to 32 bytes and FixedTimeEquals
         // compares inputs of equal length.
-        var given = Convert.FromHexString(session.SecretHash);
+        var expected = Convert.FromHexString(session.SecretHash);
         var candidate = Convert.FromHexString(HashSecret(secret));
         // Constant-time comparison, so the run time does not depend on how many leading bytes
         // match.
-        if (!CryptographicOperations.FixedTimeEquals(given, candidate))
+        if (!CryptographicOperations.FixedTimeEquals(expected, candidate))
         {
             return null;
         }

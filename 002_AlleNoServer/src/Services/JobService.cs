@@ -113,9 +113,9 @@ public sealed partial class JobService
         if (run is not { Status: PlanRunStatus.Running, Plan: not null }) return;
 
         // Ist der aktuelle Schritt ein offener Auftrag, wartet der Durchlauf (Anstoß vom Jobabschluss).
-        if (run.CurrentJobId is { } finishedJobId)
+        if (run.CurrentJobId is { } currentJobId)
         {
-            var job = await _db.DeploymentJobs.AsNoTracking().FirstOrDefaultAsync(j => j.Id == finishedJobId);
+            var job = await _db.DeploymentJobs.AsNoTracking().FirstOrDefaultAsync(j => j.Id == currentJobId);
             // Only a job that still exists and is not yet terminal makes the run wait. Being
             // called again while the step is running changes nothing.
             if (job is not null && !job.Status.IsTerminal()) return;
