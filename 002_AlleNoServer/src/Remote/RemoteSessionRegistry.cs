@@ -186,7 +186,7 @@ public sealed class RemoteSessionRegistry
                 // triggered the end.
                 await agentSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, reason, CancellationToken.None);
             }
-            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException)
+            catch (Exception ex) when (ex is WebSocketException or IOException or OperationCanceledException or ObjectDisposedException)
             {
                 // Gegenstelle hat die Verbindung bereits weggebrochen — egal, die Seite ist trotzdem aufgeräumt.
             }
