@@ -205,24 +205,14 @@ public class Logs : ComponentBase, IDisposable
             {
                 b.OpenElement(104, "div");
                 b.AddAttribute(105, "class", "dc-log mt-3");
-                IEnumerator<LogLine> e = default!;
-                try
+                foreach (var line in _lines)
                 {
-                    e = _lines.GetEnumerator();
-                    while (e.MoveNext())
-                    {
-                        var line = e.Current;
-                        b.OpenElement(106, "div");
-                        // Lines whose level has no mapped class keep only the base dc-log-line
-                        // class.
-                        b.AddAttribute(107, "class", "dc-log-line " + LevelClass(line.Level));
-                        b.AddContent(108, line.Text);
-                        b.CloseElement();
-                    }
-                }
-                finally
-                {
-                    e?.Dispose();
+                    b.OpenElement(106, "div");
+                    // Lines whose level has no mapped class keep only the base dc-log-line
+                    // class.
+                    b.AddAttribute(107, "class", "dc-log-line " + LevelClass(line.Level));
+                    b.AddContent(108, line.Text);
+                    b.CloseElement();
                 }
                 b.CloseElement();
             }
